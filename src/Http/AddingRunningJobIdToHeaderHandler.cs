@@ -1,0 +1,36 @@
+/*
+ * Message handler that stamps each outgoing HTTP request with the id of the running graph
+ * synchronization job, in the og-job-id header. When there is no synchronization context or its
+ * job id is empty, the request passes through unchanged.
+ */
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+using Dalnonix.Graph.Cms.Job.ContentSynchronization;
+
+namespace Dalnonix.Graph.Cms.Http
+{
+    internal sealed class AddingRunningJobIdToHeaderHandler : DelegatingHandler
+    {
+        private readonly IGraphSynchronizationContextAccessor _contextAccessor;
+
+        public AddingRunningJobIdToHeaderHandler(IGraphSynchronizationContextAccessor contextAccessor)
+        {
+            _contextAccessor = contextAccessor;
+        }
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            // The id is read per request, so each request carries whichever job is current when it
+            // is sent.
+            var jobId = _contextAccessor.Context?.IndexingJobId;
+            if (!string.IsNullOrEmpty(jobId))
+            {
+                request.Headers.Add("og-job-id", jobId);
+            }
+
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+}

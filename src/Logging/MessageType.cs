@@ -1,0 +1,12 @@
+/*
+ * Subject area of a logged message: content, content type or media.
+ */
+namespace Dalnonix.Graph.Cms.Logging
+{
+    internal enum MessageType
+    {
+        Content,
+        ContentType,
+        Media
+    }
+}
