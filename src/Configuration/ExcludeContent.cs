@@ -6,7 +6,7 @@ using System.Collections.Concurrent;
 
 namespace Dalnonix.Graph.Cms.Configuration
 {
-    internal class ExcludeContent
+    public class ExcludeContent
     {
         private readonly ConcurrentDictionary<Type, bool> _typesCache = new ConcurrentDictionary<Type, bool>();
 

@@ -3,7 +3,7 @@
  */
 namespace Dalnonix.Graph.Cms.Configuration
 {
-    internal class IncludeContent
+    public class IncludeContent
     {
         public ICollection<int> ContentIds { get; set; } = new List<int>();
         public ICollection<string> ContentTypes { get; set; } = new List<string>();

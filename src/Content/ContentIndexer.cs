@@ -22,6 +22,7 @@ using Dalnonix.Graph.Cms.Client;
 using Dalnonix.Graph.Cms.Client.Models;
 using Dalnonix.Graph.Cms.Client.Responses;
 using Dalnonix.Graph.Cms.Configuration;
+using Dalnonix.Graph.Cms.Services.SizeEstimator;
 using Dalnonix.Graph.Cms.Content.Models;
 using Dalnonix.Graph.Cms.Extensions;
 using Dalnonix.Graph.Cms.Job.ContentSynchronization;

@@ -69,9 +69,9 @@ internal class ContentMapper
         var metadataProperties = new MetadataProperties(contentType.Base, new[] { contentType.Name }
                 .Concat(contentType.Contracts.Select(c => c.Name))
                 .Concat(_contentTypeBaseSchemaResolver.ResolveBaseSchemas(mappingContext.ContentType.Base)).ToArray(),
-            language: mappingContext.Content.Language(),
-            id: content.ContentGuid,
-            contentLink: content.ContentLink.WorkID)
+            locale: mappingContext.Content.Language(),
+            contentGuid: content.ContentGuid,
+            version: content.ContentLink.WorkID)
         {
             // Version is the WorkID formatted with the invariant culture, so 42 always becomes
             // "42" whatever the server's culture.

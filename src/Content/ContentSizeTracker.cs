@@ -11,6 +11,7 @@ using EPiServer.Core;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.Configuration;
+using Dalnonix.Graph.Cms.Services.SizeEstimator;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -188,7 +189,7 @@ internal sealed class ContentSizeTracker : IContentSizeTracker
 
                 return RemoveVersions(
                     record,
-                    predicate: v =>
+                    match: v =>
                         (workId is null || v.ContentReference.WorkID == workId) &&
                         (language is null || string.Equals(v.Language, language, StringComparison.OrdinalIgnoreCase)),
                     maxSize);

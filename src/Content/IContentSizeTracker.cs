@@ -5,6 +5,7 @@
  * exposes a warning threshold.
  */
 using EPiServer.Core;
+using Dalnonix.Graph.Cms.Services.SizeEstimator;
 
 namespace Dalnonix.Graph.Cms.Content;
 

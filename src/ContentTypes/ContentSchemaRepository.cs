@@ -452,7 +452,7 @@ internal class ContentSchemaRepository
         /// </summary>
         public bool CanIndexProperty(PropertyDefinition property)
         {
-            if (property.IndexingType == PropertyIndexingType.NoIndex)
+            if (property.IndexingType == IndexingType.None)
             {
                 return false;
             }

@@ -110,7 +110,7 @@ internal class ContentTypeMapper
         // Sort property type definitions by dependency
         model.PropertyTypes = (model.PropertyTypes ?? [])
             .Select(p => new SortableContentSchema(p, model.ContentTypes))
-            .Sort().Select(s => s.Schema)
+            .Sort(false).Select(s => s.Schema)
             .ToList();
 
         // Sort content type definitions by dependency
@@ -119,7 +119,7 @@ internal class ContentTypeMapper
         // the property order determined in previous sorting step where possible.
         model.ContentTypes = model.ContentTypes
             .Select(p => new SortableContentSchema(p, model.PropertyTypes ?? []))
-            .Sort().Select(s => s.Schema)
+            .Sort(false).Select(s => s.Schema)
             .ToList();
 
         // The returned model has both lists in dependency order, with property types ahead of the

@@ -12,9 +12,12 @@ namespace Dalnonix.Graph.Cms.ContentTypes;
 /// </summary>
 internal class GraphReferenceSchemaModifier : IContentSchemaModifier
 {
+    private const string FieldName = "item";
+
     /// <summary>
     /// The order of execution.
     /// </summary>
+    // Use high order to ensure any modifications by other modifiers are applied first
     public int Order => int.MaxValue - 10;
 
     /// <summary>
@@ -28,7 +31,7 @@ internal class GraphReferenceSchemaModifier : IContentSchemaModifier
         {
             // Does nothing when Properties is null, and TryAdd keeps any item entry that is
             // already there instead of overwriting it.
-            schema.Properties?.TryAdd("item", new PropertySchema(
+            schema.Properties?.TryAdd(FieldName, new PropertySchema(
                 new GraphReferenceProperty(GraphSchemas.Data.InterfaceName,
                 GraphSchemas.Data.TypeName)));
         }

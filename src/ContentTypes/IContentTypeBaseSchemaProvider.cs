@@ -3,7 +3,6 @@
  * types an implementation handles.
  */
 using EPiServer.DataAbstraction;
-using Dalnonix.Graph.Cms.ContentTypes.Metadata;
 using Dalnonix.Graph.Cms.ContentTypes.Models;
 using System.Collections.Generic;
 

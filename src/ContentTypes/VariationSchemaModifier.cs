@@ -26,18 +26,18 @@ internal class VariationSchemaModifier : IContentSchemaModifier
         if (schema.Name == MetadataSchemas.ContentMetadataKey.TypeName && schema.Properties != null)
         {
             var isVariationEnabled = _featureEvaluator.IsEnabled("content_variations_enabled");
-            var isPropertySupported = schema.Properties.TryGetValue(ContentMetadataDefinitions.Variation.Key, out _);
+            var isPropertySupported = schema.Properties.TryGetValue(ContentMetadataDefinitions.Variation.Name, out _);
 
             // Adds the property when the feature is on and it is missing, and removes it when the
             // feature is off and it is present; the two matching states are left alone, so
             // repeated calls change nothing.
             if (isVariationEnabled && !isPropertySupported)
             {
-                schema.Properties[ContentMetadataDefinitions.Variation.Key] = ContentMetadataDefinitions.Variation.Value;
+                schema.Properties[ContentMetadataDefinitions.Variation.Name] = new PropertySchema(ContentMetadataDefinitions.Variation);
             }
             else if (!isVariationEnabled && isPropertySupported)
             {
-                schema.Properties.Remove(ContentMetadataDefinitions.Variation.Key);
+                schema.Properties.Remove(ContentMetadataDefinitions.Variation.Name);
             }
         }
     }

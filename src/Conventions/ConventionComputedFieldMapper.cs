@@ -86,7 +86,7 @@ internal sealed class ConventionComputedFieldMapper
 				// The indexed name is derived from the field's GraphProperty, so SetGraphProperty
 				// must have run on every definition.
 				string indexedName = PropertyKeyMapper.MapToIndexingFormat(
-					new PropertySchema(field.GraphProperty), isHiddenField: false);
+					new PropertySchema(field.GraphProperty), skipTypeSuffix: false);
 
 				// Both the raw field name and its indexed form are checked before the evaluator
 				// runs. A clash with a native property, or with an earlier computed field that

@@ -19,7 +19,7 @@ using EPiServer.DataAnnotations;
 using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.Configuration;
 using Dalnonix.Graph.Cms.ContentTypes.Models;
-using Dalnonix.Graph.Cms.ContentTypes.Models.PropertyTypes;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.PropertyTypes;
 using Dalnonix.Graph.Cms.Content.Mapping;
 
 namespace Dalnonix.Graph.Cms.Conventions;

@@ -10,9 +10,9 @@ using EPiServer.Web.Routing;
 namespace Dalnonix.Graph.Cms.DependencyInjection
 {
     /// <summary>
-    /// Configures <see cref="ContentGraphCmsOptions" />.
+    /// Configures <see cref="GraphCmsOptions" />.
     /// </summary>
-    internal sealed class ContentGraphCmsOptionsConfigurer : IConfigureOptions<ContentGraphCmsOptions>
+    internal sealed class ContentGraphCmsOptionsConfigurer : IConfigureOptions<GraphCmsOptions>
     {
         private readonly IOptions<RoutingOptions> _routingOptions;
 
@@ -28,8 +28,8 @@ namespace Dalnonix.Graph.Cms.DependencyInjection
         /// <summary>
         /// Configures options.
         /// </summary>
-        /// <param name="options">ContentGraphCmsOptions.</param>
-        public void Configure(ContentGraphCmsOptions options)
+        /// <param name="options">GraphCmsOptions.</param>
+        public void Configure(GraphCmsOptions options)
         {
             // A null, empty or whitespace-only host leaves options.MediaHost as earlier
             // configuration set it; any other value overwrites it.

@@ -1,5 +1,5 @@
 /*
- * Adds AddingRunningJobIdToHeaderHandler to the handler pipeline of exactly two named HttpClient
+ * Adds JobIdHeaderHandler to the handler pipeline of exactly two named HttpClient
  * registrations, so their requests pass through it. Every other name, including the default one
  * that the parameterless overload forwards, is left unchanged.
  */
@@ -26,7 +26,7 @@ internal sealed class JobIdToHeaderClientConfigurer : IConfigureNamedOptions<Htt
             // The handler is resolved from the builder's service provider each time a pipeline is
             // built, not once when options are configured.
             options.HttpMessageHandlerBuilderActions.Add(b =>
-                 b.AdditionalHandlers.Add(b.Services.GetRequiredService<AddingRunningJobIdToHeaderHandler>()));
+                 b.AdditionalHandlers.Add(b.Services.GetRequiredService<JobIdHeaderHandler>()));
         }
     }
 }

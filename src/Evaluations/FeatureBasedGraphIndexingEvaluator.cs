@@ -25,16 +25,18 @@ internal sealed class FeatureBasedGraphIndexingEvaluator : IIndexingEvaluator
         _featureEvaluator = featureEvaluator;
     }
 
-    public bool CanIndex(IContent content)
+    public bool ShouldIndex(IContent content)
     {
         // The feature check runs first and short-circuits, so the wrapped evaluator is never asked
         // about variation content while the feature is off.
-        return IsVariationEnabled(content) && _inner.CanIndex(content);
+        return IsVariationEnabled(content) && _inner.ShouldIndex(content);
     }
 
-    public bool CanSyncContentSchema(ContentSchema contentSchema)
+    public bool ShouldIndexType(Type modelType) => _inner.ShouldIndexType(modelType);
+
+    public bool ShouldIndexContentSchema(ContentSchema contentSchema)
     {
-        return _inner.CanSyncContentSchema(contentSchema);
+        return _inner.ShouldIndexContentSchema(contentSchema);
     }
 
     private bool IsVariationEnabled(IContent content)

@@ -274,13 +274,13 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         {
             // Uses all property types, unlike whole-content deletion, which looks only at content
             // properties.
-            e.Items[ReferenceIndexKey] = _referenceResolver.ReferencingContent(e.ContentLink, ReferencingPropertyTypes.All, _cmsGraphOptions.CurrentValue.MaxLevelsOfReferencingContent);
+            e.Items[ReferenceIndexKey] = _referenceResolver.ReferencingContent(e.ContentLink, ReferencingPropertyTypes.All, _cmsGraphOptions.CurrentValue.MaxLevelsOfReferencingContent).ToList();
         }
 
-        // Deletes by id for this locale only; a missing language gives a null locale.
+        // Deletes this locale only, as a hard delete; a missing language gives a null locale.
         var deletedContent = new DeletedContent(e.Content.ContentGuid,
             locale: eventArgs.Language?.Name,
-            removeByIdOnly: true);
+            hardDeleted: true);
         e.Items[IndexIdsToDeleteKey] = new List<DeletedContent> { deletedContent };
     }
 
@@ -320,7 +320,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
 
         List<DeletedContent> idToDelete =
         [
-            new DeletedContent(content.ContentGuid, removeByIdOnly: true)
+            new DeletedContent(content.ContentGuid, hardDeleted: true)
         ];
 
         // Descendants without a permanent link mapping are skipped, since there is no GUID to
@@ -332,7 +332,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
                 var permanentLinkMap = _permanentLinkMapper.Find(contentReference);
                 if (permanentLinkMap != null)
                 {
-                    idToDelete.Add(new DeletedContent(permanentLinkMap.Guid, removeByIdOnly: true));
+                    idToDelete.Add(new DeletedContent(permanentLinkMap.Guid, hardDeleted: true));
                 }
             }
         }
@@ -573,7 +573,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         try
         {
             var response = await _contentTypeIndexer.UpdateAsync(contentTypes);
-            if (response.Result == Client.Responses.ResponseResult.Failed && response.Error != null)
+            if (response.Result == Client.Responses.Result.Error && response.Error != null)
             {
                 _logger.ServiceError(response.Error.Message);
             }
@@ -657,14 +657,14 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         var publicStatus = (content is IVersionable versionable ? versionable.Status : VersionStatus.Published).ToExternal();
 
         // The delete model targets exactly this version: GUID, language, work id, public status
-        // and variation, removed by id only.
+        // and variation, as a hard delete.
         var deletedContent = new DeletedContentVersion(
             content.ContentGuid,
             content.Language(),
             content.ContentLink.WorkID,
             publicStatus,
             content.Variation(),
-            removeByIdOnly: true);
+            hardDeleted: true);
 
         e.Items[IndexIdsToDeleteKey] = new List<DeletedContentVersion> { deletedContent };
 
@@ -784,7 +784,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         try
         {
             var response = await _contentTypeIndexer.IndexFullAsync();
-            if (response.Result == Client.Responses.ResponseResult.Failed && response.Error != null)
+            if (response.Result == Client.Responses.Result.Error && response.Error != null)
             {
                 _logger.ServiceError(response.Error.Message);
             }
@@ -1131,7 +1131,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
             await _contentIndexer.DeleteAsync(deletedContent);
         }
 
-        if (e.Items[ReferenceIndexKey] is IEnumerable<ContentReference> referencedContent)
+        if (e.Items[ReferenceIndexKey] is IEnumerable<IndexableContentReference> referencedContent)
         {
             await IndexContentItemsAsync(referencedContent, true);
         }

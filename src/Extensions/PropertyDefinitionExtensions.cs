@@ -17,7 +17,7 @@ internal static class PropertyDefinitionExtensions
             return false;
         }
 
-        if (propertyDefinition.IsSystemProperty || propertyDefinition.IndexingType == PropertyIndexingType.None)
+        if (propertyDefinition.IsSystemProperty || propertyDefinition.IndexingType == IndexingType.None)
         {
             return false;
         }

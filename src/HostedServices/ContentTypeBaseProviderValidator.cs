@@ -11,7 +11,7 @@ using EPiServer.VisualBuilder;
 using Microsoft.Extensions.Hosting;
 using Dalnonix.Graph.Cms.ContentTypes;
 using Dalnonix.Graph.Cms.ContentTypes.Models;
-using Dalnonix.Graph.Cms.ContentTypes.Models.GlobalContracts;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.GlobalContracts;
 
 
 namespace Dalnonix.Graph.Cms.HostedServices;

@@ -92,7 +92,7 @@ internal class ContentIndexingJobService
 
         var context = new FullIndexingGraphSynchronizationContext(
             indexingJobId: indexingJobId,
-            extractTextFromMediaDataMaxSize: _options.ExtractTextFromMediaDataMaxSize,
+            mediaTextMaxSize: _options.ExtractTextFromMediaDataMaxSize,
             cancellationToken: cancellationToken);
 
         // Set before any indexing starts, so code that reads the accessor during the run gets this
@@ -133,14 +133,14 @@ internal class ContentIndexingJobService
             context.PopulateLanguageBranches(
                 _languageBranchProvider.GetLanguageBranches().ToHashSet(StringComparer.OrdinalIgnoreCase));
 
-            context.StartStep<ContentTypeSynchronizationStep>(increaseIndex: true);
+            context.StartStep<ContentTypeSynchronizationStep>();
 
             // Each step change is reported at once rather than waiting for the next timer tick.
             onStatusChanged(context.GetCurrentStepStatus());
 
             await _contentTypeIndexer.IndexFullAsync(cancellationToken);
 
-            context.StartStep<ContentSynchronizationStep>(increaseIndex: true);
+            context.StartStep<ContentSynchronizationStep>();
             onStatusChanged(context.GetCurrentStepStatus());
 
             // Roots run one after another; an exception from one root leaves the loop and skips
@@ -150,21 +150,22 @@ internal class ContentIndexingJobService
                 using var rootScope = _logger.BeginIndexingRootScope(indexingRoot.Name);
                 var referencesProducer = _referenceProducer.Produce(indexingRoot.ContentRoot, cancellationToken);
 
-                await _contentIndexer.IndexStreamedAsync(referencesProducer, deleteItemsOnFail: true, context,
+                await _contentIndexer.IndexStreamedAsync(referencesProducer, useQueue: true, context,
                     cancellationToken);
             }
 
-            // Errors recorded in the content step lower the result to Warning rather than failing
-            // the run; a null step counts as having no errors.
+            // Errors recorded in the content step fail it, and so the run once the journals are
+            // read; a null step counts as having no errors.
             var status = context.ContentSynchronizationStep?.HasErrors == true
-                ? GraphSynchronizationStepStatus.Warning
-                : GraphSynchronizationStepStatus.Success;
+                ? GraphSynchronizationStepStatus.Failed
+                : GraphSynchronizationStepStatus.Completed;
 
             context.FinishContentStep(status);
 
             _logger.SyncFinished();
 
-            context.StartStep<CollectingContentJournalsStep>(increaseIndex: true);
+            // The journals are collected even after failed batches, so the summary lists them.
+            context.StartStep<CollectingContentJournalsStep>(throwIfPreviousStepFailed: false);
             onStatusChanged(context.GetCurrentStepStatus());
 
             // The id is stored only when the journal returns Ok and an id was found; otherwise

@@ -185,9 +185,9 @@ namespace Dalnonix.Graph.Cms.Job
                     // index or the step had errors.
                     var lastContentUpdateActivityId = await UpdateAsync(context, activities.ModifiedContent, cancellationToken);
 
-                    // This is the only step started with byPassIfPreviousFailed set to false.
+                    // This is the only step started with throwIfPreviousStepFailed set to false.
                     // Every other step uses the default.
-                    context.StartStep<ContentDeletionStep>(byPassIfPreviousFailed: false);
+                    context.StartStep<ContentDeletionStep>(throwIfPreviousStepFailed: false);
                     onStatusChanged(context.GetCurrentStepStatus());
 
                     var lastContentDeleteActivityId = await DeleteAsync(context, activities.DeletedContent, cancellationToken);
@@ -440,7 +440,7 @@ namespace Dalnonix.Graph.Cms.Job
                         case ContentDeletedItemsActivity deletedItemsActivity:
                             {
                                 deletingList.AddRange(deletedItemsActivity.DeletedIdentities.Select(contentGuid =>
-                                    new DeletedContentActivityModel(activity.ID, contentGuid, HardDeleted: true)));
+                                    new DeletedContentActivityModel(activity.ID, contentGuid, hardDeleted: true)));
 
                                 foreach (var existingActivity in indexingList.Where(kv => deletedItemsActivity.DeletedIdentities.Contains(kv.Value.ContentGuid)).ToList())
                                 {
@@ -451,7 +451,7 @@ namespace Dalnonix.Graph.Cms.Job
                             }
                         case ContentDeleteLanguageActivity deleteLanguageActivity:
                             {
-                                deletingList.Add(new DeletedContentActivityModel(activity.ID, deleteLanguageActivity.ContentGuid, Language: deleteLanguageActivity.Language, HardDeleted: true));
+                                deletingList.Add(new DeletedContentActivityModel(activity.ID, deleteLanguageActivity.ContentGuid, language: deleteLanguageActivity.Language, hardDeleted: true));
                                 break;
                             }
                         case ContentDeleteVersionActivity deleteVersionActivity:
@@ -464,8 +464,8 @@ namespace Dalnonix.Graph.Cms.Job
                                     activity.ID,
                                     deleteVersionActivity.ContentGuid,
                                     deleteVersionActivity.ContentLink.WorkID,
-                                    HardDeleted: true,
-                                    Variation: deleteVersionActivity.Variation));
+                                    hardDeleted: true,
+                                    variation: deleteVersionActivity.Variation));
                                 break;
                             }
                         // A plain delete activity adds nothing. This case only keeps it away from
@@ -537,7 +537,7 @@ namespace Dalnonix.Graph.Cms.Job
                                         contentActivity.ContentLink.WorkID,
                                         contentActivity.Language,
                                         obsoletedVersionStatus.Value.ToExternal(),
-                                        Variation: contentActivity.Variation));
+                                        variation: contentActivity.Variation));
                                 }
 
                                 // Stored after the comparison, so the next activity on this

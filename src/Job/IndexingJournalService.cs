@@ -106,13 +106,12 @@ internal sealed class IndexingJournalService
             context.AddJournal(journal);
         }
 
-        // Even when the job reports Finished, the step is Failed if any journal is listed as
-        // failing.
-        var journalStatus = indexingJobStatusModel is { Status: IndexingJobStatus.FinishedWithErrors or IndexingJobStatus.Failed } || indexingJobStatusModel.FailingJournals.Any()
+        // Even when the job reports Done, the step is Failed if any journal is listed as failing.
+        var journalStatus = indexingJobStatusModel is { Status: IndexingJobStatus.Error } || indexingJobStatusModel.FailingJournals.Any()
             ? GraphSynchronizationStepStatus.Failed
             : GraphSynchronizationStepStatus.Completed;
 
-        context.FinishJournalStep(journalStatus, indexingJobStatusModel: indexingJobStatusModel);
+        context.FinishJournalStep(journalStatus, jobStatusModel: indexingJobStatusModel);
         return indexingJobResponse;
     }
 
@@ -191,7 +190,7 @@ internal sealed class IndexingJournalService
         var idDump = string.Join(", ", details.Select(d => d.JournalId));
         var content = JsonSerializer.Serialize(response);
         _logger.FailedSendingItemStatus(context.IndexingJobId, idDump, content);
-        _loggingSender.Send(MessageType.Index, $"Failed sending item status for processing. Job ID: {context.IndexingJobId}. Journals: {idDump}.", content, MessageLevel.Error);
+        _loggingSender.Send(MessageType.Content, $"Failed sending item status for processing. Job ID: {context.IndexingJobId}. Journals: {idDump}.", content, MessageLevel.Error);
 
         return new ValueResponse<int>
         {
@@ -232,7 +231,7 @@ internal sealed class IndexingJournalService
                         // returned status
                         var status = result.Value.Status;
 
-                        if (status is IndexingJobStatus.Finished or IndexingJobStatus.FinishedWithErrors)
+                        if (status is IndexingJobStatus.Done or IndexingJobStatus.Success or IndexingJobStatus.Error)
                         {
                             // job is done
                             if (result.Value.FailingJournals.Any())
@@ -440,7 +439,7 @@ internal sealed class IndexingJournalService
         // Tombstones have no field of their own in the result and are folded into Removed. For
         // example, 3 Removed items and 2 Tombstone items give Removed = 5, and the 2 tombstones
         // are logged.
-        var tombstones = counts[(int)JournalItemOutcome.Tombstone];
+        var tombstones = counts[(int)JournalItemOutcome.TombstoneCreated];
         if (tombstones > 0)
         {
             _logger.TombstonesCreated(tombstones, journalId);

@@ -1,8 +1,8 @@
 /*
- * A hidden scheduled job, disabled by default, that holds the services a smooth rebuild needs and
- * can release its rebuild slot when the work stops. The constructor only stores the injected
+ * A hidden scheduled job, disabled by default, that runs a smooth rebuild (see ExecuteAsync) and
+ * releases its rebuild slot when the work stops. The constructor only stores the injected
  * dependencies. TryAbandonSlotAsync asks the smooth-rebuild client to abandon the slot and, only
- * when that succeeds, purges the default content types with their operation id reset. Every
+ * when that succeeds, purges the default content types of the new slot. Every
  * failure is logged as a warning instead of thrown, so this cleanup never breaks the caller.
  */
 using EPiServer.DataAbstraction;
@@ -68,6 +68,90 @@ internal sealed partial class SmoothRebuildJob : ContentIndexingJobBase
     }
 
     /// <summary>
+    /// Runs the rebuild from its stored status on: Provisioning asks for a new slot (resuming a
+    /// stored operation), Rebuilding runs the full synchronization into it, and Syncing replays
+    /// the content changes made since the rebuild began, then keeps doing so until the slot is
+    /// committed or abandoned. An Abandoned rebuild (Abandon schedules this job) releases its slot.
+    /// A stop by the user releases the slot too; a host shutdown leaves the state for the restart.
+    /// Any error moves the state to Error.
+    /// </summary>
+    protected override async Task<string> ExecuteAsync()
+    {
+        var cancellationToken = CancellationTokenSource.Token;
+        var state = _smoothRebuildService.GetCurrentState();
+        try
+        {
+            if (state.Status is SmoothRebuildStatus.Abandoned)
+            {
+                await TryAbandonSlotAsync();
+                _smoothRebuildService.TransitionToIdle();
+
+                // The changes of the rebuild went to the new slot only: they are replayed into the
+                // live one.
+                return await _deltaSynchronizationService.ExecuteAsync(Guid.NewGuid().ToString(), null,
+                    state.StartedAt ?? DateTime.UtcNow, DateTime.UtcNow, OnStatusChanged, cancellationToken);
+            }
+
+            if (state.Status is SmoothRebuildStatus.Provisioning)
+            {
+                OnStatusChanged("Provisioning new slot...");
+                var outcome = await _smoothRebuildClient.StartAsync(state.ProvisioningOperationId,
+                    _smoothRebuildService.SetProvisioningOperationId, OnStatusChanged, cancellationToken);
+                if (!outcome.IsSuccess)
+                {
+                    throw new InvalidOperationException(outcome.Message ?? $"Provisioning of a new slot ended as {outcome.Kind}.");
+                }
+
+                // Changes from here on are replayed into the new slot once it is rebuilt.
+                _smoothRebuildService.ResetProvisioningBaseline();
+                state = _smoothRebuildService.TransitionToRebuilding();
+            }
+
+            if (state.Status is SmoothRebuildStatus.Rebuilding)
+            {
+                // The full synchronization returns its summary, also when it was canceled.
+                await _contentIndexingService.ExecuteAsync(Guid.NewGuid().ToString(), OnStatusChanged, cancellationToken);
+                cancellationToken.ThrowIfCancellationRequested();
+                state = _smoothRebuildService.TransitionToSyncing();
+            }
+
+            // Each round moves the delta baseline forward first, so no change falls between two
+            // rounds; without a start activity id the delta run leaves the delta job's own cursor.
+            var syncedUntil = state.StartedAt ?? DateTime.UtcNow;
+            while ((state = _smoothRebuildService.GetCurrentState()).Status is SmoothRebuildStatus.Syncing)
+            {
+                if (await _deltaSynchronizationService.GetFirstContentActivity(syncedUntil) is not null)
+                {
+                    var until = _smoothRebuildService.TransitionToSyncing().StartedDeltaSyncAt ?? DateTime.UtcNow;
+                    await _deltaSynchronizationService.ExecuteAsync(Guid.NewGuid().ToString(), null, syncedUntil, until,
+                        OnStatusChanged, cancellationToken);
+                    syncedUntil = until;
+                }
+
+                OnStatusChanged("Syncing: the new slot follows the content changes until it is committed or abandoned.");
+                await Task.Delay(_graphOptions.CurrentValue.SyncJobSettings.CheckStatusInterval, cancellationToken);
+            }
+
+            return $"Smooth rebuild {state.Status}.";
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            if (!_appLifetime.ApplicationStopping.IsCancellationRequested &&
+                _smoothRebuildService.GetCurrentState().Status is not (SmoothRebuildStatus.Committed or SmoothRebuildStatus.Abandoned))
+            {
+                await TryAbandonSlotAsync();
+            }
+
+            return "The smooth rebuild job was stopped.";
+        }
+        catch (Exception)
+        {
+            _smoothRebuildService.TransitionToError();
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Does best-effort cleanup and never throws.
     /// </summary>
     private async Task TryAbandonSlotAsync()
@@ -82,7 +166,7 @@ internal sealed partial class SmoothRebuildJob : ContentIndexingJobBase
             {
                 // Runs only after a confirmed abandon and passes the same token, so it spends
                 // whatever remains of the shared 30 seconds.
-                await _syncClient.PurgeContentTypesAsync("default", resetOperationId: true, cancellation.Token);
+                await _syncClient.PurgeContentTypesAsync("default", useNewSlot: true, cancellation.Token);
             }
             else
             {

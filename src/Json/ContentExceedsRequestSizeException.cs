@@ -9,6 +9,14 @@ namespace Dalnonix.Graph.Cms.Json;
 /// </remarks>
 internal sealed class ContentExceedsRequestSizeException : Exception
 {
+    public ContentExceedsRequestSizeException(string propertyName, long bytesWritten, int maxSize)
+        : base($"Content exceeds the request size limit of {maxSize} bytes: {bytesWritten} bytes written at property '{propertyName}'.")
+    {
+        PropertyName = propertyName;
+        BytesWritten = bytesWritten;
+        MaxSize = maxSize;
+    }
+
     /// <summary>
     /// The name of the property where the content exceeds the request size limit.
     /// </summary>

@@ -16,10 +16,10 @@ namespace Dalnonix.Graph.Cms.Json
 {
     internal class JsonSerializerOptionsFactory : IGraphSerializerOptionsFactory
     {
-        private readonly IOptionsMonitor<ContentGraphCmsOptions> _cmsGraphOptionsMonitor;
+        private readonly IOptionsMonitor<GraphCmsOptions> _cmsGraphOptionsMonitor;
         private JsonSerializerOptions _resolvedSerializerOptions;
 
-        public JsonSerializerOptionsFactory(IOptionsMonitor<ContentGraphCmsOptions> cmsGraphOptionsMonitor)
+        public JsonSerializerOptionsFactory(IOptionsMonitor<GraphCmsOptions> cmsGraphOptionsMonitor)
         {
             _cmsGraphOptionsMonitor = cmsGraphOptionsMonitor;
             _cmsGraphOptionsMonitor.OnChange((_, _) =>

@@ -55,7 +55,7 @@ internal sealed partial class BlobMetadataMediaInfoSource(
         // Example: maxSize 1000 and a 2000-byte blob give fillIsSuppressed, so no text is read and
         // the blob size is returned instead.
         if (read.TooLarge)
-            return new MediaTextRead(null, read.Info, read.Info.Size ?? 0);
+            return new MediaTextRead(null, read.Info, read.Info.Size ?? 0, false);
 
         // The sidecar already failed during the fill, so ResolveTextAsync is not called and the
         // failure flag is passed on.

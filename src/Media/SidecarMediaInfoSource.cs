@@ -10,7 +10,6 @@ using System.Threading;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.Configuration;
-using Dalnonix.Graph.Cms.Media.Text;
 using EPiServer.Core;
 using EPiServer.Framework.Blobs;
 
@@ -49,9 +48,9 @@ sealed partial class SidecarMediaInfoSource
         var metadata = await _sidecarStore.ReadMetadataAsync(media, cancellationToken);
         // A sidecar size of zero or more counts as a cached answer and is used as stored. A
         // missing or negative size sends the call on to the binary.
-        if (metadata is { Size.HasValue: true, Size.Value: >= 0 })
+        if (metadata is { Size: >= 0 })
         {
-            return new MediaInfo(metadata.Size, metadata.Width, metadata.Height, uploaded: true);
+            return new MediaInfo(metadata.Size, metadata.Width, metadata.Height, IsFinal: true);
         }
 
         var info = await MediaBinaryReader.ReadInfoAsync(media, cancellationToken);
@@ -60,7 +59,7 @@ sealed partial class SidecarMediaInfoSource
         if (info is { IsFinal: true })
         {
             var mimeType = MediaBinaryReader.GetMediaMimeType(media);
-            var newMetadata = new MediaMetadata(info.Size, mimeType, info.Height, info.Width);
+            var newMetadata = new MediaMetadata(info.Size, mimeType, info.Height, info.Width, media.ContentLink?.ToString());
             await _sidecarStore.WriteMetadataAsync(media, newMetadata, cancellationToken);
         }
 

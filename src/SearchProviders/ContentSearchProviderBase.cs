@@ -342,7 +342,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
             // against the service's key field. When no content is found, idGuid keeps its initial
             // value.
             if (id > 0 &&
-                _contentRepository.TryGet(new ContentReference(id), new LoaderOptions { LoaderOption.MasterLanguage() }, out IContent idContent) &&
+                _contentRepository.TryGet(new ContentReference(id), new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out IContent idContent) &&
                 idContent != null)
             {
                 idGuid = idContent.ContentGuid;
@@ -417,7 +417,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
                 {
                     ContentLink = !string.IsNullOrWhiteSpace(item.Meta.ContentGuid) &&
                                   System.Guid.TryParse(item.Meta.ContentGuid, out var contentGuid)
-                                        ? _contentLoader.TryGet(contentGuid, new LoaderOptions { LoaderOption.MasterLanguage() }, out IContent content) && content != null
+                                        ? _contentLoader.TryGet(contentGuid, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out IContent content) && content != null
                                             ? content.ContentLink
                                             : ContentReference.EmptyReference
                                         : ContentReference.EmptyReference,
@@ -507,7 +507,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
                     continue;
                 }
 
-                if (_contentRepository.TryGet<IContent>(searchRootReference, new LoaderOptions { LoaderOption.MasterLanguage() }, out var loadedRoot) && loadedRoot != null)
+                if (_contentRepository.TryGet<IContent>(searchRootReference, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out var loadedRoot) && loadedRoot != null)
                 {
                     rootKeys.Add(loadedRoot.Key());
                     resolvedSearchRoots.Add(searchRootReference);
@@ -540,7 +540,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
             // Keep compatibility for installations where these built-in roots may not be explicitly rooted/path indexed.
             if (SystemContent.AllKeys.Contains(rootContent.Key()))
             {
-                foreach (var child in _contentLoader.GetChildren<IContent>(rootReference, new LoaderOptions { LoaderOption.MasterLanguage() }))
+                foreach (var child in _contentLoader.GetChildren<IContent>(rootReference, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }))
                 {
                     rootKeys.Add(child.Key());
                 }
@@ -548,7 +548,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
 
             if (rootContent is IContentAsset rootAsset && rootAsset.ContentOwnerID != Guid.Empty)
             {
-                if (_contentLoader.TryGet<IContent>(rootAsset.ContentOwnerID, new LoaderOptions { LoaderOption.MasterLanguage() }, out var ownerContent) && ownerContent != null)
+                if (_contentLoader.TryGet<IContent>(rootAsset.ContentOwnerID, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out var ownerContent) && ownerContent != null)
                 {
                     rootKeys.Add(ownerContent.Key());
                 }
@@ -795,11 +795,11 @@ namespace Dalnonix.Graph.Cms.SearchProviders
                 if (changeTracking != null)
                 {
                     var changedTitle = string.Format(CultureInfo.InvariantCulture, "{0}/changed", ToolTipResourceKeyBase);
-                    var changed = new ToolTipElement(LocalizationService.GetString(changedTitle), content.ContentLink.ToString());
+                    var changed = new ToolTipElement(LocalizationService.GetString(changedTitle), changeTracking.Changed.ToString(CultureInfo.CurrentCulture));
                     result.ToolTipElements.Add(changed);
 
                     var createdTitle = string.Format(CultureInfo.InvariantCulture, "{0}/created", ToolTipResourceKeyBase);
-                    var created = new ToolTipElement(LocalizationService.GetString(createdTitle), content.ContentLink.ToString());
+                    var created = new ToolTipElement(LocalizationService.GetString(createdTitle), changeTracking.Created.ToString(CultureInfo.CurrentCulture));
                     result.ToolTipElements.Add(created);
                 }
 

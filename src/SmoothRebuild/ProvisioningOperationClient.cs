@@ -84,7 +84,7 @@ internal sealed partial class ProvisioningOperationClient : IProvisioningOperati
         using var client = _clientFactory.CreateClient(ClientName);
 
         var created = await CreateOperationAsync(client, request, cancellationToken);
-        if (created.Kind != ProvisioningOutcomeKind.Completed)
+        if (created.Kind != ProvisioningOutcomeKind.Succeeded)
         {
             // NotSupported or Failed.
             return created;

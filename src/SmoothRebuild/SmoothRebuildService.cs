@@ -200,13 +200,13 @@ internal sealed class SmoothRebuildService : IContentIndexerProvider
         // back to Idle only after both calls succeed, and the return value is a display message
         // rather than the state.
         var response = await _client.PurgeContentTypesAndDataAsync("default", true, cancellationToken);
-        if (response.Result == OperationResult.Failed)
+        if (response.Result == Result.Error)
         {
             return response.Error?.Message ?? "Unspecified error occurred";
         }
 
         response = await _client.PurgeContentTypesAndDataAsync("default", false, cancellationToken);
-        if (response.Result == OperationResult.Failed)
+        if (response.Result == Result.Error)
         {
             return response.Error?.Message ?? "Unspecified error occurred";
         }

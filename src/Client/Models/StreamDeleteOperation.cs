@@ -20,7 +20,7 @@ internal class StreamDeleteOperation : StreamOperation, IStreamDeleteOperation
 	public IStreamDeleteOperation Action => this;
 
 	[JsonIgnore]
-	string IStreamDeleteOperation.Id => Id ?? string.Empty;
+	string IStreamDeleteOperation.Id => Id?.ToString() ?? string.Empty;
 
 	[JsonIgnore]
 	public string? LanguageRouting { get; set; }

@@ -15,7 +15,7 @@ internal abstract class StreamIndexOperation : StreamOperation, IStreamIndexOper
 	public Id? Id { get; set; }
 
 	[JsonIgnore]
-	string IStreamIndexOperation.Id => Id ?? string.Empty;
+	string IStreamIndexOperation.Id => Id?.ToString() ?? string.Empty;
 
 	[JsonIgnore]
 	public abstract object? Source { get; }
@@ -51,5 +51,6 @@ internal class StreamIndexOperation<T> : StreamIndexOperation where T : class
 		return !Guard.IsNullOrEmpty(Document);
 	}
 
+    [JsonIgnore]
     public override object? Source => Document;
 }

@@ -353,7 +353,7 @@ internal class ContentAreaItemMapper : PropertyMapper<PropertyContentAreaItem, I
         // version, and only when a job context exists.
         this._contextAccessor
             .JobContext()?
-            .AddContentWarning(mappingContext.CurrentContent.GetPublicReference(includeLanguage: false, includeVersion: false), GraphSynchronizationErrorType.Warning,
+            .AddContentWarning(mappingContext.CurrentContent.GetPublicReference(ignoreLocale: true, ignoreVersion: true), GraphSynchronizationErrorType.Warning,
             $"content area '{mappingContext.Key}' could not load '{dependency}'");
     }
 }

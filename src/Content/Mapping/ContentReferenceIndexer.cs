@@ -5,6 +5,8 @@
  * fail to load give null.
  */
 using System;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using EPiServer;
 using EPiServer.Core;
@@ -18,34 +20,34 @@ using Dalnonix.Graph.Cms.Extensions;
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
 /// <summary>
-/// Handles PropertyContentReference values. The second ToPublicAsync overload lets callers map a
+/// Handles PropertyContentReference values. The second MapToModelAsync overload lets callers map a
 /// bare ContentReference directly.
 /// </summary>
-internal class ContentReferenceIndexer(
+internal class ContentReferenceMapper(
     PublicUrlResolver urlResolver,
     IContentRepository contentRepository,
     MappedContentTypeRepository contentTypeRepository,
-    ILogger<ContentReferenceIndexer> logger)
-    : PropertyIndexer<PropertyContentReference, IndexedContentReference?>
+    ILogger<ContentReferenceMapper> logger)
+    : PropertyMapper<PropertyContentReference, IndexedContentReference?>, ISystemPropertyMapper
 {
     private readonly PublicUrlResolver _urlResolver = urlResolver;
     private readonly IContentRepository _contentRepository = contentRepository;
     private readonly MappedContentTypeRepository _contentTypeRepository = contentTypeRepository;
-    private readonly ILogger<ContentReferenceIndexer> _logger = logger;
+    private readonly ILogger<ContentReferenceMapper> _logger = logger;
 
-    public override async Task<IndexedContentReference?> ToPublicAsync(PropertyContentReference property, PropertyMappingContext mappingContext)
+    public override async Task<IndexedContentReference?> MapToModelAsync(PropertyContentReference property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         // Not all properties implementing PropertyContentReference have a ContentReference value
         if (property.Value is ContentReference contentReference && !ContentReference.IsNullOrEmpty(contentReference))
         {
             // Null and empty references never reach the loader.
-            return await ToPublicAsync(contentReference, mappingContext);
+            return await MapToModelAsync(contentReference, mappingContext, cancellationToken);
         }
 
         return null;
     }
 
-    public async Task<IndexedContentReference?> ToPublicAsync(ContentReference contentReference, PropertyMappingContext mappingContext)
+    public async Task<IndexedContentReference?> MapToModelAsync(ContentReference contentReference, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         // Loads the master-language version, so the key and graph data do not depend on the
         // language being indexed.
@@ -58,7 +60,7 @@ internal class ContentReferenceIndexer(
             IndexedContentReference graphReference = new IndexedContentReference
             {
                 Key = content.Key(),
-                Url = await _urlResolver.ResolveAsync(contentReference, mappingContext)
+                Url = await _urlResolver.ResolveAsync(contentReference, mappingContext, cancellationToken)
             };
             DateTimeOffset? expired = content.Expired();
             // An expiry exactly equal to now does not count as expired; only a strictly earlier
@@ -72,7 +74,7 @@ internal class ContentReferenceIndexer(
             // If no type is found for ContentTypeID, or the "_id" value is absent, the result
             // keeps only Key and Url.
             if (contentType?.Source == "graph"
-                && ((IContentData)content).Property.TryGetPropertyValue<string>("_id", out string gphRef))
+                && ((IContentData)content).Property.Get("_id")?.Value is string gphRef)
             {
                 graphReference.GraphReference = gphRef;
                 // The type name comes from the property being mapped, not from the loaded content.
@@ -81,7 +83,8 @@ internal class ContentReferenceIndexer(
                 if (!string.IsNullOrEmpty(itemTypeRef?.Name))
                 {
                     // Only the second element of the returned schema key tuple is used.
-                    graphReference.TypeName = PropertySchemas.GetGraphReferenceSchemaKey(itemTypeRef.Name).Item2;
+                    var isList = mappingContext.CurrentProperty.Kind == PropertyDefinitionKind.List || PropertyMappings.PublicListTypes.Any(t => t.IsAssignableFrom(mappingContext.CurrentProperty.Type.DefinitionType));
+                    graphReference.TypeName = PropertySchemas.GetGraphReferenceSchemaKey(itemTypeRef.Name, isList).Item2;
                 }
             }
 

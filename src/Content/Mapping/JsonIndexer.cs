@@ -2,6 +2,7 @@
  * Turns a JSON property into the string that is stored in the index.
  */
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
@@ -9,16 +10,16 @@ using EPiServer.DataAccess.Internal;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
-class JsonIndexer : PropertyIndexer<PropertyJson, string?>
+class JsonMapper : PropertyMapper<PropertyJson, string?>, ISystemPropertyMapper
 {
     private readonly PropertyValueConverterFactory _propertyValueConverterFactory;
 
-    public JsonIndexer(PropertyValueConverterFactory propertyValueConverterFactory)
+    public JsonMapper(PropertyValueConverterFactory propertyValueConverterFactory)
     {
         _propertyValueConverterFactory = propertyValueConverterFactory;
     }
 
-    public override Task<string?> ToPublicAsync(PropertyJson property, PropertyMappingContext mappingContext)
+    public override Task<string?> MapToModelAsync(PropertyJson property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         // A value that is already a string is returned as-is and skips the value converter.
         if (property.PropertyValueType == typeof(string))

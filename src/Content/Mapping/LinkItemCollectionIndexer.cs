@@ -3,6 +3,7 @@
  * single-link converter.
  */
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Core;
 using EPiServer.Globalization;
@@ -10,20 +11,19 @@ using EPiServer.ServiceLocation;
 using EPiServer.SpecializedProperties;
 using EPiServer.Web.Routing;
 using Dalnonix.Graph.Cms.Content.Models;
-using Dalnonix.Graph.Json;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
-class LinkItemCollectionIndexer : PropertyIndexer<PropertyLinkCollection, IEnumerable<IndexedComponent>?>
+class LinkItemCollectionMapper : PropertyMapper<PropertyLinkCollection, IEnumerable<IndexedComponent>?>, ISystemPropertyMapper
 {
-    private readonly LinkItemIndexer _linkItemIndexer;
+    private readonly LinkItemMapper _linkItemMapper;
 
-    public LinkItemCollectionIndexer(LinkItemIndexer linkItemIndexer)
+    public LinkItemCollectionMapper(LinkItemMapper linkItemMapper)
     {
-        _linkItemIndexer = linkItemIndexer;
+        _linkItemMapper = linkItemMapper;
     }
 
-    public override async Task<IEnumerable<IndexedComponent>?> ToPublicAsync(PropertyLinkCollection property, PropertyMappingContext mappingContext)
+    public override async Task<IEnumerable<IndexedComponent>?> MapToModelAsync(PropertyLinkCollection property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         if (property.Value is LinkItemCollection items)
         {
@@ -34,7 +34,7 @@ class LinkItemCollectionIndexer : PropertyIndexer<PropertyLinkCollection, IEnume
                 // Each item gets its own key with an index suffix; for example, key "links"
                 // becomes "links[0]", "links[1]". The with expression copies the context, so the
                 // caller's key is left unchanged.
-                var indexedItem = await _linkItemIndexer.ToPublicAsync(items[i], mappingContext with { Key = $"{mappingContext.Key}[{i}]" });
+                var indexedItem = await _linkItemMapper.MapAsync(items[i], mappingContext with { Key = $"{mappingContext.Key}[{i}]" }, cancellationToken);
 
                 // Items that convert to null are skipped, so the key indexes can have gaps
                 // compared with the output positions.

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
@@ -14,7 +15,7 @@ using Dalnonix.Graph.Cms.Extensions;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
-abstract class KnownJsonListIndexer<TListPropertyType, TPublicItemType, TInternalItemType> : PropertyIndexer<TListPropertyType, IList<TPublicItemType>>
+abstract class KnownJsonListMapper<TListPropertyType, TPublicItemType, TInternalItemType> : PropertyMapper<TListPropertyType, IList<TPublicItemType>>, ISystemPropertyMapper
     where TListPropertyType : PropertyList
 {
     protected abstract TPublicItemType ToPublic(TInternalItemType item);
@@ -25,7 +26,7 @@ abstract class KnownJsonListIndexer<TListPropertyType, TPublicItemType, TInterna
     /// </summary>
     public override int Order => 100;
 
-    public override async Task<IList<TPublicItemType>?> ToPublicAsync(TListPropertyType property, PropertyMappingContext mappingContext)
+    public override async Task<IList<TPublicItemType>?> MapToModelAsync(TListPropertyType property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         // A missing or empty list gives null rather than an empty list, so both cases index the
         // same way.
@@ -41,7 +42,7 @@ abstract class KnownJsonListIndexer<TListPropertyType, TPublicItemType, TInterna
                 // example, [a, null, b] becomes [a, b].
                 if (item is not null)
                 {
-                    indexedItems.Add(await ToPublicAsync(item, mappingContext));
+                    indexedItems.Add(await ToPublicAsync(item, mappingContext, cancellationToken));
                 }
             }
 
@@ -51,29 +52,29 @@ abstract class KnownJsonListIndexer<TListPropertyType, TPublicItemType, TInterna
         return null;
     }
 
-    protected virtual Task<TPublicItemType?> ToPublicAsync(TInternalItemType item, PropertyMappingContext mappingContext)
+    protected virtual Task<TPublicItemType?> ToPublicAsync(TInternalItemType item, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
         return Task.FromResult(ToPublic(item));
     }
 }
 
-class JsonStringListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyStringList, string?, string>
+class JsonStringListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyStringList, string?, string>
 {
     protected override string ToPublic(string item) => item;
 }
 
 
-class JsonIntegerListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyIntegerList, int, int>
+class JsonIntegerListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyIntegerList, int, int>
 {
     protected override int ToPublic(int item) => item;
 }
 
-class JsonDoubleListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyDoubleList, double, double>
+class JsonDoubleListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyDoubleList, double, double>
 {
     protected override double ToPublic(double item) => item;
 }
 
-class JsonDateListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyDateList, DateTimeOffset, DateTime>
+class JsonDateListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyDateList, DateTimeOffset, DateTime>
 {
     /// <summary>
     /// Each DateTime is turned into a DateTimeOffset through the ToTimeStamp extension.
@@ -81,20 +82,20 @@ class JsonDateListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties
     protected override DateTimeOffset ToPublic(DateTime item) => item.ToTimeStamp();
 }
 
-class JsonContentReferenceListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyContentReferenceList, IndexedContentReference, ContentReference>
+class JsonContentReferenceListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyContentReferenceList, IndexedContentReference, ContentReference>
 {
-    private readonly ContentReferenceIndexer _contentReferenceIndexer;
-    public JsonContentReferenceListIndexer(ContentReferenceIndexer contentReferenceIndexer)
+    private readonly ContentReferenceMapper _contentReferenceMapper;
+    public JsonContentReferenceListMapper(ContentReferenceMapper contentReferenceMapper)
     {
-        _contentReferenceIndexer = contentReferenceIndexer;
+        _contentReferenceMapper = contentReferenceMapper;
     }
     /// <summary>
     /// A reference the content-reference converter maps to null is stored as
     /// IndexedContentReference.Empty instead of being dropped, so output positions match the
     /// non-null stored items.
     /// </summary>
-    protected override async Task<IndexedContentReference> ToPublicAsync(ContentReference item, PropertyMappingContext mappingContext) =>
-        await _contentReferenceIndexer.ToPublicAsync(item, mappingContext) ?? IndexedContentReference.Empty;
+    protected override async Task<IndexedContentReference> ToPublicAsync(ContentReference item, PropertyMappingContext mappingContext, CancellationToken cancellationToken) =>
+        await _contentReferenceMapper.MapToModelAsync(item, mappingContext, cancellationToken) ?? IndexedContentReference.Empty;
 
     /// <summary>
     /// This is never reached, because the async override above replaces the base hook that would

@@ -9,7 +9,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
-using Dalnonix.Graph.Core.Constants;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 

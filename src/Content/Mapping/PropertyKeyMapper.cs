@@ -106,9 +106,9 @@ internal static class PropertyKeyMapper
             throw new InvalidOperationException("PropertySchema must have GraphPropertyDefinition set.");
         }
 
-        // Content, reference and content-list properties keep their bare name, whatever their
+        // Component and content-reference properties (lists included) keep their bare name, whatever their
         // searchability or skip flags.
-        if (p.Type is GraphPropertyType.Content or GraphPropertyType.ContentReference or GraphPropertyType.ContentList)
+        if (p.Type is GraphPropertyType.Component or GraphPropertyType.ContentReference)
         {
             return p.Name;
         }

@@ -112,7 +112,7 @@ internal class XhtmlStringMapper : PropertyMapper<PropertyXhtmlString, IRichText
         {
             if (fragments[index] is StaticFragment staticFragment)
             {
-                resolved[index] = new ResolvedFragment(staticFragment);
+                resolved[index] = new ResolvedFragment(staticFragment, null, null);
                 hasContentLinkMarker |= MayContainContentLink(staticFragment.GetViewFormat());
                 continue;
             }
@@ -123,7 +123,7 @@ internal class XhtmlStringMapper : PropertyMapper<PropertyXhtmlString, IRichText
                 // Fragments that are neither static nor links keep their rendered text, with null
                 // turned into an empty string.
                 var rawText = fragments[index].GetViewFormat() ?? string.Empty;
-                resolved[index] = new ResolvedFragment(fragments[index], rawText: rawText);
+                resolved[index] = new ResolvedFragment(fragments[index], null, ViewFormat: rawText);
                 hasContentLinkMarker |= MayContainContentLink(rawText);
                 continue;
             }
@@ -152,7 +152,7 @@ internal class XhtmlStringMapper : PropertyMapper<PropertyXhtmlString, IRichText
                 publicUrls.Add(key, sanitizedUrl);
             }
 
-            resolved[index] = new ResolvedFragment(urlFragment, publicUrl: sanitizedUrl);
+            resolved[index] = new ResolvedFragment(urlFragment, sanitizedUrl, null);
         }
 
         var result = new ResolvedRichText(resolved, resolvedUrls);

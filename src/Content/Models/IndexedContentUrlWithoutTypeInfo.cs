@@ -4,7 +4,6 @@
  * property reads through to the wrapped instance, so the JSON reflects its state at the moment of
  * serialization.
  */
-using Dalnonix.Graph.Cms.Content.Routing;
 using Dalnonix.Graph.Cms.Json;
 
 using System.Text.Json.Serialization;

@@ -4,7 +4,7 @@
  * data merges into the same JSON object.
  */
 using System.Text.Json.Serialization;
-using Dalnonix.Graph.Cms.ContentTypes.Models.MetadataSchemas;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.MetadataSchemas;
 
 namespace Dalnonix.Graph.Cms.Content.Models;
 

@@ -9,7 +9,7 @@ using System.Globalization;
 using System.Text.Json.Serialization;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
-using Dalnonix.Graph.Cms.ContentTypes.Models.MetadataSchemas;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.MetadataSchemas;
 
 namespace Dalnonix.Graph.Cms.Content.Models;
 

@@ -43,7 +43,7 @@ internal static class CompositionSchemas
             , GraphPropertyDefinition.String("displayTemplateKey")
             , GraphPropertyDefinition.ComponentList("displaySettings", CompositionDisplaySettingKey.TypeName)
         ]
-        , abstractType: true
+        , isAbstract: true
         , description: "Represents a node in a composition"
     );
 
@@ -51,9 +51,9 @@ internal static class CompositionSchemas
     (
         CompositionComponentNodeKey.TypeName
         , GraphContentTypeDefinitionType.Property
-        , implements: [CompositionNodeKey.TypeName]
+        , baseTypes: [CompositionNodeKey.TypeName]
         , properties: [GraphPropertyDefinition.Component("component", ContentKeys.Component.InterfaceName)]
-        , abstractType: true
+        , isAbstract: true
         , description: "Represents a component node in a composition."
     );
 
@@ -61,13 +61,13 @@ internal static class CompositionSchemas
     (
         CompositionStructureNodeKey.TypeName
         , GraphContentTypeDefinitionType.Property
-        , implements: [CompositionNodeKey.TypeName]
+        , baseTypes: [CompositionNodeKey.TypeName]
         , properties:
         [
             GraphPropertyDefinition.ComponentList("nodes", CompositionNodeKey.InterfaceName)
             , GraphPropertyDefinition.Component("component", ContentKeys.Component.InterfaceName)
         ]
-        , abstractType: true
+        , isAbstract: true
         , description: "Represents a structural node in a composition."
     );
 

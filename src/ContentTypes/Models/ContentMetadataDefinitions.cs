@@ -6,7 +6,7 @@ internal static class ContentMetadataDefinitions
         = GraphPropertyDefinition.String("key");
 
     public static GraphPropertyDefinition Locale { get; }
-        = GraphPropertyDefinition.String("locale", isSearchable: true);
+        = GraphPropertyDefinition.String("locale", indexingMode: GraphIndexingMode.Searchable);
 
     public static GraphPropertyDefinition FallbackForLocale { get; }
         = GraphPropertyDefinition.String("fallbackForLocale");
@@ -18,7 +18,7 @@ internal static class ContentMetadataDefinitions
         = GraphPropertyDefinition.String("version");
 
     public static GraphPropertyDefinition Types { get; }
-        = GraphPropertyDefinition.StringList("types", isSearchable: true);
+        = GraphPropertyDefinition.StringList("types", indexingMode: GraphIndexingMode.Searchable);
 
     public static GraphPropertyDefinition DisplayName { get; }
         = GraphPropertyDefinition.String("displayName", GraphIndexingMode.Searchable, true);
@@ -30,7 +30,7 @@ internal static class ContentMetadataDefinitions
         = GraphPropertyDefinition.DateTime("expired");
 
     public static GraphPropertyDefinition Status { get; }
-        = GraphPropertyDefinition.String("status", isSearchable: true);
+        = GraphPropertyDefinition.String("status", indexingMode: GraphIndexingMode.Searchable);
 
     public static GraphPropertyDefinition Changeset { get; }
         = GraphPropertyDefinition.String("changeset");
@@ -45,13 +45,13 @@ internal static class ContentMetadataDefinitions
         = GraphPropertyDefinition.String("routeSegment");
 
     public static GraphPropertyDefinition LastModified { get; }
-        = GraphPropertyDefinition.DateTime("lastModified", isSearchable: true);
+        = GraphPropertyDefinition.DateTime("lastModified", indexingMode: GraphIndexingMode.Searchable);
 
     public static GraphPropertyDefinition LastModifiedBy { get; }
         = GraphPropertyDefinition.String("lastModifiedBy");
 
     public static GraphPropertyDefinition Created { get; }
-        = GraphPropertyDefinition.DateTime("created", isSearchable: true);
+        = GraphPropertyDefinition.DateTime("created", indexingMode: GraphIndexingMode.Searchable);
 
     public static GraphPropertyDefinition CreatedBy { get; }
         = GraphPropertyDefinition.String("createdBy");

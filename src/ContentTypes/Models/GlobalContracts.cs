@@ -15,10 +15,10 @@ internal static class GlobalContracts
         , GraphContentTypeDefinitionType.Property
         , properties:
         [
-            GraphPropertyDefinition.String("key", isSearchable: false)
+            GraphPropertyDefinition.String("key", indexingMode: GraphIndexingMode.Queryable)
             , GraphPropertyDefinition.String("displayName", GraphIndexingMode.Searchable, false)
-            , GraphPropertyDefinition.DateTime("lastModified", isSearchable: false)
-            , GraphPropertyDefinition.String("type", isSearchable: false)
+            , GraphPropertyDefinition.DateTime("lastModified", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("type", indexingMode: GraphIndexingMode.Queryable)
         ]
         , description: "The base metadata type for items."
     );
@@ -26,7 +26,7 @@ internal static class GlobalContracts
     internal static GraphContentTypeDefinition AssetItem { get; } = GraphContentTypeDefinition.CreateAbstract
     (
         GlobalContractKeys.AssetItem.TypeName
-        , implements: [GlobalContractKeys.Item.TypeName]
+        , baseTypes: [GlobalContractKeys.Item.TypeName]
         , properties: [GraphPropertyDefinition.Component(GlobalContractKeys.AssetMetadataKey, GlobalContractKeys.AssetMetadata.TypeName)]
         , description: "The base type for all Asset Item types."
     );
@@ -37,9 +37,9 @@ internal static class GlobalContracts
         , GraphContentTypeDefinitionType.Property
         , properties:
         [
-            GraphPropertyDefinition.Float("fileSize", isSearchable: false)
-            , GraphPropertyDefinition.String("mimeType", isSearchable: false)
-            , GraphPropertyDefinition.String("url", isSearchable: false)
+            GraphPropertyDefinition.Float("fileSize", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("mimeType", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("url", indexingMode: GraphIndexingMode.Queryable)
         ]
         , description: "Metadata for asset items."
     );
@@ -47,7 +47,7 @@ internal static class GlobalContracts
     internal static GraphContentTypeDefinition ImageItem { get; } = GraphContentTypeDefinition.CreateAbstract
     (
         GlobalContractKeys.ImageItem.TypeName
-        , implements: [GlobalContractKeys.AssetItem.TypeName]
+        , baseTypes: [GlobalContractKeys.AssetItem.TypeName]
         , properties: [GraphPropertyDefinition.Component(GlobalContractKeys.ImageMetadataKey, GlobalContractKeys.ImageMetadata.TypeName)]
         , description: "The base type for all Image Item types."
     );
@@ -58,8 +58,8 @@ internal static class GlobalContracts
         , GraphContentTypeDefinitionType.Property
         , properties:
         [
-            GraphPropertyDefinition.Integer("width", isSearchable: false)
-            , GraphPropertyDefinition.Integer("height", isSearchable: false)
+            GraphPropertyDefinition.Integer("width", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.Integer("height", indexingMode: GraphIndexingMode.Queryable)
         ]
         , description: "Metadata specific to image items."
     );
@@ -67,7 +67,7 @@ internal static class GlobalContracts
     internal static GraphContentTypeDefinition ChangesetItem { get; } = GraphContentTypeDefinition.CreateAbstract
     (
         GlobalContractKeys.ChangesetItem.TypeName
-        , implements: [GlobalContractKeys.Item.TypeName]
+        , baseTypes: [GlobalContractKeys.Item.TypeName]
         , properties: [GraphPropertyDefinition.Component(GlobalContractKeys.ChangesetMetadataKey, GlobalContractKeys.ChangesetMetadata.TypeName)]
         , description: "The base type for all Changeset Item types."
     );
@@ -78,10 +78,10 @@ internal static class GlobalContracts
         , GraphContentTypeDefinitionType.Property
         , properties:
         [
-            GraphPropertyDefinition.String("changesetKey", isSearchable: false)
-            , GraphPropertyDefinition.String("changesetName", isSearchable: false)
-            , GraphPropertyDefinition.String("status", isSearchable: false)
-            , GraphPropertyDefinition.String("locale", isSearchable: false)
+            GraphPropertyDefinition.String("changesetKey", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("changesetName", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("status", indexingMode: GraphIndexingMode.Queryable)
+            , GraphPropertyDefinition.String("locale", indexingMode: GraphIndexingMode.Queryable)
         ]
         , description: "Metadata for changeset items."
     );

@@ -5,7 +5,6 @@
  * on to GraphContentTypeDefinition.Create, which builds its own set again.
  */
 using System.Collections.ObjectModel;
-using Dalnonix.Graph.Cms.ContentTypes.Options;
 
 // ReSharper disable once CheckNamespace
 namespace Dalnonix.Graph.Cms.ContentTypes.Models;

@@ -6,7 +6,6 @@
  * abstract flag, so only code inside the assembly can build Property-kind definitions.
  */
 using System.Collections.ObjectModel;
-using Dalnonix.Graph.Cms.ContentTypes.Options;
 
 namespace Dalnonix.Graph.Cms.ContentTypes.Models;
 

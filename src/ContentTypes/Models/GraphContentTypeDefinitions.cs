@@ -11,7 +11,6 @@
 using EPiServer.Cms.Shell.UI.Configurations;
 using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.Constants;
-using Dalnonix.Graph.Cms.ContentTypes.Options;
 
 // ReSharper disable once CheckNamespace
 namespace Dalnonix.Graph.Cms.ContentTypes.Models;

@@ -3,7 +3,6 @@
  * value, such as an undefined cast integer, falls back to Default instead of throwing.
  */
 using EPiServer.DataAbstraction;
-using Dalnonix.Graph.Cms.ContentTypes.Options;
 
 namespace Dalnonix.Graph.Cms.ContentTypes.Models;
 

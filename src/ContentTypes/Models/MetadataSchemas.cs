@@ -53,19 +53,17 @@ namespace Dalnonix.Graph.Cms.ContentTypes.Models
 
         public static GraphContentTypeDefinition ContentMetadata { get; }
             = GraphContentTypeDefinition.Create(
-                typeName: ContentMetadataKey.TypeName,
+                name: ContentMetadataKey.TypeName,
                 type: GraphContentTypeDefinitionType.Property,
                 properties: ContentProperties(),
-                autoPopulate: true,
                 description: "The base type for content metadata types.");
 
         public static GraphContentTypeDefinition InstanceMetadata { get; }
             = GraphContentTypeDefinition.Create(
-                typeName: InstanceMetadataKey.TypeName,
+                name: InstanceMetadataKey.TypeName,
                 type: GraphContentTypeDefinitionType.Property,
                 baseTypes: new[] { ContentMetadataKey.TypeName },
                 properties: ContentInstanceProperties(),
-                autoPopulate: true,
                 description: "The base type for metadata for content instances.");
 
         /// <summary>
@@ -74,7 +72,7 @@ namespace Dalnonix.Graph.Cms.ContentTypes.Models
         /// </summary>
         public static GraphContentTypeDefinition MediaMetadata { get; }
             = GraphContentTypeDefinition.Create(
-                typeName: MediaMetadataKey.TypeName,
+                name: MediaMetadataKey.TypeName,
                 type: GraphContentTypeDefinitionType.Property,
                 baseTypes: new[] { InstanceMetadataKey.TypeName },
                 properties: new[]
@@ -83,7 +81,6 @@ namespace Dalnonix.Graph.Cms.ContentTypes.Models
                     GraphPropertyDefinition.String("mimeType", required: false),
                     GraphPropertyDefinition.String("content", indexingMode: GraphIndexingMode.Searchable, required: false)
                 },
-                autoPopulate: true,
                 description: "The metadata type for Media instances.");
 
         /// <summary>
@@ -92,14 +89,13 @@ namespace Dalnonix.Graph.Cms.ContentTypes.Models
         /// </summary>
         public static GraphContentTypeDefinition ItemMetadata { get; }
             = GraphContentTypeDefinition.Create(
-                typeName: ItemMetadataKey.TypeName,
+                name: ItemMetadataKey.TypeName,
                 type: GraphContentTypeDefinitionType.Property,
                 baseTypes: new[] { ContentMetadataKey.TypeName },
                 properties: new[]
                 {
                     GraphPropertyDefinition.String("displayOption", indexingMode: GraphIndexingMode.Default, required: false)
                 },
-                autoPopulate: true,
                 description: "The metadata type for content when embedded in other content instances.");
 
         /// <summary>

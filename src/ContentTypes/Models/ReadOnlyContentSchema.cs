@@ -2,7 +2,6 @@
  * Gives a read-only view over a ContentSchema. Scalar values are forwarded live, and the
  * parent-type list and property map are copied on first read and cached afterwards.
  */
-using Dalnonix.Graph.Cms.ContentTypes.Models.ValueObjects;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -286,10 +286,10 @@ internal abstract class GraphIndexingJobSynchronizationContext : GraphSynchroniz
             return;
         }
 
-        // Once the job is Completed or Failed, its failing list is taken as complete. Before then,
-        // the ids stored by UpdateJournalStatus are merged with any new ones. Both sources are
-        // read here, before FailedJournalIds is replaced below.
-        IEnumerable<string> failingJournals = jobStatusModel?.Status is IndexingJobStatus.Completed or IndexingJobStatus.Failed
+        // Once the job is finished (Done, Success or Error), its failing list is taken as
+        // complete. Before then, the ids stored by UpdateJournalStatus are merged with any new
+        // ones. Both sources are read here, before FailedJournalIds is replaced below.
+        IEnumerable<string> failingJournals = jobStatusModel?.Status is IndexingJobStatus.Done or IndexingJobStatus.Success or IndexingJobStatus.Error
             ? jobStatusModel.FailingJournals
             : step.FailedJournalIds.Concat(jobStatusModel?.FailingJournals ?? Array.Empty<string>());
 

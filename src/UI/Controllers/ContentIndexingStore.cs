@@ -23,6 +23,7 @@ using Dalnonix.Graph.Cms.Extensions;
 using Dalnonix.Graph.Cms.Infrastructure;
 using Dalnonix.Graph.Cms.Job.ContentSynchronization;
 using Dalnonix.Graph.Cms.Logging;
+using Dalnonix.Graph.Cms.Services.SizeEstimator;
 using Dalnonix.Graph.Core.Client;
 
 namespace Dalnonix.Graph.Cms.UI.Controllers;

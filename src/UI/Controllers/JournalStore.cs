@@ -39,9 +39,9 @@ internal sealed class JournalStore : EPiServer.Shell.Services.Rest.RestControlle
         }
 
         var jobResult = await this._client.GetIndexingJobResult(jobId, cancellationToken);
-        // Only Failed is treated as an error; any other result falls through to the success shape
+        // Only Error is treated as an error; any other result falls through to the success shape
         // below.
-        if (jobResult.Result == Result.Failed)
+        if (jobResult.Result == Result.Error)
         {
             var failureMessage = jobResult.Error?.Message ?? "Unknown error from journal service";
             // The job id and message are escaped only for the log; the caller gets the unescaped
@@ -80,11 +80,11 @@ internal sealed class JournalStore : EPiServer.Shell.Services.Rest.RestControlle
 
         var response = await this._client.GetRawJournalDataAsync(journalId, cancellationToken);
 
-        // ok is true only for Ok, data is set only for Ok and error only for Failed, so any other
+        // ok is true only for Ok, data is set only for Ok and error only for Error, so any other
         // result gives ok false with neither data nor error.
         var success = response.Result == Result.Ok;
         var data = response.Result == Result.Ok ? response.Value : null;
-        var message = response.Result == Result.Failed
+        var message = response.Result == Result.Error
             ? (response.Error?.Message ?? "Unknown error from journal service")
             : null;
 

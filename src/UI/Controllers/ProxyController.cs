@@ -38,7 +38,7 @@ internal sealed class ProxyController : Controller
     {
         // The headers carry the user's name and roles; the request body is handed on as the query
         // without being read here.
-        IDictionary<string, string> headers = _graphRequestHeadersProvider.GetHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles, wildcardIncluded: true, false, false);
+        IDictionary<string, string> headers = _graphRequestHeadersProvider.GetHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles, isAuthenticated: true, false, false);
 
         try
         {

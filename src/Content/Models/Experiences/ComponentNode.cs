@@ -3,7 +3,7 @@
  * which is ordered after the zero-order fields.
  */
 using System.Text.Json.Serialization;
-using Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
 
 namespace Dalnonix.Graph.Cms.Content.Models.Experiences;
 

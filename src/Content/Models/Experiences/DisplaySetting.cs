@@ -2,7 +2,7 @@
  * Wraps one display-setting key and value with a fixed GraphQL type name for serialization.
  */
 using System.Text.Json.Serialization;
-using Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
 
 namespace Dalnonix.Graph.Cms.Content.Models.Experiences;
 

@@ -4,7 +4,7 @@
  */
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
+using static Dalnonix.Graph.Cms.ContentTypes.Models.CompositionSchemas;
 
 namespace Dalnonix.Graph.Cms.Content.Models.Experiences;
 

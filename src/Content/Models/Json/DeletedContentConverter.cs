@@ -3,7 +3,6 @@
  * remove. The key is always written; the version and locale are written only when set. Reading is
  * not supported.
  */
-using Dalnonix.Graph.Cms.Content.Fields;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -19,6 +19,7 @@ using Dalnonix.Graph.Core;
 using Dalnonix.Graph.Cms;
 using Dalnonix.Graph.Cms.Client;
 using Dalnonix.Graph.Cms.Configuration;
+using Dalnonix.Graph.Cms.Http;
 using Dalnonix.Graph.Cms.Conventions;
 using Dalnonix.Graph.Cms.Content.Mapping;
 using Dalnonix.Graph.Cms.Content.Mapping.Metadata.GlobalContracts;

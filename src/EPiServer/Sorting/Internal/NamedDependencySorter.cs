@@ -13,7 +13,7 @@ namespace EPiServer.Sorting.Internal;
 
 internal static class NamedDependencySorter
 {
-    public static IEnumerable<T> Sort<T>(IEnumerable<T> dependencyTypes, bool throwOnMissingTypes = true)
+    public static IEnumerable<T> Sort<T>(this IEnumerable<T> dependencyTypes, bool throwOnMissingTypes = true)
         where T : INamedDependency
     {
         var remainingTypes = dependencyTypes.ToList();

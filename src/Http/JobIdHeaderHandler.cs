@@ -1,6 +1,6 @@
 /*
  * Message handler that stamps each outgoing HTTP request with the id of the running graph
- * synchronization job, in the og-job-id header. When there is no synchronization context or its
+ * synchronization job, in the og-job-id header. When there is no indexing job context or its
  * job id is empty, the request passes through unchanged.
  */
 using System.Net.Http;
@@ -11,11 +11,11 @@ using Dalnonix.Graph.Cms.Job.ContentSynchronization;
 
 namespace Dalnonix.Graph.Cms.Http
 {
-    internal sealed class AddingRunningJobIdToHeaderHandler : DelegatingHandler
+    internal sealed class JobIdHeaderHandler : DelegatingHandler
     {
         private readonly IGraphSynchronizationContextAccessor _contextAccessor;
 
-        public AddingRunningJobIdToHeaderHandler(IGraphSynchronizationContextAccessor contextAccessor)
+        public JobIdHeaderHandler(IGraphSynchronizationContextAccessor contextAccessor)
         {
             _contextAccessor = contextAccessor;
         }
@@ -23,8 +23,8 @@ namespace Dalnonix.Graph.Cms.Http
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             // The id is read per request, so each request carries whichever job is current when it
-            // is sent.
-            var jobId = _contextAccessor.Context?.IndexingJobId;
+            // is sent. Only an indexing job's context carries a job id.
+            var jobId = (_contextAccessor.Context as GraphIndexingJobSynchronizationContext)?.IndexingJobId;
             if (!string.IsNullOrEmpty(jobId))
             {
                 request.Headers.Add("og-job-id", jobId);

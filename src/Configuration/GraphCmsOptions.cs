@@ -12,7 +12,7 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Dalnonix.Graph.Cms.Configuration
 {
-    public class ContentGraphCmsOptions
+    public class GraphCmsOptions
     {
         /// <summary>
         /// Include content types and properties via the UI => this turns off all other properties 
@@ -55,7 +55,39 @@ namespace Dalnonix.Graph.Cms.Configuration
         /// </summary>
         public TimeSpan DeltaSyncActivitiesMaxAge { get; set; } = TimeSpan.FromDays(2);
 
-        public bool SynchronizeMenuEnabled { get; set; } = true;
+        public bool SyncMenuEnabled { get; set; } = true;
+
+        /// <summary>
+        /// The largest request, in bytes, that one content item may take when it is sent.
+        /// </summary>
+        public int RequestMaxSize { get; set; } = 10485760;
+
+        public bool OversizedContentCooldownEnabled { get; set; } = true;
+
+        public TimeSpan OversizedContentMaxCooldown { get; set; } = TimeSpan.FromMinutes(60);
+
+        /// <summary>
+        /// Unless set, the number of processors times ConcurrencyPerProcessor, at least 1.
+        /// </summary>
+        public int ContentListingMaxConcurrency
+        {
+            get => _contentListingMaxConcurrency ?? Math.Max(1, (int)(Environment.ProcessorCount * ConcurrencyPerProcessor));
+            set => _contentListingMaxConcurrency = value;
+        }
+
+        private int? _contentListingMaxConcurrency;
+
+        public double ConcurrencyPerProcessor { get; set; } = 1;
+
+        public bool EnableAsyncSlotProvisioning { get; set; } = true;
+
+        public ProvisioningSettings ProvisioningSettings { get; set; } = new();
+
+        public bool IndexAssetMetadata { get; set; } = true;
+
+        public int MaxRichTextNestingDepth { get; set; } = 64;
+
+        public string? MediaHost { get; set; }
 
         /// <summary>
         /// JsonInclude lets this internal property take part in JSON serialization.
@@ -74,7 +106,9 @@ namespace Dalnonix.Graph.Cms.Configuration
 
         internal int MaxLevelsOfExpandingContent { get; } = 7;
 
-        internal ScheduleJobSettings ScheduleJob { get; set; } = new();
+        internal int MaxLevelsOfExpandingPages { get; set; } = 1;
+
+        internal ScheduleJobSettings SyncJobSettings { get; set; } = new();
     }
 
     /// <summary>
@@ -90,5 +124,15 @@ namespace Dalnonix.Graph.Cms.Configuration
         public TimeSpan CheckStatusSleepOnFailure { get; set; } = Constants.ScheduleJob.CheckStatusSleepOnFailure;
 
         public TimeSpan JobStatusReportInterval { get; set; } = TimeSpan.FromSeconds(20);
+    }
+
+    /// <summary>
+    /// Polling settings for slot provisioning operations: how often to check, and how long to wait.
+    /// </summary>
+    public class ProvisioningSettings
+    {
+        public TimeSpan PollingInterval { get; set; } = TimeSpan.FromSeconds(5);
+
+        public TimeSpan PollingTimeout { get; set; } = TimeSpan.FromMinutes(30);
     }
 }
