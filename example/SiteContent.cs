@@ -1,7 +1,7 @@
 /*
  * The example site's content, created at start through the host's own repository: an image and a
- * teaser block among the global assets, the start page with the teaser, an article using every
- * kind of property (with a Swedish version) and a news article.
+ * teaser block (English and Swedish) among the global assets, the start page with the teaser, an
+ * article using every kind of property (with a Swedish version) and a news article.
  */
 using System.Globalization;
 using EPiServer.Core;
@@ -58,6 +58,12 @@ public class SiteContent : IInitializableModule
         teaser.Text = "Who we are and what we do.";
         teaser.Link = startLink;
         var teaserLink = store.Save((IContent)teaser, VersionStatus.Published).ToReferenceWithoutVersion();
+
+        teaser = store.Get<TeaserBlock>(teaserLink);
+        ((ILocalizable)teaser).Language = CultureInfo.GetCultureInfo("sv");
+        teaser.Heading = "Läs om oss";
+        teaser.Text = "Vilka vi är och vad vi gör.";
+        store.Save((IContent)teaser, VersionStatus.Published);
 
         start = store.Get<StartPage>(startLink);
         start.MainContentArea = new ContentArea { Items = [new ContentAreaItem { ContentLink = teaserLink }] };

@@ -20,7 +20,7 @@ public class LoaderOptions : Collection<LoaderOption>
     public void Add<T>(T option) where T : LoaderOption
     {
         foreach (var existing in this.OfType<T>().ToList()) Remove(existing);
-        Add((LoaderOption)option);
+        base.Add(option);
     }
 }
 

@@ -37,7 +37,7 @@ public static class CmsShell
         foreach (var module in modules)
         {
             var assembly = module.GetType().Assembly;
-            module.Name = assembly.GetName().Name!;
+            module.Name = app.Services.GetRequiredService<CmsStandInOptions>().Modules.GetValueOrDefault(assembly.GetName().Name!, assembly.GetName().Name!);
             Paths.ModuleNames[assembly] = module.Name;
             var root = Paths.ProtectedRootPath.Trim('/') + "/" + module.Name;
             var controllers = assembly.GetTypes().Where(t => !t.IsAbstract && typeof(ControllerBase).IsAssignableFrom(t)).ToList();

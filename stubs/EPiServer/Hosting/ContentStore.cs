@@ -351,12 +351,7 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
 
     private static string LanguageOf(IContent content) => (content as ILocale)?.Language.Name ?? string.Empty;
     private static VersionStatus StatusOf(IContent? content) => content is null ? VersionStatus.NotCreated : (content as IVersionable)?.Status ?? VersionStatus.Published;
-    private static LoaderOptions Strict(string language)
-    {
-        var options = new LoaderOptions();
-        ((System.Collections.ObjectModel.Collection<LoaderOption>)options).Add(new LanguageLoaderOption { Language = CultureInfo.GetCultureInfo(language), FallbackBehaviour = LanguageBehaviour.Strict });
-        return options;
-    }
+    private static LoaderOptions Strict(string language) => [new LanguageLoaderOption { Language = CultureInfo.GetCultureInfo(language), FallbackBehaviour = LanguageBehaviour.Strict }];
 
     private void AddSystem(int id, Guid guid, int parentId, string typeName, string name)
     {

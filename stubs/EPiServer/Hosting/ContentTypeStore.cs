@@ -1,8 +1,9 @@
 /*
  * Stands in for the host CMS: its content types, kept in memory. They are built from the site's
  * typed models (classes marked [ContentType] in the loaded assemblies, each public read-write
- * property a property definition) beside the host's own system types. Later saves and deletes are
- * logged as activities and sent to every registered IEventSubscriber of the content-type events.
+ * property a property definition) beside the host's own system types. Later saves and deletes evict
+ * the content types' cache master key, are logged as activities and are sent to every registered
+ * IEventSubscriber of the content-type events.
  */
 using System.ComponentModel.DataAnnotations;
 using System.Reflection;
@@ -13,6 +14,7 @@ using EPiServer.DataAbstraction.Activities;
 using EPiServer.DataAbstraction.Events;
 using EPiServer.DataAnnotations;
 using EPiServer.Events;
+using EPiServer.Framework.Cache;
 using EPiServer.SpecializedProperties;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -54,6 +56,9 @@ namespace EPiServer.Hosting
         ];
 
         private readonly List<ContentType> _types = [];
+        /// <summary>The cache master key of everything built from the content types: removed on each save and delete.</summary>
+        public const string MasterCacheKey = "EP:MasterContentType";
+
         private readonly IServiceProvider _services;
         private readonly ActivityLog _activities;
         private int _lastPropertyId;
@@ -115,6 +120,7 @@ namespace EPiServer.Hosting
             }
 
             Add(contentType);
+            _services.GetRequiredService<ISynchronizedObjectInstanceCache>().Remove(MasterCacheKey);
             _activities.Add(new ContentTypeSavedActivity { Name = contentType.Name, Action = (int)ContentTypeAction.Saved, Change = change });
             await PublishAsync(new ContentTypeBatchSavedEvent([new ContentTypeSavedEvent(contentType, previous is null, change)]), cancellationToken);
         }
@@ -126,6 +132,7 @@ namespace EPiServer.Hosting
                 _types.Remove(contentType);
             }
 
+            _services.GetRequiredService<ISynchronizedObjectInstanceCache>().Remove(MasterCacheKey);
             _activities.Add(new ContentTypeActivity { Name = contentType.Name, Action = (int)ContentTypeAction.Deleted });
             await PublishAsync(new ContentTypeDeletedEvent(contentType), cancellationToken);
         }

@@ -15,11 +15,13 @@ using EPiServer.Cms.Shell.UI.Rest.LanguageSettings.Internal;
 using EPiServer.ContentBindings;
 using EPiServer.ContentSources;
 using EPiServer.Core;
+using EPiServer.Core.Html.StringParsing;
 using EPiServer.DataAbstraction;
 using EPiServer.Framework.Blobs;
 using EPiServer.Framework.Cache;
 using EPiServer.Framework.Modules;
 using EPiServer.Framework.Web.Resources;
+using EPiServer.HtmlParsing;
 using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell;
@@ -32,15 +34,17 @@ using Microsoft.Extensions.Primitives;
 
 namespace EPiServer.Hosting;
 
-/// <summary>The stand-in host's settings: the site's address and its languages (the first is the default).</summary>
+/// <summary>The stand-in host's settings: the site's address and its languages (the first is the default; "en" when none are set).</summary>
 public class CmsStandInOptions
 {
     public string SiteUrl { get; set; } = "http://localhost:5000/";
-    public string[] Languages { get; set; } = ["en", "sv"];
+    public string[] Languages { get; set; } = [];
     /// <summary>Where blobs are kept; a folder in the temp directory when not set.</summary>
     public string? BlobPath { get; set; }
     /// <summary>Feature switches that are on (IFeatureEvaluator).</summary>
     public string[] Features { get; set; } = [];
+    /// <summary>The site's shell modules: assembly name to module name (the assembly name when not set).</summary>
+    public Dictionary<string, string> Modules { get; set; } = [];
 }
 
 public sealed class MemoryObjectCache(IMemoryCache cache) : ISynchronizedObjectInstanceCache
@@ -151,7 +155,7 @@ public sealed class BackgroundContextFactory(IPrincipalAccessor principalAccesso
 public sealed class LanguageBranchRepository(CmsStandInOptions options)
     : ILanguageBranchRepository, IGlobalFallbackLanguageRepository, IContentLanguageSettingsHandler
 {
-    private readonly IList<LanguageBranch> _branches = options.Languages.Select(l => new LanguageBranch(CultureInfo.GetCultureInfo(l))).ToList();
+    private readonly IList<LanguageBranch> _branches = (options.Languages.Length == 0 ? ["en"] : options.Languages).Distinct().Select(l => new LanguageBranch(CultureInfo.GetCultureInfo(l))).ToList();
     private readonly Dictionary<string, CultureInfo?> _pending = [];
 
     public IList<LanguageBranch> ListEnabled() => _branches.Where(b => b.Enabled).ToList();
@@ -215,6 +219,12 @@ public sealed class ExternalContent : IContentBinder, IContentBindingLoader, ICo
         => Task.FromResult(Enumerable.Empty<ContentBinding>());
 
     public ContentSourceModel? GetModel(string? providerName) => null;
+}
+
+/// <summary>The attributes of rich text that hold links: href and src.</summary>
+public sealed class LinkAttributes : ILinkAttributeMatch
+{
+    public bool IsLinkAttribute(ElementFragment element, AttributeFragment attribute) => attribute.Name.ToLowerInvariant() is "href" or "src";
 }
 
 /// <summary>The feature switches the site's options turn on; the UI's resources, modules and visual-builder layouts.</summary>

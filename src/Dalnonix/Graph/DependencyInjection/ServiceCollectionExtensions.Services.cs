@@ -137,6 +137,7 @@ public static partial class ServiceCollectionExtensions
         services.TryAddSingleton<IContentSizeTracker, ContentSizeTracker>();
         services.TryAddSingleton<ContentConverter>();
         services.TryAddSingleton<ContentMapper>();
+        services.TryAddSingleton<CustomPropertyFilter>();
         services.TryAddSingleton<ContentIndexEvents>();
         services.TryAddSingleton<FallbackLanguageEvaluator>();
         services.TryAddSingleton<PropertyMapperResolver>();
@@ -153,7 +154,6 @@ public static partial class ServiceCollectionExtensions
         services.TryAddSingleton<PermanentLinkCacheWarmup>();
         services.TryAddSingleton<ParallelReferenceProducer>();
         services.TryAddSingleton<StructuredJsonWriter>();
-        services.TryAddSingleton<StructuredJsonSettings>();
         services.TryAddSingleton<LayoutConverter>();
         services.TryAddSingleton<IndexedContentPropertiesConverter>();
         services.TryAddEnumerable(ServiceDescriptor.Singleton<IContentBaseTypeMapper, ContentUrlMapper>());
@@ -172,7 +172,15 @@ public static partial class ServiceCollectionExtensions
             .TryAddAndForwardConverter<MultipleValueMapper>()
             .TryAddAndForwardConverter<PageTypeMapper>()
             .TryAddAndForwardConverter<UrlMapper>()
-            .TryAddAndForwardConverter<XhtmlStringMapper>();
+            .TryAddAndForwardConverter<XhtmlStringMapper>()
+            .TryAddAndForwardConverter<ContentReferenceMapper>()
+            .TryAddAndForwardConverter<LinkItemCollectionMapper>()
+            .TryAddAndForwardConverter<JsonMapper>()
+            .TryAddAndForwardConverter<JsonStringListMapper>()
+            .TryAddAndForwardConverter<JsonIntegerListMapper>()
+            .TryAddAndForwardConverter<JsonDoubleListMapper>()
+            .TryAddAndForwardConverter<JsonDateListMapper>()
+            .TryAddAndForwardConverter<JsonContentReferenceListMapper>();
 
         // Media.
         services.TryAddSingleton<MediaInfoStore>();
