@@ -6,7 +6,8 @@
  * orderBy (fields and _ranking by relevance), limit, skip, locale, and the selection with aliases
  * giving items, item and total. A document key matches a field by its name before any "$$" or
  * "___" suffix. Tombstones and expired documents show only as the cg-include-* headers ask, and
- * with cg-username/cg-roles only the documents whose _rbac lets that user or a role read.
+ * with cg-username/cg-roles only the documents whose _rbac lets that user or a role read; cg-query-new
+ * reads the new slot of a smooth rebuild.
  * Mutations switch the smooth-rebuild slots.
  */
 using System.Globalization;
@@ -72,7 +73,7 @@ public static class GraphQuery
         var locales = arguments["locale"] is JsonArray list ? list.Select(l => (string?)l).ToList() : [(string?)arguments["locale"]];
         var where = arguments["where"] as JsonObject;
         var hits = new List<(JsonObject Document, double Score)>();
-        foreach (var document in store.Slot("default", false).Documents.Values)
+        foreach (var document in store.Slot("default", header("cg-query-new") == "true").Documents.Values)
         {
             var metadata = document["_metadata"];
             var locale = ((string?)metadata?["locale"])?.Replace('-', '_');

@@ -6,8 +6,9 @@
  * &version=new for the new slot): types (PUT full, POST partial, GET the schema, DELETE purges),
  * data (POST an NDJSON stream, DELETE purges), sources (DELETE purges types and data), languages
  * (PUT the list, DELETE languages/{language}), journal/{id}, jobs (POST a result, GET jobs/{id},
- * GET jobs/{id}/status), extract (POST the file's bytes). Besides: POST content/v2 (GraphQL),
- * app/graphiql, clientlog, api/provisioning/operations, api/portal/instance-permissions.
+ * GET jobs/{id}/status), extract (POST the file's bytes). Besides: POST content/v2 (GraphQL; 400
+ * when the query can't run), app/graphiql, clientlog, api/provisioning/operations,
+ * api/portal/instance-permissions.
  * Build makes the app, so tests can start it in-process; Program runs it.
  */
 using System.Net;
@@ -109,7 +110,8 @@ public static class GraphServiceApp
         });
 
         app.MapPost("/content/v2", (HttpContext c, JsonObject request) => Locked(() =>
-            Results.Json(GraphQuery.Execute(store, request, h => c.Request.Headers[h].FirstOrDefault(), c.Items["app"] is true))));
+            GraphQuery.Execute(store, request, h => c.Request.Headers[h].FirstOrDefault(), c.Items["app"] is true) is var result && result.ContainsKey("data")
+                ? Results.Json(result) : Results.Json(result, statusCode: 400)));
         app.MapGet("/app/graphiql", () => Results.Content(GraphiQLPage, "text/html"));
 
         app.MapPost("/clientlog", (JsonObject log, ILogger<GraphStore> logger) =>

@@ -3,8 +3,10 @@
  * and during a smooth rebuild a new one (and after a switch the old one); a slot holds the content
  * types, property types, languages, links and the documents by _id. Stream requests (NDJSON:
  * action line, then the document or the paths) are applied at once and leave one journal each;
+ * a document larger than MaxDocumentBytes is rejected with status 413 in the journal;
  * job results list journals and get their status from them. One lock guards everything.
  */
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -30,6 +32,9 @@ public sealed class GraphStore
     private readonly Dictionary<string, Source> _sources = [];
     private readonly Dictionary<string, JsonObject> _journals = [];
     private readonly Dictionary<string, List<string>> _jobs = [];
+
+    /// <summary>The largest document, in bytes of JSON, that the service indexes.</summary>
+    public const int MaxDocumentBytes = 1 << 20;
 
     public object Gate { get; } = new();
     public List<JsonNode?> ClientLogs { get; } = [];
@@ -190,6 +195,11 @@ public sealed class GraphStore
         if (string.IsNullOrEmpty(id))
         {
             throw new JsonException("An index action needs an _id.");
+        }
+
+        if (Encoding.UTF8.GetByteCount(document.ToJsonString()) > MaxDocumentBytes)
+        {
+            return new JsonObject { ["index"] = new JsonObject { ["_index"] = "default", ["_id"] = id, ["Status"] = 413, ["Error"] = new JsonObject { ["Type"] = "document_too_large", ["Reason"] = $"The document is larger than {MaxDocumentBytes} bytes." } } };
         }
 
         document["_id"] = id;

@@ -2,10 +2,11 @@
  * Stands in for the host CMS: its UI shell. Each ShellModule of the loaded assemblies is registered
  * under its assembly's name: the controllers of that assembly are served under
  * /EPiServer/{module}/{controller}/{action}, its [RestStore] controllers under
- * /EPiServer/{module}/stores/{store}/{action}. Under /cms-standin the shell lists the modules' view
- * models and the menu (items of the [MenuProvider] classes and the [MenuItem] controllers that the
- * user's policies and the items' own checks allow), runs a search of the editing UI in an area
- * through the ISearchProvider classes, and makes and reads preview tokens.
+ * /EPiServer/{module}/stores/{store}/{action}, both for CMS users only (episerver:cmsedit). Under
+ * /cms-standin the shell lists the modules' view models and the menu (items of the [MenuProvider]
+ * classes and the [MenuItem] controllers that the user's policies and the items' own checks
+ * allow), runs a search of the editing UI in an area through the ISearchProvider classes, and
+ * makes and reads preview tokens.
  */
 using System.Reflection;
 using System.Security.Claims;
@@ -44,11 +45,11 @@ public static class CmsShell
             foreach (var store in controllers.Where(t => t.IsDefined(typeof(RestStoreAttribute))))
             {
                 app.MapControllerRoute($"{module.Name}.{store.Name}", $"{root}/stores/{store.GetCustomAttribute<RestStoreAttribute>()!.StoreName}/{{action}}/{{id?}}",
-                    new { controller = ControllerName(store) });
+                    new { controller = ControllerName(store) }).RequireAuthorization("episerver:cmsedit");
             }
 
             app.MapControllerRoute(module.Name, root + "/{controller}/{action=Index}/{id?}", null,
-                new { controller = string.Join('|', controllers.Select(ControllerName)) });
+                new { controller = string.Join('|', controllers.Select(ControllerName)) }).RequireAuthorization("episerver:cmsedit");
         }
 
         cms.MapGet("/modules", (IClientResourceService resources) => modules.Select(m => (object)m.CreateViewModel(new ModuleTable(), resources)))

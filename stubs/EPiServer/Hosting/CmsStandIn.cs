@@ -1,7 +1,7 @@
 /*
  * Stands in for the host CMS: its start. AddCmsStandIn registers the host's in-memory services and
- * its sign-in: a cookie that /cms-standin/signin?user=..&roles=a,b sets (the host's sign-in
- * services are not rebuilt), with the policies episerver:cmsadmin (role CmsAdmins) and
+ * its sign-in: a cookie that /cms-standin/signin?user=..&roles=a,b[&instancePermissions=url] sets
+ * (the host's sign-in services are not rebuilt), with the policies episerver:cmsadmin (role CmsAdmins) and
  * episerver:cmsedit (CmsEditors or CmsAdmins). Once every hosted service has started, the host runs
  * the initialization modules of the loaded assemblies, announces the content type scan
  * (SynchronizationCompleted) just before InitComplete, and starts the job scheduler.
@@ -103,12 +103,21 @@ public static class CmsStandInServiceCollectionExtensions
         foreach (var serviceType in serviceTypes) services.AddSingleton(serviceType, sp => sp.GetRequiredService<TService>());
     }
 
-    /// <summary>Signs the caller in with the user name and comma-separated roles it names.</summary>
-    internal static Task SignInAsync(HttpContext context, string user, string? roles)
+    /// <summary>
+    /// Signs the caller in with the user name and comma-separated roles it names. With
+    /// instancePermissions (the address of the user's portal instance permissions) the user comes as
+    /// from the hosting platform's identity: type "oid", that claim and an access token.
+    /// </summary>
+    internal static Task SignInAsync(HttpContext context, string user, string? roles, string? instancePermissions = null)
     {
         var claims = (roles ?? string.Empty).Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(role => new Claim(ClaimTypes.Role, role)).Prepend(new Claim(ClaimTypes.Name, user));
-        return context.SignInAsync(AuthenticationScheme, new ClaimsPrincipal(new ClaimsIdentity(claims, AuthenticationScheme)));
+        if (instancePermissions is null)
+            return context.SignInAsync(AuthenticationScheme, new ClaimsPrincipal(new ClaimsIdentity(claims, AuthenticationScheme)));
+
+        var properties = new AuthenticationProperties();
+        properties.StoreTokens([new AuthenticationToken { Name = "access_token", Value = Guid.NewGuid().ToString("N") }]);
+        return context.SignInAsync(AuthenticationScheme, new ClaimsPrincipal(new ClaimsIdentity(claims.Append(new Claim("instance_permissions", instancePermissions)), "oid")), properties);
     }
 
     private static Task Status(HttpResponse response, int statusCode)
@@ -147,7 +156,8 @@ internal sealed class CmsStandInHost(IServiceProvider services, ModelScan modelS
     public Task StopAsync(CancellationToken cancellationToken)
     {
         _stopping.Cancel();
-        _engine?.Uninitialize();
+        // The host may be stopped twice at once (by its owner and by Run's shutdown): uninitialize once.
+        Interlocked.Exchange(ref _engine, null)?.Uninitialize();
         return Task.CompletedTask;
     }
 

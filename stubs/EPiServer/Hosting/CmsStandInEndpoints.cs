@@ -3,7 +3,8 @@
  * /cms-standin. Editors (policy episerver:cmsedit) save and publish content, add language
  * branches, move content, send it to the recycle bin, delete it for good, delete a language branch
  * or a version, set access rights and upload media; admins (episerver:cmsadmin) save and delete
- * content types, save a language's fallback language, and start, stop and read scheduled jobs.
+ * content types, import content, save a language's fallback language, and start, stop and read
+ * scheduled jobs.
  */
 using System.Globalization;
 using System.Reflection;
@@ -12,6 +13,8 @@ using EPiServer.Cms.Shell.UI.Rest;
 using EPiServer.Cms.Shell.UI.Rest.LanguageSettings.Internal;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.Enterprise.Transfer;
+using EPiServer.Framework;
 using EPiServer.Framework.Blobs;
 using EPiServer.Security;
 using Microsoft.AspNetCore.Authentication;
@@ -33,6 +36,9 @@ public record ContentModel(string? ContentLink, string? Type, string? Parent, st
 /// <summary>A content type as the admin UI posts it: properties to add or change (name to CLR type name, such as String or XhtmlString) and to remove.</summary>
 public record ContentTypeModel(string Name, string? Base, string? Description, Dictionary<string, string>? Properties, string[]? RemoveProperties);
 
+/// <summary>What an import brought in: the GUIDs of its content (kept as they were in the package) and its content types.</summary>
+public sealed record TransferContext(IDictionary<Guid, Guid> LinkGuidMap, IList<ContentType> ContentTypes) : ITransferContext;
+
 public static class CmsStandInEndpoints
 {
     public static WebApplication UseCmsStandIn(this WebApplication app)
@@ -51,7 +57,8 @@ public static class CmsStandInEndpoints
                 return Results.BadRequest(exception.Message);
             }
         });
-        cms.MapGet("/signin", (HttpContext context, string user, string? roles) => CmsStandInServiceCollectionExtensions.SignInAsync(context, user, roles));
+        cms.MapGet("/signin", (HttpContext context, string user, string? roles, string? instancePermissions) =>
+            CmsStandInServiceCollectionExtensions.SignInAsync(context, user, roles, instancePermissions));
         cms.MapGet("/signout", (HttpContext context) => context.SignOutAsync(CmsStandInServiceCollectionExtensions.AuthenticationScheme));
 
         CmsShell.MapCmsShell(app, cms);
@@ -105,6 +112,25 @@ public static class CmsStandInEndpoints
             await types.DeleteAsync(type);
             return Results.Ok();
         });
+        admin.MapPost("/import", (ContentModel[] items, ContentStore store, ContentTypeStore types, ContextCache cache) =>
+        {
+            // The package's content is saved while its transfer context is current (the saves'
+            // events see an import); then the import is completed.
+            var (transfer, saved) = (new TransferContext(new Dictionary<Guid, Guid>(), []), new List<ContentReference>());
+            cache["CurrentITransferContext"] = transfer;
+            try
+            {
+                foreach (var item in items) SaveContent(item, store, types, saved);
+            }
+            finally
+            {
+                cache["CurrentITransferContext"] = null;
+            }
+
+            foreach (var guid in saved.Select(link => store.Find(link)!.Guid)) transfer.LinkGuidMap[guid] = guid;
+            store.ImportCompleted(transfer);
+            return saved.Select(link => link.ToString());
+        });
         admin.MapPost("/languages/{language}/fallback", async (string language, string? to, LanguageBranchRepository languages, IGlobalFallbackLanguageRepository fallbacks) =>
         {
             languages.SetFallback(language, to);
@@ -122,7 +148,7 @@ public static class CmsStandInEndpoints
         return app;
     }
 
-    private static IResult SaveContent(ContentModel model, ContentStore store, ContentTypeStore types)
+    private static IResult SaveContent(ContentModel model, ContentStore store, ContentTypeStore types, List<ContentReference>? savedLinks = null)
     {
         var language = model.Language is null ? null : CultureInfo.GetCultureInfo(model.Language);
         IContent content;
@@ -163,6 +189,7 @@ public static class CmsStandInEndpoints
         }
 
         var saved = store.Save(content, model.Status);
+        savedLinks?.Add(saved);
         return Results.Ok(new { contentLink = saved.ToString(), store.Find(saved)!.Guid });
     }
 

@@ -128,9 +128,9 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         }
 
         var link = snapshot.ContentLink;
-        var createArgs = newLanguage ? new ContentLanguageEventArgs(link, snapshot, CultureInfo.GetCultureInfo(language)) : new ContentEventArgs(link, snapshot);
+        // One save hands the same args to each of its events, the creating ones included.
         var saveArgs = new SaveContentEventArgs(link, snapshot, new StatusTransition(StatusOf(previous), status));
-        Raise(isNew ? CreatingContent : newLanguage ? CreatingContentLanguage : null, createArgs);
+        Raise(isNew ? CreatingContent : newLanguage ? CreatingContentLanguage : null, saveArgs);
         Raise(status == VersionStatus.Published ? PublishingContent : null, saveArgs);
         lock (_nodes)
         {
@@ -147,7 +147,7 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
                 status == VersionStatus.Published ? ContentActionType.Published : status == VersionStatus.Rejected ? ContentActionType.Rejected : ContentActionType.Saved));
         }
 
-        Raise(isNew ? CreatedContent : newLanguage ? CreatedContentLanguage : null, createArgs);
+        Raise(isNew ? CreatedContent : newLanguage ? CreatedContentLanguage : null, saveArgs);
         Raise(status switch
         {
             VersionStatus.Published => PublishedContent,
@@ -451,6 +451,7 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         }
 
         var contentType = source is IContent { ContentTypeID: not 0 } content ? _types.Load(content.ContentTypeID) : _types.Load(SharedBlocks.ModelOf(type));
+        if (copy.ContentTypeID == 0) copy.ContentTypeID = contentType?.ID ?? 0;
         foreach (var definition in contentType?.PropertyDefinitions ?? [])
         {
             var data = (PropertyData)Activator.CreateInstance(definition.Type.DefinitionType)!;

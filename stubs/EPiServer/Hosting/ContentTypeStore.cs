@@ -1,7 +1,8 @@
 /*
  * Stands in for the host CMS: its content types, kept in memory. They are built from the site's
  * typed models (classes marked [ContentType] in the loaded assemblies, each public read-write
- * property a property definition) beside the host's own system types. Later saves and deletes evict
+ * property a property definition) beside the host's own system types. A save runs the registered
+ * IValidate<ContentType> validators first and is refused on an error. Later saves and deletes evict
  * the content types' cache master key, are logged as activities and are sent to every registered
  * IEventSubscriber of the content-type events.
  */
@@ -16,6 +17,7 @@ using EPiServer.DataAnnotations;
 using EPiServer.Events;
 using EPiServer.Framework.Cache;
 using EPiServer.SpecializedProperties;
+using EPiServer.Validation;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace EPiServer.DataAnnotations
@@ -77,11 +79,11 @@ namespace EPiServer.Hosting
             foreach (var model in models)
             {
                 var attribute = model.GetCustomAttribute<ContentTypeAttribute>()!;
-                Add(new ContentType
-                {
-                    Name = model.Name, ModelType = model, Description = attribute.Description, Base = BaseOf(model),
-                    GUID = Guid.TryParse(attribute.GUID, out var guid) ? guid : Guid.NewGuid(),
-                });
+                // Page types are PageType instances, as the host loads them.
+                var type = BaseOf(model) == ContentTypeBase.Page ? new PageType() : new ContentType();
+                (type.Name, type.DisplayName, type.ModelType, type.Description, type.Base) = (model.Name, attribute.DisplayName, model, attribute.Description, BaseOf(model));
+                type.GUID = Guid.TryParse(attribute.GUID, out var guid) ? guid : Guid.NewGuid();
+                Add(type);
             }
 
             foreach (var type in _types.Where(t => t.ModelType is not null && models.Contains(t.ModelType)))
@@ -105,6 +107,10 @@ namespace EPiServer.Hosting
         /// <summary>Adds or replaces a type; tells the event subscribers and logs the change.</summary>
         public async Task SaveAsync(ContentType contentType, CancellationToken cancellationToken = default)
         {
+            var errors = _services.GetServices<IValidate<ContentType>>().SelectMany(v => v.Validate(contentType))
+                .Where(e => e.Severity == ValidationErrorSeverity.Error).Select(e => e.ErrorMessage).ToList();
+            if (errors.Count > 0) throw new EPiServerException(string.Join(" ", errors));
+
             var previous = Load(contentType.ID);
             foreach (var definition in contentType.PropertyDefinitions.Where(d => d.ID == 0))
             {

@@ -3,7 +3,7 @@
  * assemblies, their records kept in memory. A run builds the job from the services and executes it
  * on a background task, keeping the status messages it reports, its result and whether it failed;
  * Cancel asks a stoppable job to stop. Once started, a loop runs the jobs whose next execution has
- * come, and schedules enabled interval jobs again after each run.
+ * come, and schedules enabled interval jobs again after each run unless the run was rescheduled.
  */
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -84,7 +84,7 @@ public sealed class ScheduledJobs : IScheduledJobRepository, IScheduledJobExecut
 
     private void Run(ScheduledJob record)
     {
-        var started = DateTime.UtcNow;
+        (var started, var next) = (DateTime.UtcNow, record.NextExecution);
         string? message;
         var failed = false;
         using var scope = _services.CreateScope();
@@ -110,7 +110,8 @@ public sealed class ScheduledJobs : IScheduledJobRepository, IScheduledJobExecut
         {
             (record.LastExecution, record.LastExecutionMessage, record.HasLastExecutionFailed) = (started, message, failed);
             (record.IsRunning, record.CurrentStatusMessage) = (false, null);
-            record.NextExecution = Next(_types[record.ID].Attribute, record.IsEnabled);
+            // A next execution set while the job ran (such as "run again now") stands.
+            if (record.NextExecution == next) record.NextExecution = Next(_types[record.ID].Attribute, record.IsEnabled);
         }
     }
 }

@@ -111,7 +111,6 @@ public static partial class ServiceCollectionExtensions
         services.TryAddSingleton<ConventionComputedFieldMapper>();
         services.AddHostedService<ConventionsHostedService>();
         services.AddHostedService<ContentTypeBaseProviderValidator>();
-        services.TryAddSingleton<ContentTypeLoader>();
         services.TryAddSingleton<MappedContentTypeRepository>();
         services.TryAddSingleton<ContentTypeBaseSchemaResolver>();
         services.TryAddSingleton<GraphContentTypeDefinitions>();

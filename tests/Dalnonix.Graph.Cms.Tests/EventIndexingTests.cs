@@ -1,0 +1,96 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using EPiServer.Core;
+using EPiServer.Hosting;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Dalnonix.Graph.Cms.Tests;
+
+public class EventIndexingTests(Site site) : IClassFixture<Site>
+{
+    private string Home => site.Services.GetRequiredService<ContentStore>().GetChildren<IContent>(ContentReference.RootPage, new LoaderOptions())
+        .First(c => c.Name == "Home").ContentLink.ToReferenceWithoutVersion().ToString();
+
+    [Fact]
+    public async Task Publishing_reindexes_the_referring_content_and_the_recycle_bin_leaves_a_tombstone_until_restored()
+    {
+        var client = await site.SignInAsync();
+        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Target" });
+        var (_, referrer) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Referrer", Properties = new { RelatedPage = page.ID.ToString() } });
+        await SaveAsync(client, new { ContentLink = page.ID.ToString(), Properties = new { RouteSegment = "new-target" } });
+
+        Assert.Contains("/en/new-target/", (await Site.EventuallyAsync(() => Document($"{referrer}_en_Published"), d => d?.ToJsonString().Contains("/en/new-target/") == true))?.ToJsonString());
+
+        (await client.DeleteAsync($"/cms-standin/content/{page.ID}")).EnsureSuccessStatusCode();
+        Assert.True((bool?)(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is not null))?["_deleted"]);
+
+        (await client.PostAsync($"/cms-standin/content/{page.ID}/move?to={Home}", null)).EnsureSuccessStatusCode();
+        Assert.Null((await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is null))?["_deleted"]);
+    }
+
+    [Fact]
+    public async Task A_language_added_then_deleted_updates_the_graphs_languages_and_closes_its_index()
+    {
+        var client = await site.SignInAsync();
+        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Bilingual" });
+
+        await SaveAsync(client, new { ContentLink = page.ID.ToString(), Language = "de", Name = "Zweisprachig" });
+        Assert.Contains("de", await Site.EventuallyAsync(Languages, l => l.Contains("de")));
+        Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_de_Published"), d => d is not null));
+
+        (await client.DeleteAsync($"/cms-standin/content/{page.ID}/languages/de")).EnsureSuccessStatusCode();
+        Assert.DoesNotContain("de", await Site.EventuallyAsync(Languages, l => !l.Contains("de")));
+        Assert.Null(Document($"{guid}_de_Published"));
+        Assert.NotNull(Document($"{guid}_en_Published"));
+    }
+
+    [Fact]
+    public async Task A_draft_leaves_the_graph_when_its_version_is_deleted_or_it_is_published()
+    {
+        var client = await site.SignInAsync();
+        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Drafted" });
+        var (draft, _) = await SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "First draft", Status = VersionStatus.CheckedOut });
+        var draftId = $"{guid}_{draft.WorkID}_en_Draft";
+        Assert.NotNull(await Site.EventuallyAsync(() => Document(draftId), d => d is not null));
+
+        (await client.DeleteAsync($"/cms-standin/content/{page.ID}/versions/{draft.WorkID}")).EnsureSuccessStatusCode();
+        Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
+
+        (draft, _) = await SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "Second draft", Status = VersionStatus.CheckedOut });
+        draftId = $"{guid}_{draft.WorkID}_en_Draft";
+        Assert.NotNull(await Site.EventuallyAsync(() => Document(draftId), d => d is not null));
+        await SaveAsync(client, new { ContentLink = draft.ToString(), Status = VersionStatus.Published });
+        Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
+        Assert.Equal("Second draft", (string?)Document($"{guid}_en_Published")?["_metadata"]?["displayName___searchable"]);
+    }
+
+    [Fact]
+    public async Task Content_the_search_indexer_may_no_longer_read_is_removed()
+    {
+        var client = await site.SignInAsync();
+        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Restricted" });
+        Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d is not null));
+
+        (await client.PutAsJsonAsync($"/cms-standin/content/{page.ID}/acl", new[] { new { Name = "Everyone", Access = "Read", EntityType = "Role" } })).EnsureSuccessStatusCode();
+        Assert.True((bool?)(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is not null))?["_deleted"]);
+    }
+
+    [Fact]
+    public async Task Imported_content_is_sent_once_the_import_completes()
+    {
+        var client = await site.SignInAsync();
+        var imported = (await Site.JsonAsync(await client.PostAsJsonAsync("/cms-standin/import", new[] { new { Type = "ArticlePage", Parent = Home, Name = "Imported" } })))![0]!;
+        var importedGuid = site.Services.GetRequiredService<ContentStore>().Find(ContentReference.Parse((string)imported!))!.Guid;
+        Assert.NotNull(await Site.EventuallyAsync(() => Document($"{importedGuid}_en_Published"), d => d is not null));
+    }
+
+    private JsonObject? Document(string id) => site.Documents().FirstOrDefault(d => (string?)d["_id"] == id);
+
+    private List<string?> Languages()
+    {
+        lock (site.Store.Gate) return (site.Store.Slot("default", false).Languages as JsonArray ?? []).Select(l => (string?)l).ToList();
+    }
+
+    private static async Task<(ContentReference Link, Guid Guid)> SaveAsync(HttpClient client, object content)
+        => await Site.JsonAsync(await client.PostAsJsonAsync("/cms-standin/content", content)) is { } saved ? (ContentReference.Parse((string)saved["contentLink"]!), (Guid)saved["guid"]!) : default;
+}
