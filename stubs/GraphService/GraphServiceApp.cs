@@ -1,13 +1,13 @@
 /*
  * Stands in for the remote graph service: the web app on a loopback address, its credential check
  * and its endpoints. Every call needs the Basic credentials (app key and secret) the plug-in's
- * clients send, except the GraphiQL page, queries with ?auth=<single key> (read only) and the
+ * clients send, except the GraphiQL and portal pages, queries with ?auth=<single key> (read only) and the
  * portal's instance permissions (a Bearer token). Paths, under api/content/v2/ (?id=<source>,
  * &version=new for the new slot): types (PUT full, POST partial, GET the schema, DELETE purges),
  * data (POST an NDJSON stream, DELETE purges), sources (DELETE purges types and data), languages
  * (PUT the list, DELETE languages/{language}), journal/{id}, jobs (POST a result, GET jobs/{id},
  * GET jobs/{id}/status), extract (POST the file's bytes). Besides: POST content/v2 (GraphQL; 400
- * when the query can't run), app/graphiql, clientlog, api/provisioning/operations,
+ * when the query can't run), app/graphiql, portal/{instance}, clientlog, api/provisioning/operations,
  * api/portal/instance-permissions.
  * Build makes the app, so tests can start it in-process; Program runs it.
  */
@@ -47,6 +47,7 @@ public static class GraphServiceApp
             context.Items["app"] = authorization == basic;
             if (authorization == basic
                 || request.Path.StartsWithSegments("/app/graphiql")
+                || request.Path.StartsWithSegments("/portal")
                 || request.Path == "/content/v2" && singleKey != "" && request.Query["auth"] == singleKey
                 || request.Path.StartsWithSegments("/api/portal") && authorization.StartsWith("Bearer ") && authorization.Length > 7)
             {
@@ -113,6 +114,8 @@ public static class GraphServiceApp
             GraphQuery.Execute(store, request, h => c.Request.Headers[h].FirstOrDefault(), c.Items["app"] is true) is var result && result.ContainsKey("data")
                 ? Results.Json(result) : Results.Json(result, statusCode: 400)));
         app.MapGet("/app/graphiql", () => Results.Content(GraphiQLPage, "text/html"));
+        app.MapGet("/portal/{instanceId}", (string instanceId) => Results.Content(
+            $"<!DOCTYPE html><html><head><title>Portal (graph service stand-in)</title></head><body><h1>Instance {System.Net.WebUtility.HtmlEncode(instanceId)}</h1></body></html>", "text/html"));
 
         app.MapPost("/clientlog", (JsonObject log, ILogger<GraphStore> logger) =>
         {
