@@ -150,13 +150,12 @@ internal sealed class SyncClient : ISyncClient
         _logger.StartSerializing(id);
         var watch = Stopwatch.StartNew();
         var document = (operation as StreamIndexOperation)?.Source as IndexedContent;
-        long start = 0;
         try
         {
             using var buffer = new BlockOnlyBufferWriter(line, StreamManager.Settings.BlockSize);
             using var writer = new Utf8JsonWriter(buffer, new JsonWriterOptions { Encoder = SerializerOptions.Encoder });
             WriteLine(writer, line, operation);
-            start = line.Length;
+            var start = line.Length;
             var body = operation switch
             {
                 StreamIndexOperation index => index.Source,

@@ -20,7 +20,7 @@ public sealed class GraphPropertyBuilder
     /// The repository is taken as ContentBuilder and GraphComponentListBuilder hand it on; a
     /// component's own properties need no further schema.
     /// </summary>
-    internal GraphPropertyBuilder(ContentSchemaRepository contentSchemaRepository, ContentSchema schema, bool skipTypeSuffix = false)
+    internal GraphPropertyBuilder(ContentSchemaRepository contentSchemaRepository, ContentSchema schema, bool skipTypeSuffix)
     {
         _schema = schema;
         _skipTypeSuffix = skipTypeSuffix;

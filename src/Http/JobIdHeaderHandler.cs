@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 
+using Dalnonix.Graph.Cms.ContentTypes;
 using Dalnonix.Graph.Cms.Job.ContentSynchronization;
 
 namespace Dalnonix.Graph.Cms.Http
@@ -24,7 +25,7 @@ namespace Dalnonix.Graph.Cms.Http
         {
             // The id is read per request, so each request carries whichever job is current when it
             // is sent. Only an indexing job's context carries a job id.
-            var jobId = (_contextAccessor.Context as GraphIndexingJobSynchronizationContext)?.IndexingJobId;
+            var jobId = _contextAccessor.JobContext()?.IndexingJobId;
             if (!string.IsNullOrEmpty(jobId))
             {
                 request.Headers.Add("og-job-id", jobId);

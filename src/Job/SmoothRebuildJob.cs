@@ -120,7 +120,10 @@ internal sealed partial class SmoothRebuildJob : ContentIndexingJobBase
             var syncedUntil = state.StartedAt ?? DateTime.UtcNow;
             while ((state = _smoothRebuildService.GetCurrentState()).Status is SmoothRebuildStatus.Syncing)
             {
-                if (await _deltaSynchronizationService.GetFirstContentActivity(syncedUntil) is not null)
+                // The state is read again after the await, so a commit or abandon made meanwhile is
+                // not overwritten by the restamp.
+                if (await _deltaSynchronizationService.GetFirstContentActivity(syncedUntil) is not null
+                    && _smoothRebuildService.GetCurrentState().Status is SmoothRebuildStatus.Syncing)
                 {
                     var until = _smoothRebuildService.TransitionToSyncing().StartedDeltaSyncAt ?? DateTime.UtcNow;
                     await _deltaSynchronizationService.ExecuteAsync(Guid.NewGuid().ToString(), null, syncedUntil, until,

@@ -39,10 +39,9 @@ public class DeleteContentEventArgs(ContentReference contentLink, IContent? cont
     public IList<ContentReference>? DeletedDescendents { get; set; }
 }
 
-public class MoveContentEventArgs(ContentReference contentLink, IContent? content, ContentReference originalParent, ContentReference targetLink)
+public class MoveContentEventArgs(ContentReference contentLink, IContent? content, ContentReference targetLink)
     : ContentEventArgs(contentLink, content)
 {
-    public ContentReference OriginalParent { get; } = originalParent;
     public ContentReference TargetLink { get; } = targetLink;
     public IEnumerable<ContentReference> Descendents { get; set; } = [];
 }

@@ -11,14 +11,12 @@ namespace EPiServer.Validation
     public enum ValidationErrorType
     {
         Unspecified,
-        AttributeMatched,
         StorageValidation,
     }
 
     public enum ValidationErrorSeverity
     {
         Info,
-        Warning,
         Error,
     }
 

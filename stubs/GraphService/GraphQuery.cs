@@ -1,13 +1,12 @@
 /*
  * Stands in for the remote graph service: its GraphQL endpoint, parsed with GraphQL-Parser.
  * Queries evaluate _Content (or a type name, which keeps that type's documents) over the current
- * slot's documents: where (field filters with eq, notEq, in, notIn, match, startsWith, endsWith,
- * contains, like, exist, gt/gte/lt/lte; _and, _or, _not, _fulltext over the ___searchable fields),
- * orderBy (fields and _ranking by relevance), limit, skip, locale, and the selection with aliases
- * giving items, item and total. A document key matches a field by its name before any "$$" or
- * "___" suffix. Tombstones and expired documents show only as the cg-include-* headers ask, and
- * with cg-username/cg-roles only the documents whose _rbac lets that user or a role read; cg-query-new
- * reads the new slot of a smooth rebuild.
+ * slot's documents: where (field filters with eq, in, match, startsWith, contains, like; _and, _or,
+ * _fulltext over the ___searchable fields), orderBy (fields and _ranking by relevance), limit, skip,
+ * locale, and the selection with aliases giving items, item and total. A document key matches a
+ * field by its name before any "$$" or "___" suffix. Tombstones and expired documents show only as
+ * the cg-include-* headers ask, and with cg-username/cg-roles only the documents whose _rbac lets
+ * that user or a role read.
  * Mutations switch the smooth-rebuild slots.
  */
 using System.Globalization;
@@ -20,16 +19,15 @@ namespace GraphService;
 
 public static class GraphQuery
 {
-    private static readonly HashSet<string> Operators = ["eq", "notEq", "in", "notIn", "match", "startsWith", "endsWith", "contains", "like", "exist", "gt", "gte", "lt", "lte", "boost", "synonyms", "fuzzy"];
+    private static readonly HashSet<string> Operators = ["eq", "in", "match", "startsWith", "contains", "like", "boost", "synonyms"];
 
     public static JsonObject Execute(GraphStore store, JsonObject request, Func<string, string?> header, bool mayMutate)
     {
         try
         {
             var document = Parser.Parse((string?)request["query"] ?? "");
-            var operation = document.Definitions.OfType<GraphQLOperationDefinition>()
-                .FirstOrDefault(o => (string?)request["operationName"] is not { } name || o.Name?.StringValue == name)
-                ?? throw new InvalidOperationException("The document has no such operation.");
+            var operation = document.Definitions.OfType<GraphQLOperationDefinition>().FirstOrDefault()
+                ?? throw new InvalidOperationException("The document has no operation.");
             var variables = request["variables"] as JsonObject ?? [];
             var data = new JsonObject();
             foreach (var field in operation.SelectionSet.Selections.OfType<GraphQLField>())
@@ -37,7 +35,7 @@ public static class GraphQuery
                 var arguments = new JsonObject((field.Arguments?.Items ?? []).Select(a => KeyValuePair.Create(a.Name.StringValue, Value(a.Value, variables))));
                 data[(field.Alias?.Name ?? field.Name).StringValue] = operation.Operation == OperationType.Mutation
                     ? mayMutate ? Mutate(store, field.Name.StringValue, arguments) : throw new InvalidOperationException("Mutations need the application's credentials.")
-                    : field.Name.StringValue == "__typename" ? "Query" : Content(store, field, arguments, header);
+                    : Content(store, field, arguments, header);
             }
 
             return new JsonObject { ["data"] = data };
@@ -73,7 +71,7 @@ public static class GraphQuery
         var locales = arguments["locale"] is JsonArray list ? list.Select(l => (string?)l).ToList() : [(string?)arguments["locale"]];
         var where = arguments["where"] as JsonObject;
         var hits = new List<(JsonObject Document, double Score)>();
-        foreach (var document in store.Slot("default", header("cg-query-new") == "true").Documents.Values)
+        foreach (var document in store.Slot("default", false).Documents.Values)
         {
             var metadata = document["_metadata"];
             var locale = ((string?)metadata?["locale"])?.Replace('-', '_');
@@ -98,14 +96,13 @@ public static class GraphQuery
         var page = hits.Skip((int?)arguments["skip"] ?? 0).Take((int?)arguments["limit"] ?? 20).Select(h => h.Document).ToList();
 
         var result = new JsonObject();
-        foreach (var selection in Fields(field.SelectionSet, null))
+        foreach (var selection in Fields(field.SelectionSet))
         {
             result[(selection.Alias?.Name ?? selection.Name).StringValue] = selection.Name.StringValue switch
             {
                 "items" => new JsonArray(page.Select(d => Select(d, selection.SelectionSet)).ToArray()),
                 "item" => page.Count > 0 ? Select(page[0], selection.SelectionSet) : null,
                 "total" => hits.Count,
-                "__typename" => type + "Output",
                 _ => null
             };
         }
@@ -132,21 +129,12 @@ public static class GraphQuery
     private static JsonNode? Select(JsonNode? node, GraphQLSelectionSet? selections) => node switch
     {
         JsonArray list => new JsonArray(list.Select(n => Select(n, selections)).ToArray()),
-        JsonObject o when selections is not null => new JsonObject(Fields(selections, o).Select(f => KeyValuePair.Create(
-            (f.Alias?.Name ?? f.Name).StringValue,
-            f.Name.StringValue == "__typename" ? o["__typename"]?.DeepClone() : Select(Find(o, f.Name.StringValue), f.SelectionSet)))),
+        JsonObject o when selections is not null => new JsonObject(Fields(selections).Select(f => KeyValuePair.Create(
+            (f.Alias?.Name ?? f.Name).StringValue, Select(Find(o, f.Name.StringValue), f.SelectionSet)))),
         _ => node?.DeepClone()
     };
 
-    /// <summary>The fields of a selection, with inline fragments whose type the object has.</summary>
-    private static IEnumerable<GraphQLField> Fields(GraphQLSelectionSet? selections, JsonObject? node) =>
-        (selections?.Selections ?? []).SelectMany(s => s switch
-        {
-            GraphQLField f => [f],
-            GraphQLInlineFragment i when i.TypeCondition is null || node is null || (string?)node["__typename"] == i.TypeCondition.Type.Name.StringValue
-                || Texts(node["_metadata"]?["types"]).Contains(i.TypeCondition.Type.Name.StringValue) => Fields(i.SelectionSet, node),
-            _ => []
-        });
+    private static IEnumerable<GraphQLField> Fields(GraphQLSelectionSet? selections) => (selections?.Selections ?? []).OfType<GraphQLField>();
 
     private static JsonNode? Find(JsonNode? node, string name) => node is JsonObject o
         ? o.TryGetPropertyValue(name, out var value) ? value : o.FirstOrDefault(p => BaseName(p.Key) == name).Value
@@ -166,14 +154,13 @@ public static class GraphQuery
             var conditions = condition as JsonArray ?? [];
             switch (key)
             {
-                case "_and" or "_or" or "_not":
+                case "_and" or "_or":
                     foreach (var part in conditions.OfType<JsonObject>().Append(condition as JsonObject).OfType<JsonObject>())
                     {
                         var m = Match(node, part, document, ref score);
                         matched = m is null ? matched : key == "_and" ? (matched ?? true) && m.Value : (matched ?? false) || m.Value;
                     }
 
-                    matched = key == "_not" ? !matched : matched;
                     break;
                 case "_fulltext":
                     matched = Test(new JsonArray(Searchable(document, false).Select(t => (JsonNode?)t).ToArray()), condition as JsonObject ?? [], ref score);
@@ -215,7 +202,7 @@ public static class GraphQuery
         foreach (var (name, operand) in operators)
         {
             var text = operand is JsonValue ? operand.ToString() : null;
-            if (operand is null || name is "boost" or "synonyms" or "fuzzy" || text == "" && name is "match" or "startsWith" or "endsWith" or "contains" or "like")
+            if (operand is null || name is "boost" or "synonyms" || text == "" && name is "match" or "startsWith" or "contains" or "like")
             {
                 continue;
             }
@@ -224,16 +211,12 @@ public static class GraphQuery
             bool matched = name switch
             {
                 "eq" => texts.Contains(text, StringComparer.OrdinalIgnoreCase),
-                "notEq" => !texts.Contains(text, StringComparer.OrdinalIgnoreCase),
                 "in" => texts.Any(t => list.Contains(t, StringComparer.OrdinalIgnoreCase)),
-                "notIn" => !texts.Any(t => list.Contains(t, StringComparer.OrdinalIgnoreCase)),
                 "match" => Words(text).Intersect(texts.SelectMany(Words)).Any(),
                 "startsWith" => texts.Any(t => t.StartsWith(text!, StringComparison.OrdinalIgnoreCase)),
-                "endsWith" => texts.Any(t => t.EndsWith(text!, StringComparison.OrdinalIgnoreCase)),
                 "contains" => texts.Any(t => t.Contains(text!, StringComparison.OrdinalIgnoreCase)),
                 "like" => texts.Any(t => Regex.IsMatch(t, "^" + Regex.Escape(text!).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline)),
-                "exist" => texts.Count > 0 == (bool)operand,
-                _ => texts.Any(t => Compare(JsonValue.Create(t), operand) is var c && name switch { "gt" => c > 0, "gte" => c >= 0, "lt" => c < 0, _ => c <= 0 })
+                _ => throw new InvalidOperationException($"Unknown operator '{name}'.")
             };
             if (!matched)
             {

@@ -122,7 +122,6 @@ public static class GraphServiceApp
             logger.LogInformation("Client log: {log}", log.ToJsonString());
             return Locked(() => { store.ClientLogs.Add(log); return Results.Ok(); });
         });
-        app.MapGet("/clientlog", () => Locked(() => Results.Json(store.ClientLogs)));
 
         // A deploy operation provisions the new slot when it is created, so it is completed at once.
         app.MapPost("/api/provisioning/operations", (JsonObject body) => Locked(() =>

@@ -1,7 +1,7 @@
 /*
  * Stands in for the remote graph service: its in-memory state. Each source keeps a current slot,
  * and during a smooth rebuild a new one (and after a switch the old one); a slot holds the content
- * types, property types, languages, links and the documents by _id. Stream requests (NDJSON:
+ * types, property types, languages and the documents by _id. Stream requests (NDJSON:
  * action line, then the document or the paths) are applied at once and leave one journal each;
  * a document larger than MaxDocumentBytes is rejected with status 413 in the journal;
  * job results list journals and get their status from them. One lock guards everything.
@@ -17,7 +17,6 @@ public sealed class Slot
     public JsonObject ContentTypes { get; set; } = [];
     public JsonObject PropertyTypes { get; set; } = [];
     public JsonNode? Languages { get; set; }
-    public JsonNode? Links { get; set; }
     public Dictionary<string, JsonObject> Documents { get; } = [];
 }
 
@@ -106,7 +105,6 @@ public sealed class GraphStore
         }
 
         slot.Languages = model["languages"]?.DeepClone() ?? slot.Languages;
-        slot.Links = model["links"]?.DeepClone() ?? slot.Links;
     }
 
     /// <summary>Each type's property names, its bases' (contentType list or base) included.</summary>

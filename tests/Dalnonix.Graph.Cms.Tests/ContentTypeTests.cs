@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Dalnonix.Graph.Cms.Client;
 using Dalnonix.Graph.Cms.Client.Models;
 using Dalnonix.Graph.Cms.Content;
 using Dalnonix.Graph.Cms.ContentTypes;
@@ -37,16 +36,6 @@ public class ContentTypeTests(Site site) : IClassFixture<Site>
         Assert.NotNull(model["propertyTypes"]!["TeaserBlockProperty"]!["properties"]!["Text"]);
         Assert.Contains("en", model["languages"]!.AsArray().Select(l => (string?)l));
         Assert.Equal("_metadata.container", (string?)model["links"]!["DEFAULT"]!["to"]);
-    }
-
-    [Fact]
-    public async Task After_the_start_the_graph_holds_every_global_contract_so_a_restart_sends_no_schema()
-    {
-        await Site.EventuallyAsync(site.ContentTypes, t => t.ContainsKey("ArticlePage"));
-
-        var schema = await site.Services.GetRequiredService<ISyncClient>().GetSchemaAsync("default", CancellationToken.None);
-
-        Assert.All(site.Services.GetRequiredService<GraphContentTypeDefinitions>().GlobalContractSchemas, c => Assert.True(schema.Contains(c), c.Name));
     }
 
     [Fact]

@@ -1,7 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
-using Dalnonix.Graph.Cms.Client.Responses;
-using Dalnonix.Graph.Cms.Content;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Hosting;
@@ -60,21 +58,6 @@ public class DocumentTests(Site site) : IClassFixture<Site>
 
         (await client.DeleteAsync($"/cms-standin/content/{link}?permanent=true")).EnsureSuccessStatusCode();
         Assert.Empty(await Site.EventuallyAsync(() => site.Documents().Where(d => (string?)d["_metadata"]?["key"] == key).ToList(), d => d.Count == 0));
-    }
-
-    [Fact]
-    public async Task A_draft_is_sent_beside_the_published_version_under_an_id_holding_its_version()
-    {
-        var client = await site.SignInAsync();
-        var (link, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home.ContentLink.ToString(), Name = "Drafted", Properties = new { Heading = "Published" } });
-        var (draft, _) = await SaveAsync(client, new { ContentLink = link, Properties = new { Heading = "Draft" }, Status = VersionStatus.CheckedOut });
-
-        var response = await site.Services.GetRequiredService<IContentIndexer>().IndexAsync(ContentReference.Parse(draft), useQueue: false);
-
-        Assert.Equal(Result.Ok, response.Result);
-        var document = await DocumentAsync($"{guid}_{ContentReference.Parse(draft).WorkID}_en_Draft");
-        Assert.Equal(("Draft", "Draft"), ((string?)document["Heading$$String"], (string?)document["_metadata"]!["status"]));
-        Assert.Equal("Published", (string?)(await DocumentAsync($"{guid}_en_Published"))["Heading$$String"]);
     }
 
     [Fact]

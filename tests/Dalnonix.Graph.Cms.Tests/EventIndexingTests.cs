@@ -51,7 +51,8 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Drafted" });
         var (draft, _) = await SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "First draft", Status = VersionStatus.CheckedOut });
         var draftId = $"{guid}_{draft.WorkID}_en_Draft";
-        Assert.NotNull(await Site.EventuallyAsync(() => Document(draftId), d => d is not null));
+        Assert.Equal("Draft", (string?)(await Site.EventuallyAsync(() => Document(draftId), d => d is not null))?["_metadata"]?["status"]);
+        Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d is not null));
 
         (await client.DeleteAsync($"/cms-standin/content/{page.ID}/versions/{draft.WorkID}")).EnsureSuccessStatusCode();
         Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
@@ -61,7 +62,7 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         Assert.NotNull(await Site.EventuallyAsync(() => Document(draftId), d => d is not null));
         await SaveAsync(client, new { ContentLink = draft.ToString(), Status = VersionStatus.Published });
         Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
-        Assert.Equal("Second draft", (string?)Document($"{guid}_en_Published")?["_metadata"]?["displayName___searchable"]);
+        Assert.Equal("Second draft", await Site.EventuallyAsync(() => (string?)Document($"{guid}_en_Published")?["_metadata"]?["displayName___searchable"], n => n == "Second draft"));
     }
 
     [Fact]

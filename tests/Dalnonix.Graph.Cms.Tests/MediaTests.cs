@@ -31,7 +31,7 @@ public class MediaTests(Site site) : IClassFixture<Site>
 
         var guid = await UploadAsync("picture.png", "image/png", png.ToArray());
 
-        var dimensions = (await Site.EventuallyAsync(() => Document(guid), d => d is not null))?["_imageMetadata"];
+        var dimensions = (await Site.EventuallyAsync(() => Document(guid), d => d?["_imageMetadata"] is not null))?["_imageMetadata"];
         Assert.Equal((40, 25), ((int?)dimensions?["width"], (int?)dimensions?["height"]));
     }
 

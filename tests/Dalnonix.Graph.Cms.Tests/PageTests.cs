@@ -2,8 +2,8 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Dalnonix.Graph.Cms.Job.Internal;
 using Dalnonix.Graph.Core.Configuration;
-using EPiServer.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 
@@ -70,10 +70,7 @@ public class PageTests(PageTests.PageSite site) : IClassFixture<PageTests.PageSi
     public async Task Journal_page_of_a_finished_full_job_lists_its_journals_and_items_through_the_store()
     {
         var admin = await site.SignInAsync();
-        var jobs = site.Services.GetRequiredService<ScheduledJobs>();
-        var id = jobs.List().Single(j => j.Attribute.DisplayName == "Dalnonix Graph Full Synchronization").Job.ID;
-        (await admin.PostAsync($"/cms-standin/jobs/{id}/start", null)).EnsureSuccessStatusCode();
-        var job = await Site.EventuallyAsync(() => jobs.Get(id)!, j => !j.IsRunning && j.LastExecutionMessage is not null);
+        var job = await SynchronizationJobTests.RunAsync(site, admin, Guid.Parse(ContentIndexingJob.JobId));
 
         var href = Regex.Match(job.LastExecutionMessage!, "href=\"([^\"]+jobId=([^\"]+))\"");
         Assert.Contains($"const jobId = \"{href.Groups[2].Value}\"", await admin.GetStringAsync(href.Groups[1].Value));
@@ -123,6 +120,7 @@ public class PageTests(PageTests.PageSite site) : IClassFixture<PageTests.PageSi
         var size = (await StoreAsync(editor, "GetContentSize", new { ContentLink = link, Language = "en" }))["currentVersion"]!;
         Assert.Equal((link, "warning"), ((string?)size["contentLink"], (string?)size["status"]));
 
+        // A save within a second of the graph's lastModified counts as synced.
         await Task.Delay(1100);
         Assert.Equal(link, await SaveAsync(editor, new { ContentLink = link, Name = "Draft, edited", Status = "CheckedOut" }));
         Assert.Equal("outdated", (string?)await StoreAsync(editor, "GetSyncStatus", link));

@@ -5,14 +5,6 @@ namespace Dalnonix.Graph.Cms.Tests;
 
 public class SearchTests(Site site) : IClassFixture<Site>
 {
-    /// <summary>The example's content, sent to the graph by the full job.</summary>
-    private async Task<HttpClient> IndexedAsync()
-    {
-        var editor = await site.SignInAsync();
-        await SynchronizationJobTests.RunAsync(site, editor, Guid.Parse(ContentIndexingJob.JobId));
-        return editor;
-    }
-
     private static bool Has(List<JsonObject> documents, string name, bool deleted = false)
         => documents.Any(d => (string?)d["_metadata"]?["displayName___searchable"] == name && ((bool?)d["_deleted"] ?? false) == deleted);
 
@@ -20,9 +12,11 @@ public class SearchTests(Site site) : IClassFixture<Site>
         => (JsonArray)(await Site.JsonAsync(await client.GetAsync($"/cms-standin/search?area={area}&q={query}" + (roots is null ? "" : $"&roots={roots}"))))!;
 
     [Fact]
-    public async Task Pages_are_found_by_a_word_of_the_text_by_id_and_within_a_root()
+    public async Task Pages_are_found_by_a_word_of_the_text_by_id_and_within_a_root_and_a_block_in_two_languages_once()
     {
-        var editor = await IndexedAsync();
+        // The example's content, sent to the graph by the full job.
+        var editor = await site.SignInAsync();
+        await SynchronizationJobTests.RunAsync(site, editor, Guid.Parse(ContentIndexingJob.JobId));
 
         // "Elsewhere" is only the text of a link on the article.
         var page = Assert.Single(await SearchAsync(editor, "CMS/pages-graph", "elsewhere"))!;
@@ -41,13 +35,8 @@ public class SearchTests(Site site) : IClassFixture<Site>
         Assert.Equal("About us", (string?)Assert.Single(underStart)!["title"]);
         Assert.Empty(await SearchAsync(editor, "CMS/pages-graph", "us", "9999"));
         Assert.Empty(await SearchAsync(editor, "CMS/pages-graph", ""));
-    }
 
-    [Fact]
-    public async Task A_block_in_two_languages_is_found_once()
-    {
-        var editor = await IndexedAsync();
-
+        // The teaser block stands in two languages and is found once.
         var block = Assert.Single(await SearchAsync(editor, "CMS/blocks-graph", "teaser"))!;
 
         Assert.Equal("Welcome teaser", (string?)block["title"]);

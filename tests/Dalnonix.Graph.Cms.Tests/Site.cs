@@ -73,14 +73,17 @@ public class Site : IAsyncLifetime
     }
 
     /// <summary>Waits for work the plug-in does in the background.</summary>
-    public static async Task<T> EventuallyAsync<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
+    public static Task<T> EventuallyAsync<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
+        => EventuallyAsync(() => Task.FromResult(read()), done, seconds);
+
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> done, int seconds = 20)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
-        var value = read();
+        var value = await read();
         while (!done(value) && DateTime.UtcNow < until)
         {
             await Task.Delay(100);
-            value = read();
+            value = await read();
         }
         return value;
     }

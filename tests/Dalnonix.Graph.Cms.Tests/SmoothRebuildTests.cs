@@ -22,8 +22,7 @@ public class SmoothRebuildTests(SmoothRebuildTests.FastProvisioningSite site) : 
     {
         var client = await SignedInIdleAsync();
         Assert.Equal("provisioning", await StatusAsync(client.PostAsync(Page + "Start", null)));
-        var state = await EventuallyStateAsync(client, "syncing");
-        Assert.Contains("Syncing", (string?)state["statusMessage"]);
+        await EventuallyStateAsync(client, "syncing", "Syncing");
         Assert.Contains(NewSlot(), d => Name(d) == "Home");
 
         await PublishAsync(client, "Published while syncing");
@@ -41,7 +40,7 @@ public class SmoothRebuildTests(SmoothRebuildTests.FastProvisioningSite site) : 
     {
         var client = await SignedInIdleAsync();
         await client.PostAsync(Page + "Start", null);
-        await EventuallyStateAsync(client, "syncing");
+        await EventuallyStateAsync(client, "syncing", "Syncing");
         await PublishAsync(client, "Published before abandon");
 
         Assert.Equal("abandoned", await StatusAsync(client.PostAsync(Page + "Abandon", null)));
@@ -58,7 +57,8 @@ public class SmoothRebuildTests(SmoothRebuildTests.FastProvisioningSite site) : 
     {
         var client = await SignedInIdleAsync();
         (await client.PostAsync("/cms-standin/languages/sv/fallback?to=en", null)).EnsureSuccessStatusCode();
-        Assert.Equal("provisioning", (string?)(await Site.JsonAsync(await client.GetAsync(Page + "GetCurrentState")))!["status"]);
+        // The rebuild may have moved on from provisioning by the time its state is read.
+        Assert.Contains((string?)(await Site.JsonAsync(await client.GetAsync(Page + "GetCurrentState")))!["status"], new[] { "provisioning", "rebuilding", "syncing" });
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/cms-standin/languages/sv/fallback?to=en", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PutAsync(Page + "ResetAccount", null)).StatusCode);
@@ -81,12 +81,17 @@ public class SmoothRebuildTests(SmoothRebuildTests.FastProvisioningSite site) : 
 
     private static async Task<string?> StatusAsync(Task<HttpResponseMessage> response) => (string?)(await Site.JsonAsync(await response))!["status"];
 
-    private static async Task<JsonNode> EventuallyStateAsync(HttpClient client, string status)
+    /// <summary>
+    /// Waits for the rebuild's status, and for its status message to hold the given text. "Syncing"
+    /// comes once a round of the syncing loop is done and the job waits for the next one, so what a
+    /// test does next does not meet the job in the middle of a round.
+    /// </summary>
+    private static async Task EventuallyStateAsync(HttpClient client, string status, string message = "")
     {
-        var state = await Site.EventuallyAsync(() => Site.JsonAsync(client.GetAsync(Page + "GetCurrentState").Result).Result!,
-            s => (string?)s["status"] == status);
+        var state = await Site.EventuallyAsync(async () => (await Site.JsonAsync(await client.GetAsync(Page + "GetCurrentState")))!,
+            s => (string?)s["status"] == status && ((string?)s["statusMessage"] ?? "").Contains(message));
         Assert.Equal(status, (string?)state["status"]);
-        return state;
+        Assert.Contains(message, (string?)state["statusMessage"] ?? "");
     }
 
     private static async Task PublishAsync(HttpClient client, string name) =>

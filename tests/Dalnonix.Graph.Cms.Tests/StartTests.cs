@@ -1,4 +1,5 @@
 using Dalnonix.Graph.Cms.Client;
+using Dalnonix.Graph.Cms.ContentTypes.Models;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.Graph.Cms.Tests;
@@ -12,7 +13,8 @@ public class StartTests(Site site) : IClassFixture<Site>
 
         Assert.True(types.ContainsKey("ArticlePage"), types.ToJsonString());
         Assert.True(types.ContainsKey("_Content"));
+        // The graph then holds every global contract, so a restart sends no schema.
         var schema = await site.Services.GetRequiredService<ISyncClient>().GetSchemaAsync("default", CancellationToken.None);
-        Assert.False(schema.IsEmpty);
+        Assert.All(site.Services.GetRequiredService<GraphContentTypeDefinitions>().GlobalContractSchemas, c => Assert.True(schema.Contains(c), c.Name));
     }
 }

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using Dalnonix.Graph.Cms.Job.ContentSynchronization;
 using Dalnonix.Graph.Cms.Job.Internal;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
@@ -76,6 +77,18 @@ public class SynchronizationJobTests(Site site) : IClassFixture<Site>
         finally
         {
             await client.DeleteAsync($"/cms-standin/content/{(string)saved!["contentLink"]!}?permanent=true");
+        }
+    }
+
+    [Fact]
+    public async Task Requests_sent_while_an_indexing_job_runs_carry_its_id()
+    {
+        site.Services.GetRequiredService<IGraphSynchronizationContextAccessor>().Context = new FullIndexingGraphSynchronizationContext("job-7", 0, CancellationToken.None);
+
+        foreach (var name in new[] { "Dalnonix.Graph.Cms.Client.Default", "Dalnonix.Graph.Core.GraphClient.Client" })
+        {
+            using var response = await site.Services.GetRequiredService<IHttpClientFactory>().CreateClient(name).GetAsync("api/content/v2/types");
+            Assert.Equal(["job-7"], response.RequestMessage!.Headers.GetValues("og-job-id"));
         }
     }
 

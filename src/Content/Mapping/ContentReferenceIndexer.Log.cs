@@ -1,5 +1,5 @@
 /*
- * Declares the source-generated log message ContentReferenceMapper uses when content from an
+ * Declares the source-generated log message ContentReferenceIndexer uses when content from an
  * external provider fails to load.
  */
 using EPiServer.Core;
@@ -17,7 +17,7 @@ internal static partial class ContentReferenceIndexerExtensions
         Level = LogLevel.Information,
         Message = "Failed loading external content {contentReference} in property {key}.")]
     public static partial void FailedLoadingExternalContent(
-        this ILogger<ContentReferenceMapper> logger,
+        this ILogger<ContentReferenceIndexer> logger,
         ContentReference contentReference,
         string key);
 }

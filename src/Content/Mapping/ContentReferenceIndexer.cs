@@ -23,17 +23,17 @@ namespace Dalnonix.Graph.Cms.Content.Mapping;
 /// Handles PropertyContentReference values. The second MapToModelAsync overload lets callers map a
 /// bare ContentReference directly.
 /// </summary>
-internal class ContentReferenceMapper(
+internal class ContentReferenceIndexer(
     PublicUrlResolver urlResolver,
     IContentRepository contentRepository,
     MappedContentTypeRepository contentTypeRepository,
-    ILogger<ContentReferenceMapper> logger)
+    ILogger<ContentReferenceIndexer> logger)
     : PropertyMapper<PropertyContentReference, IndexedContentReference?>, ISystemPropertyMapper
 {
     private readonly PublicUrlResolver _urlResolver = urlResolver;
     private readonly IContentRepository _contentRepository = contentRepository;
     private readonly MappedContentTypeRepository _contentTypeRepository = contentTypeRepository;
-    private readonly ILogger<ContentReferenceMapper> _logger = logger;
+    private readonly ILogger<ContentReferenceIndexer> _logger = logger;
 
     public override async Task<IndexedContentReference?> MapToModelAsync(PropertyContentReference property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
     {
@@ -74,7 +74,7 @@ internal class ContentReferenceMapper(
             // If no type is found for ContentTypeID, or the "_id" value is absent, the result
             // keeps only Key and Url.
             if (contentType?.Source == "graph"
-                && ((IContentData)content).Property.Get("_id")?.Value is string gphRef)
+                && ((IContentData)content).Property.TryGetPropertyValue<string>("_id", out string gphRef))
             {
                 graphReference.GraphReference = gphRef;
                 // The type name comes from the property being mapped, not from the loaded content.

@@ -10,11 +10,11 @@ using EPiServer.DataAccess.Internal;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
-class JsonMapper : PropertyMapper<PropertyJson, string?>, ISystemPropertyMapper
+class JsonIndexer : PropertyMapper<PropertyJson, string?>, ISystemPropertyMapper
 {
     private readonly PropertyValueConverterFactory _propertyValueConverterFactory;
 
-    public JsonMapper(PropertyValueConverterFactory propertyValueConverterFactory)
+    public JsonIndexer(PropertyValueConverterFactory propertyValueConverterFactory)
     {
         _propertyValueConverterFactory = propertyValueConverterFactory;
     }

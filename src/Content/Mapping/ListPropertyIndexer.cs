@@ -15,7 +15,7 @@ using Dalnonix.Graph.Cms.Extensions;
 
 namespace Dalnonix.Graph.Cms.Content.Mapping;
 
-abstract class KnownJsonListMapper<TListPropertyType, TPublicItemType, TInternalItemType> : PropertyMapper<TListPropertyType, IList<TPublicItemType>>, ISystemPropertyMapper
+abstract class KnownJsonListIndexer<TListPropertyType, TPublicItemType, TInternalItemType> : PropertyMapper<TListPropertyType, IList<TPublicItemType>>, ISystemPropertyMapper
     where TListPropertyType : PropertyList
 {
     protected abstract TPublicItemType ToPublic(TInternalItemType item);
@@ -58,23 +58,23 @@ abstract class KnownJsonListMapper<TListPropertyType, TPublicItemType, TInternal
     }
 }
 
-class JsonStringListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyStringList, string?, string>
+class JsonStringListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyStringList, string?, string>
 {
     protected override string ToPublic(string item) => item;
 }
 
 
-class JsonIntegerListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyIntegerList, int, int>
+class JsonIntegerListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyIntegerList, int, int>
 {
     protected override int ToPublic(int item) => item;
 }
 
-class JsonDoubleListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyDoubleList, double, double>
+class JsonDoubleListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyDoubleList, double, double>
 {
     protected override double ToPublic(double item) => item;
 }
 
-class JsonDateListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyDateList, DateTimeOffset, DateTime>
+class JsonDateListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyDateList, DateTimeOffset, DateTime>
 {
     /// <summary>
     /// Each DateTime is turned into a DateTimeOffset through the ToTimeStamp extension.
@@ -82,12 +82,12 @@ class JsonDateListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.P
     protected override DateTimeOffset ToPublic(DateTime item) => item.ToTimeStamp();
 }
 
-class JsonContentReferenceListMapper : KnownJsonListMapper<EPiServer.SpecializedProperties.PropertyContentReferenceList, IndexedContentReference, ContentReference>
+class JsonContentReferenceListIndexer : KnownJsonListIndexer<EPiServer.SpecializedProperties.PropertyContentReferenceList, IndexedContentReference, ContentReference>
 {
-    private readonly ContentReferenceMapper _contentReferenceMapper;
-    public JsonContentReferenceListMapper(ContentReferenceMapper contentReferenceMapper)
+    private readonly ContentReferenceIndexer _contentReferenceIndexer;
+    public JsonContentReferenceListIndexer(ContentReferenceIndexer contentReferenceIndexer)
     {
-        _contentReferenceMapper = contentReferenceMapper;
+        _contentReferenceIndexer = contentReferenceIndexer;
     }
     /// <summary>
     /// A reference the content-reference converter maps to null is stored as
@@ -95,7 +95,7 @@ class JsonContentReferenceListMapper : KnownJsonListMapper<EPiServer.Specialized
     /// non-null stored items.
     /// </summary>
     protected override async Task<IndexedContentReference> ToPublicAsync(ContentReference item, PropertyMappingContext mappingContext, CancellationToken cancellationToken) =>
-        await _contentReferenceMapper.MapToModelAsync(item, mappingContext, cancellationToken) ?? IndexedContentReference.Empty;
+        await _contentReferenceIndexer.MapToModelAsync(item, mappingContext, cancellationToken) ?? IndexedContentReference.Empty;
 
     /// <summary>
     /// This is never reached, because the async override above replaces the base hook that would

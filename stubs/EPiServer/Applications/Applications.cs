@@ -92,12 +92,6 @@ public static class ApplicationHostExtensions
         hosts.FirstOrDefault(h => h.Type == type);
 }
 
-/// <summary>An application with the host chosen in it; Empty when none was found.</summary>
-public readonly record struct ApplicationHostResolution(Application? Application, ApplicationHost? Host)
-{
-    public static ApplicationHostResolution Empty => default;
-}
-
 public interface IApplicationResolver
 {
     /// <summary>The application that holds the content; with <paramref name="fallbackToDefault"/>, the default application when none does.</summary>

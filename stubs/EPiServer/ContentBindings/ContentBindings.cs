@@ -30,18 +30,10 @@ namespace EPiServer.ContentBindings
         Task<IEnumerable<ContentBinding>> ListAsync(IEnumerable<string> externalIdentifiers, CancellationToken cancellationToken);
     }
 
-    public enum BindingBehaviour
-    {
-        Connected,
-        /// <summary>Load content without filling bound values.</summary>
-        Disconnected,
-    }
-
     public class BindingLoaderOption : LoaderOption
     {
-        public BindingBehaviour Behaviour { get; init; }
-
-        public static BindingLoaderOption Disconnected() => new() { Behaviour = BindingBehaviour.Disconnected };
+        /// <summary>Load content without filling bound values.</summary>
+        public static BindingLoaderOption Disconnected() => new();
     }
 }
 

@@ -73,8 +73,6 @@ public interface IContentAsset : IContent
     Guid ContentOwnerID { get; set; }
 }
 
-public interface IContentFolder : IContent { }
-
 public interface IContentMedia : IContent
 {
     Blob? BinaryData { get; set; }
@@ -84,8 +82,6 @@ public interface IContentMedia : IContent
 }
 
 public interface IContentImage : IContentMedia { }
-
-public interface IContentVideo : IContentMedia { }
 
 public enum VersionStatus
 {
@@ -155,7 +151,6 @@ public enum PageShortcutType
     Shortcut = 1,
     External = 2,
     Inactive = 3,
-    FetchData = 4,
 }
 
 public class PageData : ContentItemData, ICategorizable
@@ -183,9 +178,9 @@ public class MediaData : ContentItemData, IContentMedia
 
 public class ImageData : MediaData, IContentImage { }
 
-public class VideoData : MediaData, IContentVideo { }
+public class VideoData : MediaData { }
 
-public class ContentFolder : ContentItemData, IContentFolder { }
+public class ContentFolder : ContentItemData { }
 
 public class ContentAssetFolder : ContentFolder, IContentAsset
 {

@@ -23,8 +23,6 @@ public class XhtmlString
 
     public bool IsEmpty => string.IsNullOrWhiteSpace(_html);
 
-    public string ToHtmlString() => _html;
-
     public override string ToString() => _html;
 
     private static StringFragmentCollection Parse(string html)
@@ -40,7 +38,6 @@ public class XhtmlString
         var depth = 0;
         string? contentElement = null;
         ContentReference contentLink = ContentReference.EmptyReference;
-        var contentGuid = Guid.Empty;
         var contentStart = 0;
         foreach (var fragment in new HtmlStreamReader(html, ParserOptions.None))
         {
@@ -51,7 +48,7 @@ public class XhtmlString
                 else if (fragment.FragmentType == HtmlFragmentType.ElementEnd && --depth == 0)
                 {
                     var end = fragment.Start + fragment.Length;
-                    fragments.Add(new ContentFragment(contentLink, contentGuid, html[contentStart..end]));
+                    fragments.Add(new ContentFragment(contentLink, html[contentStart..end]));
                     copied = end;
                     contentElement = null;
                 }
@@ -68,8 +65,6 @@ public class XhtmlString
                 depth = 1;
                 contentStart = element.Start;
                 contentLink = ContentReference.TryParse(link.UnquotedValue, out var parsed) ? parsed : ContentReference.EmptyReference;
-                var guid = element.Attributes.FirstOrDefault(a => a.Name == ContentFragment.ContentGuidAttributeName);
-                contentGuid = Guid.TryParse(guid?.UnquotedValue, out var g) ? g : Guid.Empty;
                 continue;
             }
 
@@ -82,7 +77,7 @@ public class XhtmlString
             }
         }
 
-        if (contentElement is not null) fragments.Add(new ContentFragment(contentLink, contentGuid, html[contentStart..]));
+        if (contentElement is not null) fragments.Add(new ContentFragment(contentLink, html[contentStart..]));
         else CopyStatic(html.Length);
         return new StringFragmentCollection(fragments);
     }

@@ -39,7 +39,6 @@ public class LanguageBranch
 
     public CultureInfo Culture { get; }
     public string LanguageID => Culture.Name;
-    public bool Enabled { get; set; } = true;
     /// <summary>The language shown when content is missing in this one, if any.</summary>
     public CultureInfo? FallbackCulture { get; set; }
 }

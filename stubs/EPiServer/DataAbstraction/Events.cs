@@ -12,7 +12,6 @@ namespace EPiServer.DataAbstraction
     public enum VersionComponent
     {
         None = 0,
-        Patch,
         Minor,
         Major,
     }
@@ -29,20 +28,17 @@ namespace EPiServer.DataAbstraction
         event EventHandler<ContentSecurityEventArg> ContentSecuritySaved;
     }
 
-    public class ConvertedPageEventArgs(ContentReference pageLink, PageType fromPageType, PageType toPageType, bool recursive) : EventArgs
+    public class ConvertedPageEventArgs(ContentReference pageLink, PageType toPageType, bool recursive) : EventArgs
     {
         public ContentReference PageLink { get; } = pageLink;
-        public PageType FromPageType { get; } = fromPageType;
         public PageType ToPageType { get; } = toPageType;
         public bool Recursive { get; } = recursive;
     }
 
-    /// <summary>Converts pages from one page type to another; raises PagesConverted after.</summary>
+    /// <summary>Converts pages from one page type to another and raises PagesConverted after; the stand-in converts none.</summary>
     public static class PageTypeConverter
     {
-        public static event EventHandler<ConvertedPageEventArgs>? PagesConverted;
-
-        public static void OnPagesConverted(object sender, ConvertedPageEventArgs e) => PagesConverted?.Invoke(sender, e);
+        public static event EventHandler<ConvertedPageEventArgs>? PagesConverted { add { } remove { } }
     }
 
     /// <summary>Where content of a content type is used.</summary>
@@ -71,10 +67,7 @@ namespace EPiServer.DataAbstraction.Events
         public IEnumerable<ContentTypeSavedEvent> SavedEvents { get; } = savedEvents;
     }
 
-    public class ContentTypeDeletedEvent(ContentType contentType)
-    {
-        public ContentType ContentType { get; } = contentType;
-    }
+    public class ContentTypeDeletedEvent;
 }
 
 namespace EPiServer.Core

@@ -28,8 +28,7 @@ namespace EPiServer.Hosting;
 
 public static class CmsShell
 {
-    private static List<Type> Types<T>() => AppDomain.CurrentDomain.GetAssemblies()
-        .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(ShellModule).Assembly.GetName().Name))
+    private static List<Type> Types<T>() => CmsStandInServiceCollectionExtensions.SiteAssemblies()
         .SelectMany(a => a.GetTypes()).Where(t => !t.IsAbstract && typeof(T).IsAssignableFrom(t)).ToList();
 
     internal static void MapCmsShell(WebApplication app, RouteGroupBuilder cms)

@@ -6,6 +6,7 @@
  * the initialization modules of the loaded assemblies, announces the content type scan
  * (SynchronizationCompleted) just before InitComplete, and starts the job scheduler.
  */
+using System.Reflection;
 using System.Security.Claims;
 using System.Text.Json.Serialization;
 using EPiServer.Applications;
@@ -120,6 +121,10 @@ public static class CmsStandInServiceCollectionExtensions
         return context.SignInAsync(AuthenticationScheme, new ClaimsPrincipal(new ClaimsIdentity(claims.Append(new Claim("instance_permissions", instancePermissions)), "oid")), properties);
     }
 
+    /// <summary>The loaded assemblies built on the host's API (the plug-in's, the site's), where the host looks for modules, models and jobs.</summary>
+    internal static IEnumerable<Assembly> SiteAssemblies() => AppDomain.CurrentDomain.GetAssemblies()
+        .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(IContent).Assembly.GetName().Name));
+
     private static Task Status(HttpResponse response, int statusCode)
     {
         response.StatusCode = statusCode;
@@ -146,8 +151,7 @@ internal sealed class CmsStandInHost(IServiceProvider services, ModelScan modelS
 
     public async Task StartedAsync(CancellationToken cancellationToken)
     {
-        _engine = new InitializationEngine(services, AppDomain.CurrentDomain.GetAssemblies()
-            .Where(a => !a.IsDynamic && (a == typeof(IContent).Assembly || a.GetReferencedAssemblies().Any(r => r.Name == typeof(IContent).Assembly.GetName().Name))));
+        _engine = new InitializationEngine(services, CmsStandInServiceCollectionExtensions.SiteAssemblies().Prepend(typeof(IContent).Assembly));
         _engine.InitComplete += (_, _) => modelScan.Completed();
         await Task.Run(_engine.Initialize, cancellationToken);
         _ = jobs.RunScheduleAsync(_stopping.Token);

@@ -165,7 +165,6 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
     {
         var (node, content) = Current(contentLink);
         var descendants = GetDescendents(contentLink).ToList();
-        var original = new ContentReference(node.ParentId);
         lock (_nodes)
         {
             node.ParentId = _nodes.ContainsKey(destination.ID) && destination.ID != node.Id && descendants.All(d => d.ID != destination.ID)
@@ -173,7 +172,7 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
             _activities.Add(Activity(new ContentMoveActivity { NewParent = destination.ToReferenceWithoutVersion() }, content, ContentActionType.Moved));
         }
 
-        Raise(MovedContent, new MoveContentEventArgs(new ContentReference(node.Id), Current(contentLink).Content, original, destination) { Descendents = descendants });
+        Raise(MovedContent, new MoveContentEventArgs(new ContentReference(node.Id), Current(contentLink).Content, destination) { Descendents = descendants });
     }
 
     /// <summary>Deletes the content and its descendants for good.</summary>

@@ -73,8 +73,7 @@ namespace EPiServer.Hosting
             Add(new ContentType { Name = "SysRecycleBin", GUID = new("4eea90cd-4210-4115-a399-6d6915554e10"), Base = ContentTypeBase.Page });
             Add(new ContentType { Name = "SysContentFolder", GUID = new("52f8d1e9-6d87-4db6-a465-41890289fb78"), Base = ContentTypeBase.Folder, ModelType = typeof(ContentFolder) });
             Add(new ContentType { Name = "SysContentAssetFolder", GUID = new("e9ab78a3-1bbf-48ef-a8d4-1c1f98e80d91"), Base = ContentTypeBase.Folder, ModelType = typeof(ContentAssetFolder) });
-            var models = AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(IContent).Assembly.GetName().Name))
+            var models = CmsStandInServiceCollectionExtensions.SiteAssemblies()
                 .SelectMany(a => a.GetTypes()).Where(t => t.IsDefined(typeof(ContentTypeAttribute))).ToList();
             foreach (var model in models)
             {
@@ -140,7 +139,7 @@ namespace EPiServer.Hosting
 
             _services.GetRequiredService<ISynchronizedObjectInstanceCache>().Remove(MasterCacheKey);
             _activities.Add(new ContentTypeActivity { Name = contentType.Name, Action = (int)ContentTypeAction.Deleted });
-            await PublishAsync(new ContentTypeDeletedEvent(contentType), cancellationToken);
+            await PublishAsync(new ContentTypeDeletedEvent(), cancellationToken);
         }
 
         /// <summary>A property definition for a value of the given CLR type; null for a type no property class holds.</summary>

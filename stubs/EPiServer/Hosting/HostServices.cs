@@ -115,39 +115,30 @@ public sealed class FileBlob(Uri id, string path) : Blob(id), IBlobMetadataAcces
         return new BlobProperties { Length = new FileInfo(path).Length, Metadata = metadata, ETag = ETag() };
     }
 
-    public async Task<bool> TrySetMetadataAsync(IReadOnlyDictionary<string, string> metadata, string? etag, CancellationToken cancellationToken = default)
+    public Task<bool> TrySetMetadataAsync(IReadOnlyDictionary<string, string> metadata, string? etag, CancellationToken cancellationToken = default)
     {
         lock (string.Intern(path))
         {
-            if (!File.Exists(path) || (etag is not null && etag != ETag())) return false;
+            if (!File.Exists(path) || (etag is not null && etag != ETag())) return Task.FromResult(false);
             File.WriteAllText(MetadataPath, JsonSerializer.Serialize(metadata));
         }
 
-        return await Task.FromResult(true);
+        return Task.FromResult(true);
     }
 
     private string ETag() => $"\"{File.GetLastWriteTimeUtc(path).Ticks:x}-{(File.Exists(MetadataPath) ? File.GetLastWriteTimeUtc(MetadataPath).Ticks : 0):x}\"";
 }
 
 /// <summary>Runs background work as a principal: the principal accessor gives it until the context is disposed.</summary>
-public sealed class BackgroundContextFactory(IPrincipalAccessor principalAccessor) : IBackgroundContextFactory
+public sealed class BackgroundContextFactory(PrincipalAccessor principalAccessor) : IBackgroundContextFactory
 {
     public IBackgroundContext Create() => Create(principalAccessor.Principal);
 
-    public IBackgroundContext Create(IPrincipal principal) => new Context(principalAccessor, principal);
+    public IBackgroundContext Create(IPrincipal principal) => new Context(new PrincipalScope(principal, principalAccessor));
 
-    private sealed class Context : IBackgroundContext
+    private sealed class Context(PrincipalScope scope) : IBackgroundContext
     {
-        private readonly IPrincipalAccessor _accessor;
-        private readonly IPrincipal _previous;
-
-        public Context(IPrincipalAccessor accessor, IPrincipal principal)
-        {
-            (_accessor, _previous) = (accessor, accessor.Principal);
-            accessor.Principal = principal;
-        }
-
-        public void Dispose() => _accessor.Principal = _previous;
+        public void Dispose() => scope.Dispose();
     }
 }
 
@@ -158,7 +149,7 @@ public sealed class LanguageBranchRepository(CmsStandInOptions options)
     private readonly IList<LanguageBranch> _branches = (options.Languages.Length == 0 ? ["en"] : options.Languages).Distinct().Select(l => new LanguageBranch(CultureInfo.GetCultureInfo(l))).ToList();
     private readonly Dictionary<string, CultureInfo?> _pending = [];
 
-    public IList<LanguageBranch> ListEnabled() => _branches.Where(b => b.Enabled).ToList();
+    public IList<LanguageBranch> ListEnabled() => _branches.ToList();
 
     /// <summary>Sets, unsaved, the language <paramref name="language"/> falls back to (none for null).</summary>
     public void SetFallback(string language, string? fallback)

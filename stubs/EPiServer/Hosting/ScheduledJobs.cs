@@ -24,8 +24,7 @@ public sealed class ScheduledJobs : IScheduledJobRepository, IScheduledJobExecut
     public ScheduledJobs(IServiceProvider services, ILogger<ScheduledJobs> logger)
     {
         (_services, _logger) = (services, logger);
-        foreach (var type in AppDomain.CurrentDomain.GetAssemblies()
-            .Where(a => !a.IsDynamic && a.GetReferencedAssemblies().Any(r => r.Name == typeof(ScheduledJob).Assembly.GetName().Name))
+        foreach (var type in CmsStandInServiceCollectionExtensions.SiteAssemblies()
             .SelectMany(a => a.GetTypes()).Where(t => !t.IsAbstract && typeof(ScheduledJobBase).IsAssignableFrom(t)))
         {
             if (type.GetCustomAttribute<ScheduledJobAttribute>() is { GUID: not null } attribute)

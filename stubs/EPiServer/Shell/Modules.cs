@@ -18,11 +18,11 @@ public class ShellModule(ILogger? logger = null)
         new(this, clientResourceService);
 }
 
-public class ModuleViewModel(ShellModule module, IClientResourceService clientResourceService)
+public class ModuleViewModel
 {
-    public string ModuleName { get; } = module.Name;
+    public ModuleViewModel(ShellModule module, IClientResourceService clientResourceService) => ModuleName = module.Name;
 
-    protected IClientResourceService ClientResourceService { get; } = clientResourceService;
+    public string ModuleName { get; }
 }
 
 /// <summary>The modules the host has registered.</summary>

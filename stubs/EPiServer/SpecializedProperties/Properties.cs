@@ -8,15 +8,12 @@ namespace EPiServer.SpecializedProperties;
 
 public class PropertyXhtmlString : PropertyData
 {
-    public override PropertyDataType Type => PropertyDataType.LongString;
     public override Type PropertyValueType => typeof(XhtmlString);
-    public XhtmlString? XhtmlString { get => Value as XhtmlString; set => Value = value; }
-    public override bool IsNull => XhtmlString is null || XhtmlString.IsEmpty;
+    public override bool IsNull => Value is not XhtmlString { IsEmpty: false };
 }
 
 public class PropertyContentArea : PropertyData
 {
-    public override PropertyDataType Type => PropertyDataType.LongString;
     public override Type PropertyValueType => typeof(ContentArea);
     public ContentArea? ContentArea { get => Value as ContentArea; set => Value = value; }
     public override bool IsNull => ContentArea is not { Items.Count: > 0 };
@@ -27,29 +24,24 @@ public class PropertyContentAreaItem : PropertyData
 {
     public PropertyContentAreaItem() { }
     public PropertyContentAreaItem(ContentAreaItem item) => Value = item;
-    public override PropertyDataType Type => PropertyDataType.Json;
     public override Type PropertyValueType => typeof(ContentAreaItem);
     public ContentAreaItem Item => (ContentAreaItem)Value!;
 }
 
 public class PropertyUrl : PropertyData
 {
-    public override PropertyDataType Type => PropertyDataType.String;
     public override Type PropertyValueType => typeof(Url);
 }
 
 public class PropertyLinkItem : PropertyData
 {
-    public override PropertyDataType Type => PropertyDataType.Json;
     public override Type PropertyValueType => typeof(LinkItem);
 }
 
 public class PropertyLinkCollection : PropertyData
 {
-    public override PropertyDataType Type => PropertyDataType.LongString;
     public override Type PropertyValueType => typeof(LinkItemCollection);
-    public LinkItemCollection? Links { get => Value as LinkItemCollection; set => Value = value; }
-    public override bool IsNull => Links is not { Count: > 0 };
+    public override bool IsNull => Value is not LinkItemCollection { Count: > 0 };
 }
 
 /// <summary>A block held inline in a property.</summary>
@@ -60,7 +52,6 @@ public interface IPropertyBlock
 
 public class PropertyBlock : PropertyData, IPropertyBlock
 {
-    public override PropertyDataType Type => PropertyDataType.Block;
     public override Type PropertyValueType => typeof(BlockData);
     public BlockData? Block => Value as BlockData;
 }

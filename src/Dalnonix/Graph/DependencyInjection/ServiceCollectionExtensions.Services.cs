@@ -172,14 +172,14 @@ public static partial class ServiceCollectionExtensions
             .TryAddAndForwardConverter<PageTypeMapper>()
             .TryAddAndForwardConverter<UrlMapper>()
             .TryAddAndForwardConverter<XhtmlStringMapper>()
-            .TryAddAndForwardConverter<ContentReferenceMapper>()
-            .TryAddAndForwardConverter<LinkItemCollectionMapper>()
-            .TryAddAndForwardConverter<JsonMapper>()
-            .TryAddAndForwardConverter<JsonStringListMapper>()
-            .TryAddAndForwardConverter<JsonIntegerListMapper>()
-            .TryAddAndForwardConverter<JsonDoubleListMapper>()
-            .TryAddAndForwardConverter<JsonDateListMapper>()
-            .TryAddAndForwardConverter<JsonContentReferenceListMapper>();
+            .TryAddAndForwardConverter<ContentReferenceIndexer>()
+            .TryAddAndForwardConverter<LinkItemCollectionIndexer>()
+            .TryAddAndForwardConverter<JsonIndexer>()
+            .TryAddAndForwardConverter<JsonStringListIndexer>()
+            .TryAddAndForwardConverter<JsonIntegerListIndexer>()
+            .TryAddAndForwardConverter<JsonDoubleListIndexer>()
+            .TryAddAndForwardConverter<JsonDateListIndexer>()
+            .TryAddAndForwardConverter<JsonContentReferenceListIndexer>();
 
         // Media.
         services.TryAddSingleton<MediaInfoStore>();

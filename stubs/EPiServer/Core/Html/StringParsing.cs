@@ -16,8 +16,7 @@ public interface IStringFragment
 
 public class StaticFragment(string value) : IStringFragment
 {
-    public string Value { get; } = value;
-    public string GetViewFormat() => Value;
+    public string GetViewFormat() => value;
 }
 
 /// <summary>The value of a link attribute (href, src): Url decoded, the view format as written in the markup.</summary>
@@ -27,15 +26,13 @@ public class UrlFragment(string markup) : IStringFragment
     public string GetViewFormat() => markup;
 }
 
-/// <summary>An element embedding other content, marked with data-contentlink (and data-contentguid).</summary>
-public class ContentFragment(ContentReference contentLink, Guid contentGuid, string markup) : IStringFragment
+/// <summary>An element embedding other content, marked with data-contentlink.</summary>
+public class ContentFragment(ContentReference contentLink, string markup) : IStringFragment
 {
     public const string ContentLinkAttributeName = "data-contentlink";
-    public const string ContentGuidAttributeName = "data-contentguid";
     public const string ContentDisplayOptionAttributeName = "data-displayoption";
 
     public ContentReference ContentLink { get; } = contentLink;
-    public Guid ContentGuid { get; } = contentGuid;
     public string GetViewFormat() => markup;
 }
 

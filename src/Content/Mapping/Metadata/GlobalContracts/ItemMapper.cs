@@ -22,21 +22,16 @@ namespace Dalnonix.Graph.Cms.Content.Mapping.Metadata.GlobalContracts
             return Task.CompletedTask;
         }
 
-        internal ItemMetadata? Create(ContentMappingContext mappingContext)
+        internal ItemMetadata Create(ContentMappingContext mappingContext)
         {
             var content = mappingContext.Content;
-
-            if (content is null)
-            {
-                return null;
-            }
 
             return new ItemMetadata()
             {
                 Key = content.Key(),
                 DisplayName = content.Name,
                 LastModified = content.LastModified(),
-                Type = mappingContext.ContentType?.Name,
+                Type = mappingContext.ContentType.Name,
             };
         }
     }
