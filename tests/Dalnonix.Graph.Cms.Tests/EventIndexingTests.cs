@@ -19,7 +19,8 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         var (_, referrer) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Referrer", Properties = new { RelatedPage = page.ID.ToString() } });
         await SaveAsync(client, new { ContentLink = page.ID.ToString(), Properties = new { RouteSegment = "new-target" } });
 
-        Assert.Contains("/en/new-target/", (await Site.EventuallyAsync(() => Document($"{referrer}_en_Published"), d => d?.ToJsonString().Contains("/en/new-target/") == true))?.ToJsonString());
+        foreach (var key in new[] { referrer, guid })
+            Assert.Contains("/en/new-target/", (await Site.EventuallyAsync(() => Document($"{key}_en_Published"), d => d?.ToJsonString().Contains("/en/new-target/") == true))?.ToJsonString());
 
         (await client.DeleteAsync($"/cms-standin/content/{page.ID}")).EnsureSuccessStatusCode();
         Assert.True((bool?)(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is not null))?["_deleted"]);

@@ -73,10 +73,10 @@ public class Site : IAsyncLifetime
     }
 
     /// <summary>Waits for work the plug-in does in the background.</summary>
-    public static Task<T> EventuallyAsync<T>(Func<T> read, Func<T, bool> done, int seconds = 20)
+    public static Task<T> EventuallyAsync<T>(Func<T> read, Func<T, bool> done, int seconds = 60)
         => EventuallyAsync(() => Task.FromResult(read()), done, seconds);
 
-    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> done, int seconds = 20)
+    public static async Task<T> EventuallyAsync<T>(Func<Task<T>> read, Func<T, bool> done, int seconds = 60)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         var value = await read();

@@ -72,22 +72,27 @@ public class PrincipalAccessor(IHttpContextAccessor? httpContextAccessor = null)
         get => Current.Value ?? httpContextAccessor?.HttpContext?.User ?? new GenericPrincipal(new GenericIdentity(string.Empty), []);
         set => Current.Value = value;
     }
+
+    /// <summary>The principal a scope set, without falling back to the request's user.</summary>
+    internal IPrincipal? Scoped { get => Current.Value; set => Current.Value = value; }
 }
 
 /// <summary>Runs code as another principal until disposed.</summary>
 public sealed class PrincipalScope : IDisposable
 {
     private readonly PrincipalAccessor _accessor;
-    private readonly IPrincipal _previous;
+    private readonly IPrincipal? _previous;
 
     public PrincipalScope(IPrincipal principal, PrincipalAccessor accessor)
     {
+        // The scope's own value is kept, not the request's user: background work started from a
+        // request may outlive it.
         _accessor = accessor;
-        _previous = accessor.Principal;
+        _previous = accessor.Scoped;
         accessor.Principal = principal;
     }
 
-    public void Dispose() => _accessor.Principal = _previous;
+    public void Dispose() => _accessor.Scoped = _previous;
 }
 
 public class PreviewToken
