@@ -6,7 +6,7 @@
  * &version=new for the new slot): types (PUT full, POST partial, GET the schema, DELETE purges),
  * data (POST an NDJSON stream, DELETE purges), sources (DELETE purges types and data), languages
  * (PUT the list, DELETE languages/{language}), journal/{id}, jobs (POST a result, GET jobs/{id},
- * GET jobs/{id}/status), extract (POST the file's bytes). Besides: POST content/v2 (GraphQL; 400
+ * GET jobs/{id}/status), extract (POST the file's bytes: text, HTML or PDF). Besides: POST content/v2 (GraphQL; 400
  * when the query can't run), app/graphiql, portal/{instance}, clientlog, api/provisioning/operations,
  * api/portal/instance-permissions.
  * Build makes the app, so tests can start it in-process; Program runs it.
@@ -16,6 +16,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using UglyToad.PdfPig;
 
 namespace GraphService;
 
@@ -155,22 +156,36 @@ public static class GraphServiceApp
         return app;
     }
 
-    /// <summary>Plain text and HTML give their text (HTML without its tags, with its lang); anything else an error.</summary>
+    /// <summary>Plain text, HTML (without its tags, with its lang) and PDF give their text; anything else an error.</summary>
     private static JsonObject Extract(byte[] bytes)
     {
         string? text;
+        var pdf = bytes.AsSpan().StartsWith("%PDF-"u8);
         try
         {
-            text = new UTF8Encoding(false, true).GetString(bytes);
+            if (pdf)
+            {
+                using var document = PdfDocument.Open(bytes);
+                text = string.Join(' ', document.GetPages().SelectMany(page => page.GetWords()).Select(word => word.Text));
+            }
+            else
+            {
+                text = new UTF8Encoding(false, true).GetString(bytes);
+            }
         }
-        catch (DecoderFallbackException)
+        catch (Exception exception) when (pdf || exception is DecoderFallbackException)
         {
             text = null;
         }
 
         if (text is null || text.Any(c => char.IsControl(c) && !char.IsWhiteSpace(c)))
         {
-            return new JsonObject { ["type"] = "", ["language"] = "", ["text"] = "", ["error"] = new JsonObject { ["status"] = 415, ["message"] = "The file is neither plain text nor HTML." } };
+            return new JsonObject { ["type"] = "", ["language"] = "", ["text"] = "", ["error"] = new JsonObject { ["status"] = 415, ["message"] = "The file is neither plain text, HTML nor a readable PDF." } };
+        }
+
+        if (pdf)
+        {
+            return new JsonObject { ["type"] = "application/pdf", ["language"] = "", ["text"] = text };
         }
 
         var html = Regex.IsMatch(text, @"<(html|body|p|div|h[1-6]|span|br|!doctype)\b", RegexOptions.IgnoreCase);

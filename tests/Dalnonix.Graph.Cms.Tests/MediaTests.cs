@@ -5,6 +5,10 @@ using EPiServer.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Writer;
 
 namespace Dalnonix.Graph.Cms.Tests;
 
@@ -20,6 +24,21 @@ public class MediaTests(Site site) : IClassFixture<Site>
         Assert.Equal("Zebrafish live in warm rivers.", ((string?)document?["_metadata"]?["content___searchable"])?.Trim());
         var sidecar = site.Services.GetRequiredService<IBlobFactory>().GetBlob(new Uri($"epi.fx.blob://default/{guid:N}/ExtractedMediaInformation_notes.txt.json"));
         Assert.True(await sidecar.ExistsAsync());
+    }
+
+    [Fact]
+    public async Task An_uploaded_PDF_is_found_by_a_word_of_its_text_and_an_unreadable_one_gets_no_text()
+    {
+        var builder = new PdfDocumentBuilder();
+        builder.AddPage(PageSize.A4).AddText("Axolotls regrow their limbs.", 12, new PdfPoint(25, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var guid = await UploadAsync("axolotl.pdf", "application/pdf", builder.Build());
+        var broken = await UploadAsync("broken.pdf", "application/pdf", "%PDF-1.4 no objects"u8.ToArray());
+
+        await Site.EventuallyAsync(() => Document(guid), d => d?["_metadata"]?["content___searchable"] is not null);
+        var found = await Site.JsonAsync(await (await site.SignInAsync()).GetAsync("/cms-standin/search?area=CMS/files-graph&q=regrow"));
+
+        Assert.Equal("axolotl.pdf", (string?)Assert.Single(found!.AsArray())!["title"]);
+        Assert.Null(Document(broken)?["_metadata"]?["content___searchable"]);
     }
 
     [Fact]
