@@ -56,6 +56,8 @@ public class PageTests(PageTests.PageSite site) : IClassFixture<PageTests.PageSi
         var admin = await site.SignInAsync();
 
         var paths = await PathsAsync(admin);
+        var texts = (await Site.JsonAsync(await admin.GetAsync("/cms-standin/menu")))!.AsArray().ToDictionary(i => (string)i!["path"]!, i => (string?)i!["text"]);
+        Assert.Equal(("GraphiQL", "Smooth Rebuild"), (texts["/global/cms/admin/scheduledjobs/graphiql"], texts["/global/cms/admin/scheduledjobs/smoothrebuild"]));
         Assert.Contains("/global/cms/admin/scheduledjobs/graphiql", paths);
         Assert.Contains("/global/cms/graphiql", paths);
         Assert.DoesNotContain("/global/cms/graph-portal", paths);

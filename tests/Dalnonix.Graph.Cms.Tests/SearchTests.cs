@@ -20,7 +20,7 @@ public class SearchTests(Site site) : IClassFixture<Site>
 
         // "Elsewhere" is only the text of a link on the article.
         var page = Assert.Single(await SearchAsync(editor, "CMS/pages-graph", "elsewhere"))!;
-        Assert.Equal("About us", (string?)page["title"]);
+        Assert.Equal(("About us", "Pages"), ((string?)page["title"], (string?)page["category"]));
         var id = (string)page["metadata"]!["Id"]!;
         Assert.Equal($"/EPiServer/CMS/?content={id}&lang=en", (string?)page["url"]);
         Assert.Equal("epi-resourceIcon epi-resourceIcon-page", (string?)page["iconCssClass"]);
@@ -39,7 +39,7 @@ public class SearchTests(Site site) : IClassFixture<Site>
         // The teaser block stands in two languages and is found once.
         var block = Assert.Single(await SearchAsync(editor, "CMS/blocks-graph", "teaser"))!;
 
-        Assert.Equal("Welcome teaser", (string?)block["title"]);
+        Assert.Equal(("Welcome teaser", "Blocks"), ((string?)block["title"], (string?)block["category"]));
         Assert.Equal("epi-resourceIcon epi-resourceIcon-block", (string?)block["iconCssClass"]);
         Assert.Equal("Teaser", block["toolTipElements"]!.AsArray().Select(t => (string?)t!["value"]).Last());
     }
@@ -57,7 +57,7 @@ public class SearchTests(Site site) : IClassFixture<Site>
 
         var found = Assert.Single(await SearchAsync(editor, "CMS/files-graph", "brochure", "2"))!;
 
-        Assert.Equal("brochure.pdf", (string?)found["title"]);
+        Assert.Equal(("brochure.pdf", "Media"), ((string?)found["title"], (string?)found["category"]));
         Assert.Equal("2", (string?)found["metadata"]!["ParentId"]);
         Assert.Empty(await SearchAsync(editor, "CMS/files-graph", "brochure"));
     }

@@ -2,14 +2,17 @@
  * Stands in for the host CMS: its UI shell. Each ShellModule of the loaded assemblies is registered
  * under its assembly's name: the controllers of that assembly are served under
  * /EPiServer/{module}/{controller}/{action}, its [RestStore] controllers under
- * /EPiServer/{module}/stores/{store}/{action}, both for CMS users only (episerver:cmsedit). Under
- * /cms-standin the shell lists the modules' view models and the menu (items of the [MenuProvider]
- * classes and the [MenuItem] controllers that the user's policies and the items' own checks
- * allow), runs a search of the editing UI in an area through the ISearchProvider classes, and
+ * /EPiServer/{module}/stores/{store}/{action}, both for CMS users only (episerver:cmsedit); the
+ * language files the assembly embeds under lang/ (resources *.lang.*.xml) go to the
+ * LocalizationService. Under /cms-standin the shell lists the modules' view models and the menu
+ * (items of the [MenuProvider] classes and the [MenuItem] controllers, with their texts translated,
+ * that the user's policies and the items' own checks allow), runs a search of the editing UI in
+ * an area through the ISearchProvider classes (each result with its provider's category), and
  * makes and reads preview tokens.
  */
 using System.Reflection;
 using System.Security.Claims;
+using EPiServer.Framework.Localization;
 using EPiServer.Framework.Web.Resources;
 using EPiServer.Security;
 using EPiServer.Shell;
@@ -39,6 +42,12 @@ public static class CmsShell
             var assembly = module.GetType().Assembly;
             module.Name = app.Services.GetRequiredService<CmsStandInOptions>().Modules.GetValueOrDefault(assembly.GetName().Name!, assembly.GetName().Name!);
             Paths.ModuleNames[assembly] = module.Name;
+            foreach (var languageFile in assembly.GetManifestResourceNames().Where(n => n.Contains(".lang.") && n.EndsWith(".xml")))
+            {
+                using var stream = assembly.GetManifestResourceStream(languageFile)!;
+                app.Services.GetRequiredService<LocalizationService>().AddLanguageFile(stream);
+            }
+
             var root = Paths.ProtectedRootPath.Trim('/') + "/" + module.Name;
             var controllers = assembly.GetTypes().Where(t => !t.IsAbstract && typeof(ControllerBase).IsAssignableFrom(t)).ToList();
             foreach (var store in controllers.Where(t => t.IsDefined(typeof(RestStoreAttribute))))
@@ -53,7 +62,7 @@ public static class CmsShell
 
         cms.MapGet("/modules", (IClientResourceService resources) => modules.Select(m => (object)m.CreateViewModel(new ModuleTable(), resources)))
             .RequireAuthorization("episerver:cmsedit");
-        cms.MapGet("/menu", async (HttpContext context, IAuthorizationService authorization, CancellationToken cancellationToken) =>
+        cms.MapGet("/menu", async (HttpContext context, IAuthorizationService authorization, LocalizationService localization, CancellationToken cancellationToken) =>
         {
             var items = new List<MenuItem>();
             foreach (var provider in Types<IMenuProvider>().Where(t => t.IsDefined(typeof(MenuProviderAttribute))))
@@ -67,7 +76,7 @@ public static class CmsShell
             foreach (var controller in Types<ControllerBase>().Where(t => t.IsDefined(typeof(MenuItemAttribute))))
             {
                 var attribute = controller.GetCustomAttribute<MenuItemAttribute>()!;
-                items.Add(new UrlMenuItem(attribute.TextResourceKey ?? attribute.Path, attribute.Path, Paths.ToResource(controller, ControllerName(controller)))
+                items.Add(new UrlMenuItem(attribute.TextResourceKey is { } key ? localization.GetString(key) : attribute.Path, attribute.Path, Paths.ToResource(controller, ControllerName(controller)))
                 {
                     SortIndex = attribute.SortIndex, AuthorizationPolicy = controller.GetCustomAttribute<AuthorizeAttribute>()?.Policy,
                 });
@@ -88,8 +97,8 @@ public static class CmsShell
         cms.MapGet("/search", (HttpContext context, string area, string? q, string? roots, int? max) =>
             Types<ISearchProvider>().Select(type => (ISearchProvider)ActivatorUtilities.CreateInstance(context.RequestServices, type))
                 .Where(provider => string.Equals(provider.Area, area, StringComparison.OrdinalIgnoreCase))
-                .SelectMany(provider => provider.Search(new Query { SearchQuery = q ?? string.Empty, SearchRoots = roots?.Split(','), MaxResults = max ?? 20 }))
-                .Select(r => new { r.Title, r.Url, r.IconCssClass, r.Language, r.Metadata, r.ToolTipElements }))
+                .SelectMany(provider => provider.Search(new Query { SearchQuery = q ?? string.Empty, SearchRoots = roots?.Split(','), MaxResults = max ?? 20 })
+                    .Select(r => new { r.Title, r.Url, r.IconCssClass, r.Language, r.Metadata, r.ToolTipElements, provider.Category })))
             .RequireAuthorization("episerver:cmsedit");
         cms.MapPost("/previewtoken", (HttpContext context, [FromServices] PreviewTokenService tokens) =>
                 tokens.Protect(new PreviewToken { User = context.User, Expires = DateTimeOffset.UtcNow.AddHours(1) }) is { } token ? Results.Ok(token) : Results.Problem())
