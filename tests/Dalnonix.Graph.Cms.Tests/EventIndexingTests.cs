@@ -8,16 +8,13 @@ namespace Dalnonix.Graph.Cms.Tests;
 
 public class EventIndexingTests(Site site) : IClassFixture<Site>
 {
-    private string Home => site.Services.GetRequiredService<ContentStore>().GetChildren<IContent>(ContentReference.RootPage, new LoaderOptions())
-        .First(c => c.Name == "Home").ContentLink.ToReferenceWithoutVersion().ToString();
-
     [Fact]
     public async Task Publishing_reindexes_the_referring_content_and_the_recycle_bin_leaves_a_tombstone_until_restored()
     {
         var client = await site.SignInAsync();
-        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Target" });
-        var (_, referrer) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Referrer", Properties = new { RelatedPage = page.ID.ToString() } });
-        await SaveAsync(client, new { ContentLink = page.ID.ToString(), Properties = new { RouteSegment = "new-target" } });
+        var (page, guid) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Target" });
+        var (_, referrer) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Referrer", Properties = new { RelatedPage = page.ID.ToString() } });
+        await Site.SaveAsync(client, new { ContentLink = page.ID.ToString(), Properties = new { RouteSegment = "new-target" } });
 
         foreach (var key in new[] { referrer, guid })
             Assert.Contains("/en/new-target/", (await Site.EventuallyAsync(() => Document($"{key}_en_Published"), d => d?.ToJsonString().Contains("/en/new-target/") == true))?.ToJsonString());
@@ -25,7 +22,7 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         (await client.DeleteAsync($"/cms-standin/content/{page.ID}")).EnsureSuccessStatusCode();
         Assert.True((bool?)(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is not null))?["_deleted"]);
 
-        (await client.PostAsync($"/cms-standin/content/{page.ID}/move?to={Home}", null)).EnsureSuccessStatusCode();
+        (await client.PostAsync($"/cms-standin/content/{page.ID}/move?to={site.Home}", null)).EnsureSuccessStatusCode();
         Assert.Null((await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d?["_deleted"] is null))?["_deleted"]);
     }
 
@@ -33,9 +30,9 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
     public async Task A_language_added_then_deleted_updates_the_graphs_languages_and_closes_its_index()
     {
         var client = await site.SignInAsync();
-        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Bilingual" });
+        var (page, guid) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Bilingual" });
 
-        await SaveAsync(client, new { ContentLink = page.ID.ToString(), Language = "de", Name = "Zweisprachig" });
+        await Site.SaveAsync(client, new { ContentLink = page.ID.ToString(), Language = "de", Name = "Zweisprachig" });
         Assert.Contains("de", await Site.EventuallyAsync(Languages, l => l.Contains("de")));
         Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_de_Published"), d => d is not null));
 
@@ -49,8 +46,8 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
     public async Task A_draft_leaves_the_graph_when_its_version_is_deleted_or_it_is_published()
     {
         var client = await site.SignInAsync();
-        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Drafted" });
-        var (draft, _) = await SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "First draft", Status = VersionStatus.CheckedOut });
+        var (page, guid) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Drafted" });
+        var (draft, _) = await Site.SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "First draft", Status = VersionStatus.CheckedOut });
         var draftId = $"{guid}_{draft.WorkID}_en_Draft";
         Assert.Equal("Draft", (string?)(await Site.EventuallyAsync(() => Document(draftId), d => d is not null))?["_metadata"]?["status"]);
         Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d is not null));
@@ -58,10 +55,10 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         (await client.DeleteAsync($"/cms-standin/content/{page.ID}/versions/{draft.WorkID}")).EnsureSuccessStatusCode();
         Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
 
-        (draft, _) = await SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "Second draft", Status = VersionStatus.CheckedOut });
+        (draft, _) = await Site.SaveAsync(client, new { ContentLink = page.ID.ToString(), Name = "Second draft", Status = VersionStatus.CheckedOut });
         draftId = $"{guid}_{draft.WorkID}_en_Draft";
         Assert.NotNull(await Site.EventuallyAsync(() => Document(draftId), d => d is not null));
-        await SaveAsync(client, new { ContentLink = draft.ToString(), Status = VersionStatus.Published });
+        await Site.SaveAsync(client, new { ContentLink = draft.ToString(), Status = VersionStatus.Published });
         Assert.Null(await Site.EventuallyAsync(() => Document(draftId), d => d is null));
         Assert.Equal("Second draft", await Site.EventuallyAsync(() => (string?)Document($"{guid}_en_Published")?["_metadata"]?["displayName___searchable"], n => n == "Second draft"));
     }
@@ -70,7 +67,7 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
     public async Task Content_the_search_indexer_may_no_longer_read_is_removed()
     {
         var client = await site.SignInAsync();
-        var (page, guid) = await SaveAsync(client, new { Type = "ArticlePage", Parent = Home, Name = "Restricted" });
+        var (page, guid) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Restricted" });
         Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_en_Published"), d => d is not null));
 
         (await client.PutAsJsonAsync($"/cms-standin/content/{page.ID}/acl", new[] { new { Name = "Everyone", Access = "Read", EntityType = "Role" } })).EnsureSuccessStatusCode();
@@ -81,7 +78,7 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
     public async Task Imported_content_is_sent_once_the_import_completes()
     {
         var client = await site.SignInAsync();
-        var imported = (await Site.JsonAsync(await client.PostAsJsonAsync("/cms-standin/import", new[] { new { Type = "ArticlePage", Parent = Home, Name = "Imported" } })))![0]!;
+        var imported = (await Site.JsonAsync(await client.PostAsJsonAsync("/cms-standin/import", new[] { new { Type = "ArticlePage", Parent = site.Home, Name = "Imported" } })))![0]!;
         var importedGuid = site.Services.GetRequiredService<ContentStore>().Find(ContentReference.Parse((string)imported!))!.Guid;
         Assert.NotNull(await Site.EventuallyAsync(() => Document($"{importedGuid}_en_Published"), d => d is not null));
     }
@@ -92,7 +89,4 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
     {
         lock (site.Store.Gate) return (site.Store.Slot("default", false).Languages as JsonArray ?? []).Select(l => (string?)l).ToList();
     }
-
-    private static async Task<(ContentReference Link, Guid Guid)> SaveAsync(HttpClient client, object content)
-        => await Site.JsonAsync(await client.PostAsJsonAsync("/cms-standin/content", content)) is { } saved ? (ContentReference.Parse((string)saved["contentLink"]!), (Guid)saved["guid"]!) : default;
 }

@@ -4,6 +4,8 @@
  */
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using EPiServer.Core;
+using EPiServer.Hosting;
 using GraphService;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -60,6 +62,14 @@ public class Site : IAsyncLifetime
         (await client.GetAsync($"/cms-standin/signin?user={user}&roles={roles}")).EnsureSuccessStatusCode();
         return client;
     }
+
+    /// <summary>The start page's link, without its version.</summary>
+    public string Home => Services.GetRequiredService<ContentStore>().GetChildren<IContent>(ContentReference.RootPage, new LoaderOptions())
+        .First(c => c.Name == "Home").ContentLink.ToReferenceWithoutVersion().ToString();
+
+    /// <summary>Saves content through the host's editing action; answers its version and GUID.</summary>
+    public static async Task<(ContentReference Link, Guid Guid)> SaveAsync(HttpClient client, object content)
+        => await JsonAsync(await client.PostAsJsonAsync("/cms-standin/content", content)) is { } saved ? (ContentReference.Parse((string)saved["contentLink"]!), (Guid)saved["guid"]!) : default;
 
     /// <summary>The documents the stand-in holds in the live slot of the default source.</summary>
     public List<JsonObject> Documents()

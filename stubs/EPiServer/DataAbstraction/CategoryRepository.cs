@@ -1,6 +1,7 @@
 /*
  * Stands in for the host's API: EPiServer.DataAbstraction categories and projects (changesets),
- * kept in memory; the stand-in has no projects.
+ * kept in memory. Saving or deleting project items raises ProjectItemsSaved or ProjectItemsDeleted
+ * with those items.
  */
 using EPiServer.Core;
 
@@ -23,6 +24,7 @@ public class CategoryRepository
 
 public class Project
 {
+    public int ID { get; set; }
     public string Name { get; set; } = string.Empty;
     public string? Alias { get; set; }
 }
@@ -38,14 +40,52 @@ public class ProjectItemsEventArgs(IEnumerable<ProjectItem> projectItems) : Even
     public IEnumerable<ProjectItem> ProjectItems { get; } = projectItems;
 }
 
-/// <summary>The stand-in has no projects: nothing creates them, so no items are saved or deleted.</summary>
 public class ProjectRepository
 {
-    public static event EventHandler<ProjectItemsEventArgs>? ProjectItemsSaved { add { } remove { } }
-    public static event EventHandler<ProjectItemsEventArgs>? ProjectItemsDeleted { add { } remove { } }
+    private readonly List<Project> _projects = [];
+    private readonly List<ProjectItem> _items = [];
 
-    public virtual Project? Get(int id) => null;
+    public static event EventHandler<ProjectItemsEventArgs>? ProjectItemsSaved;
+    public static event EventHandler<ProjectItemsEventArgs>? ProjectItemsDeleted;
+
+    public virtual Project? Get(int id)
+    {
+        lock (_projects) return _projects.FirstOrDefault(p => p.ID == id);
+    }
 
     /// <summary>The items that put any of the given content versions in a project.</summary>
-    public virtual IEnumerable<ProjectItem> GetItems(IEnumerable<ContentReference> contentLinks) => [];
+    public virtual IEnumerable<ProjectItem> GetItems(IEnumerable<ContentReference> contentLinks)
+    {
+        lock (_projects) return _items.Where(i => contentLinks.Contains(i.ContentLink)).ToList();
+    }
+
+    /// <summary>Adds a project, giving it the next id.</summary>
+    public virtual void Save(Project project)
+    {
+        lock (_projects)
+        {
+            project.ID = _projects.Select(p => p.ID).DefaultIfEmpty().Max() + 1;
+            _projects.Add(project);
+        }
+    }
+
+    public virtual void SaveItems(IEnumerable<ProjectItem> items)
+    {
+        var saved = items.ToList();
+        lock (_projects) _items.AddRange(saved);
+        ProjectItemsSaved?.Invoke(this, new ProjectItemsEventArgs(saved));
+    }
+
+    /// <summary>Removes the items of the project that hold the given content versions.</summary>
+    public virtual void DeleteItems(int projectId, IEnumerable<ContentReference> contentLinks)
+    {
+        List<ProjectItem> deleted;
+        lock (_projects)
+        {
+            deleted = _items.Where(i => i.ProjectID == projectId && contentLinks.Contains(i.ContentLink)).ToList();
+            _items.RemoveAll(deleted.Contains);
+        }
+
+        ProjectItemsDeleted?.Invoke(this, new ProjectItemsEventArgs(deleted));
+    }
 }

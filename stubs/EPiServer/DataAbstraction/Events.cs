@@ -35,10 +35,12 @@ namespace EPiServer.DataAbstraction
         public bool Recursive { get; } = recursive;
     }
 
-    /// <summary>Converts pages from one page type to another and raises PagesConverted after; the stand-in converts none.</summary>
+    /// <summary>Page type conversion: the host's content store converts the pages, then raises PagesConverted.</summary>
     public static class PageTypeConverter
     {
-        public static event EventHandler<ConvertedPageEventArgs>? PagesConverted { add { } remove { } }
+        public static event EventHandler<ConvertedPageEventArgs>? PagesConverted;
+
+        internal static void OnPagesConverted(object sender, ConvertedPageEventArgs e) => PagesConverted?.Invoke(sender, e);
     }
 
     /// <summary>Where content of a content type is used.</summary>

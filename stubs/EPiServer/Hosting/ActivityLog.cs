@@ -1,6 +1,7 @@
 /*
  * Stands in for the host CMS: its activity log, kept in memory. The content and content-type
  * stores add an activity for each change; IActivityQueryService reads them back by id and time.
+ * Truncating the log removes every activity that no registered ITruncateRestriction keeps.
  */
 using EPiServer.DataAbstraction.Activities;
 
@@ -9,14 +10,27 @@ namespace EPiServer.Hosting;
 public sealed class ActivityLog : IActivityQueryService
 {
     private readonly List<Activity> _activities = [];
+    private long _lastId;
 
     public void Add(Activity activity)
     {
         lock (_activities)
         {
-            activity.ID = _activities.Count + 1;
+            activity.ID = ++_lastId;
             activity.Created = DateTime.UtcNow;
             _activities.Add(activity);
+        }
+    }
+
+    /// <summary>Keeps the activities from the smallest ActivityId and those created from the smallest ActivityDate of the restrictions on; removes the rest.</summary>
+    public int Truncate(IEnumerable<ITruncateRestriction> restrictions)
+    {
+        var kept = restrictions.Select(r => (r.ActivityId, r.ActivityDate)).ToList();
+        var fromId = kept.Min(r => r.ActivityId);
+        var fromDate = kept.Min(r => r.ActivityDate);
+        lock (_activities)
+        {
+            return _activities.RemoveAll(a => !(a.ID >= fromId) && !(a.Created >= fromDate));
         }
     }
 

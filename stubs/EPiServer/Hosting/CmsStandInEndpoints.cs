@@ -2,17 +2,21 @@
  * Stands in for the host CMS: the actions of its editing and admin UI, as plain endpoints under
  * /cms-standin. Editors (policy episerver:cmsedit) save and publish content, add language
  * branches, move content, send it to the recycle bin, delete it for good, delete a language branch
- * or a version, set access rights and upload media; admins (episerver:cmsadmin) save and delete
- * content types, import content, save a language's fallback language, and start, stop and read
- * scheduled jobs.
+ * or a version, set access rights, upload media, make a draft the common draft, and create
+ * projects and add versions to them or remove them; admins (episerver:cmsadmin) save and delete
+ * content types, convert pages to another page type, import content, save a language's fallback
+ * language, bind content to external items and report changed ones, truncate the activity log,
+ * and start, stop and read scheduled jobs.
  */
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using EPiServer.Cms.Shell.UI.Rest;
 using EPiServer.Cms.Shell.UI.Rest.LanguageSettings.Internal;
+using EPiServer.ContentSources;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.DataAbstraction.Activities;
 using EPiServer.Enterprise.Transfer;
 using EPiServer.Framework;
 using EPiServer.Framework.Blobs;
@@ -20,6 +24,7 @@ using EPiServer.Security;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -85,6 +90,21 @@ public static class CmsStandInEndpoints
         edit.MapDelete("/{link}/languages/{language}", (string link, string language, ContentStore store) => store.DeleteLanguageBranch(ContentReference.Parse(link), language));
         edit.MapDelete("/{link}/versions/{workId:int}", (string link, int workId, ContentStore store) => store.DeleteVersion(new ContentReference(ContentReference.Parse(link).ID, workId)));
         edit.MapPut("/{link}/acl", (string link, AccessControlEntry[] entries, ContentStore store) => store.SaveSecurity(ContentReference.Parse(link), entries));
+        edit.MapPost("/{link}/commondraft", async (string link, ContentStore store, IServiceProvider services) =>
+        {
+            var version = ContentReference.Parse(link);
+            await services.PublishAsync(new CommonDraftAssignedEvent(version, store.SetCommonDraft(version)));
+        });
+        var projects = cms.MapGroup("/projects").RequireAuthorization("episerver:cmsedit");
+        projects.MapPost("/", (string name, string? alias, ProjectRepository repository) =>
+        {
+            var project = new Project { Name = name, Alias = alias };
+            repository.Save(project);
+            return new { project.ID };
+        });
+        projects.MapPost("/{id:int}/items/{link}", (int id, string link, ProjectRepository repository) =>
+            repository.SaveItems([new ProjectItem { ProjectID = id, ContentLink = ContentReference.Parse(link) }]));
+        projects.MapDelete("/{id:int}/items/{link}", (int id, string link, ProjectRepository repository) => repository.DeleteItems(id, [ContentReference.Parse(link)]));
         edit.MapPost("/media", async (HttpRequest request, string parent, string name, ContentStore store, ContentTypeStore types, IBlobFactory blobs) =>
         {
             var image = Path.GetExtension(name).ToLowerInvariant() is ".png" or ".jpg" or ".jpeg" or ".gif" or ".webp";
@@ -112,6 +132,17 @@ public static class CmsStandInEndpoints
             await types.DeleteAsync(type);
             return Results.Ok();
         });
+        admin.MapPost("/content/{link}/convert", (string link, string to, bool? recursive, ContentStore store, ContentTypeStore types) =>
+        {
+            if (types.Load(to) is not PageType pageType) return Results.BadRequest($"No page type '{to}'.");
+            store.ConvertPages(ContentReference.Parse(link), pageType, recursive == true);
+            return Results.Ok();
+        });
+        admin.MapPost("/contentsources/bindings", (string content, string externalIdentifier, [FromServices] ExternalContent external) =>
+            external.Bind(ContentReference.Parse(content), externalIdentifier));
+        admin.MapPost("/contentsources/changes", ([FromQuery] string[] externalIdentifiers, IServiceProvider services) => services.PublishAsync(
+            new ContentSourceItemsEvent { ItemChanges = externalIdentifiers.Select(i => new ContentSourceItemChange { ExternalIdentifier = i }).ToList() }));
+        admin.MapPost("/activities/truncate", (ActivityLog activities, IServiceProvider services) => new { Removed = activities.Truncate(services.GetServices<ITruncateRestriction>()) });
         admin.MapPost("/import", (ContentModel[] items, ContentStore store, ContentTypeStore types, ContextCache cache) =>
         {
             // The package's content is saved while its transfer context is current (the saves'

@@ -3,7 +3,8 @@
  * the root (beside the recycle bin and the asset roots); each save makes or updates a version of
  * one language; saving, publishing, moving, deleting and language changes raise the IContentEvents
  * and are logged as activities. Content is handed out as copies whose property collection mirrors
- * the typed model's properties, as the host's content proxies do.
+ * the typed model's properties, as the host's content proxies do. Pages can be converted to another
+ * page type (raising PagesConverted), and a draft can be made the common draft of its language.
  */
 using System.Globalization;
 using System.Reflection;
@@ -35,6 +36,8 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         public readonly Guid Guid = guid;
         public readonly string Master = master;
         public readonly List<IContent> Versions = [];
+        /// <summary>The WorkID an editor made the common draft, by language, until that language is published again; else the newest version that is not previously published.</summary>
+        public readonly Dictionary<string, int> CommonDrafts = [];
         public int ParentId = parentId;
     }
 
@@ -136,6 +139,7 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         {
             _nodes[node.Id] = node;
             node.Versions.RemoveAll(v => v.ContentLink.WorkID == link.WorkID);
+            if (status == VersionStatus.Published) node.CommonDrafts.Remove(language);
             foreach (var published in node.Versions.OfType<IVersionable>().Where(v => status == VersionStatus.Published
                 && v.Status == VersionStatus.Published && LanguageOf((IContent)v) == language))
             {
@@ -237,6 +241,48 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         }
 
         Raise(ContentSecuritySaved, new ContentSecurityEventArg(new ContentReference(node.Id), descriptor) { PreviousContentSecurityDescriptor = previous });
+    }
+
+    /// <summary>
+    /// Converts every version of the page, and with <paramref name="recursive"/> of its descendants
+    /// of the same type, to the page type (property values carried over by name), then raises PagesConverted.
+    /// </summary>
+    public void ConvertPages(ContentReference pageLink, PageType toPageType, bool recursive)
+    {
+        var (node, page) = Current(pageLink);
+        var converted = (recursive ? GetDescendents(pageLink) : []).Select(Current).Where(d => d.Content.ContentTypeID == page.ContentTypeID)
+            .Select(d => d.Node).Prepend(node).ToList();
+        lock (_nodes)
+        {
+            foreach (var item in converted)
+            {
+                for (var i = 0; i < item.Versions.Count; i++)
+                {
+                    var version = item.Versions[i];
+                    var target = (IContent)Activator.CreateInstance(toPageType.ModelType ?? typeof(PageData))!;
+                    foreach (var property in target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanWrite && p.GetIndexParameters().Length == 0))
+                    {
+                        if (version.GetType().GetProperty(property.Name) is { CanRead: true } from && property.PropertyType.IsAssignableFrom(from.PropertyType))
+                            property.SetValue(target, from.GetValue(version));
+                    }
+
+                    foreach (var data in version.Property) target.Property.Add(data);
+                    target.ContentTypeID = toPageType.ID;
+                    item.Versions[i] = Copy(target);
+                }
+            }
+        }
+
+        PageTypeConverter.OnPagesConverted(this, new ConvertedPageEventArgs(new ContentReference(node.Id), toPageType, recursive));
+    }
+
+    /// <summary>Makes the version the common draft of its language; answers the version that was the common draft before.</summary>
+    public ContentReference SetCommonDraft(ContentReference versionLink)
+    {
+        var (node, content) = Current(versionLink);
+        var former = LoadCommonDraft(versionLink, LanguageOf(content), (content as IVersionable)?.Variation)?.ContentLink ?? ContentReference.EmptyReference;
+        lock (_nodes) node.CommonDrafts[LanguageOf(content)] = content.ContentLink.WorkID;
+        return former;
     }
 
     /// <summary>Tells the import subscribers that an import brought in the given content (package GUID to saved GUID) and types.</summary>
@@ -468,8 +514,9 @@ public sealed class ContentStore : IContentRepository, IContentVersionRepository
         lock (_nodes)
         {
             if (!_nodes.TryGetValue(contentLink.ID, out var node)) return [];
-            var commonDrafts = node.Versions.Where(v => StatusOf(v) != VersionStatus.PreviouslyPublished)
-                .GroupBy(LanguageOf).Select(g => g.MaxBy(v => v.ContentLink.WorkID)!.ContentLink.WorkID).ToHashSet();
+            var commonDrafts = node.Versions.Where(v => StatusOf(v) != VersionStatus.PreviouslyPublished).GroupBy(LanguageOf)
+                .Select(g => g.Any(v => v.ContentLink.WorkID == node.CommonDrafts.GetValueOrDefault(g.Key)) ? node.CommonDrafts[g.Key] : g.MaxBy(v => v.ContentLink.WorkID)!.ContentLink.WorkID)
+                .ToHashSet();
             return node.Versions.OrderByDescending(v => v.ContentLink.WorkID).Select(v => new ContentVersion
             {
                 ContentLink = v.ContentLink, Name = v.Name, Status = StatusOf(v), LanguageBranch = LanguageOf(v),

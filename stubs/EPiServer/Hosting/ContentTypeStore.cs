@@ -127,7 +127,7 @@ namespace EPiServer.Hosting
             Add(contentType);
             _services.GetRequiredService<ISynchronizedObjectInstanceCache>().Remove(MasterCacheKey);
             _activities.Add(new ContentTypeSavedActivity { Name = contentType.Name, Action = (int)ContentTypeAction.Saved, Change = change });
-            await PublishAsync(new ContentTypeBatchSavedEvent([new ContentTypeSavedEvent(contentType, previous is null, change)]), cancellationToken);
+            await _services.PublishAsync(new ContentTypeBatchSavedEvent([new ContentTypeSavedEvent(contentType, previous is null, change)]), cancellationToken);
         }
 
         public async Task DeleteAsync(ContentType contentType, CancellationToken cancellationToken = default)
@@ -139,7 +139,7 @@ namespace EPiServer.Hosting
 
             _services.GetRequiredService<ISynchronizedObjectInstanceCache>().Remove(MasterCacheKey);
             _activities.Add(new ContentTypeActivity { Name = contentType.Name, Action = (int)ContentTypeAction.Deleted });
-            await PublishAsync(new ContentTypeDeletedEvent(), cancellationToken);
+            await _services.PublishAsync(new ContentTypeDeletedEvent(), cancellationToken);
         }
 
         /// <summary>A property definition for a value of the given CLR type; null for a type no property class holds.</summary>
@@ -186,14 +186,6 @@ namespace EPiServer.Hosting
         private ContentType? Find(Func<ContentType, bool> match)
         {
             lock (_types) return _types.FirstOrDefault(match);
-        }
-
-        private async Task PublishAsync<TEvent>(TEvent eventData, CancellationToken cancellationToken)
-        {
-            foreach (var subscriber in _services.GetServices<IEventSubscriber<TEvent>>())
-            {
-                await subscriber.HandleAsync(eventData, new EventContext(), cancellationToken);
-            }
         }
     }
 

@@ -1,9 +1,9 @@
 /*
  * Stands in for the host CMS: its smaller services. The object cache over a MemoryCache (with
  * master keys), blobs as files on disk with their metadata beside them, background contexts run
- * as a principal, the site's languages, and the site as the one application: its host and the
- * URLs of its content (pages by their route segments below the start page, media below the asset
- * roots) and their routes back.
+ * as a principal, the site's languages, content bound to external items, and the site as the one
+ * application: its host and the URLs of its content (pages by their route segments below the start
+ * page, media below the asset roots) and their routes back.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -17,6 +17,7 @@ using EPiServer.ContentSources;
 using EPiServer.Core;
 using EPiServer.Core.Html.StringParsing;
 using EPiServer.DataAbstraction;
+using EPiServer.Events;
 using EPiServer.Framework.Blobs;
 using EPiServer.Framework.Cache;
 using EPiServer.Framework.Modules;
@@ -30,6 +31,7 @@ using EPiServer.VisualBuilder.Compositions;
 using EPiServer.Web;
 using EPiServer.Web.Routing;
 using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Primitives;
 
 namespace EPiServer.Hosting;
@@ -201,15 +203,32 @@ public sealed class ContentAssets(ContentStore content) : ContentAssetHelper
             ? owner : null;
 }
 
-/// <summary>External content: the site has no content sources, so no content is bound to one.</summary>
+/// <summary>External content: content versions bound to items of an external content source by the items' identifiers; the site registers no source models.</summary>
 public sealed class ExternalContent : IContentBinder, IContentBindingLoader, IContentSourceRegistry
 {
+    private readonly ConcurrentDictionary<(ContentReference Owner, string ExternalIdentifier), ContentBinding> _bindings = new();
+
     public Task<IEnumerable<IContent>> BindAsync(IEnumerable<IContent> contents, CancellationToken cancellationToken) => Task.FromResult(contents);
 
+    /// <summary>Binds the content version to the external item of that identifier.</summary>
+    public void Bind(ContentReference owner, string externalIdentifier) => _bindings[(owner, externalIdentifier)] = new ContentBinding { Owner = owner };
+
     public Task<IEnumerable<ContentBinding>> ListAsync(IEnumerable<string> externalIdentifiers, CancellationToken cancellationToken)
-        => Task.FromResult(Enumerable.Empty<ContentBinding>());
+        => Task.FromResult<IEnumerable<ContentBinding>>(_bindings.Where(b => externalIdentifiers.Contains(b.Key.ExternalIdentifier)).Select(b => b.Value).ToList());
 
     public ContentSourceModel? GetModel(string? providerName) => null;
+}
+
+/// <summary>The host's typed events: each is handed to every registered IEventSubscriber of its type.</summary>
+public static class EventSubscribers
+{
+    public static async Task PublishAsync<TEvent>(this IServiceProvider services, TEvent eventData, CancellationToken cancellationToken = default)
+    {
+        foreach (var subscriber in services.GetServices<IEventSubscriber<TEvent>>())
+        {
+            await subscriber.HandleAsync(eventData, new EventContext(), cancellationToken);
+        }
+    }
 }
 
 /// <summary>The attributes of rich text that hold links: href and src.</summary>

@@ -113,8 +113,9 @@ public interface IActivityQueryService
     Task<IEnumerable<Activity>> ListActivitiesAsync(ActivityQuery query);
 }
 
-/// <summary>Keeps activities from being truncated from the log: none from ActivityId on.</summary>
+/// <summary>Keeps activities from being truncated from the log: none from ActivityId on, none created from ActivityDate on.</summary>
 public interface ITruncateRestriction
 {
     long? ActivityId { get; }
+    DateTime? ActivityDate { get; }
 }
