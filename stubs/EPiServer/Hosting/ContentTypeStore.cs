@@ -14,7 +14,6 @@ using EPiServer.DataAbstraction;
 using EPiServer.DataAbstraction.Activities;
 using EPiServer.DataAbstraction.Events;
 using EPiServer.DataAnnotations;
-using EPiServer.Events;
 using EPiServer.Framework.Cache;
 using EPiServer.SpecializedProperties;
 using EPiServer.Validation;
