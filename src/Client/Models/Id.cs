@@ -62,7 +62,7 @@ internal partial class Id
 
 	public static implicit operator Id(DateTime id)
 	{
-		return Create(id.ToString(CultureInfo.InvariantCulture));
+		return Create(id.ToString("O", CultureInfo.InvariantCulture));
 	}
 
 	public static implicit operator Id(string id)
