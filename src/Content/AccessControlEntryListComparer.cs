@@ -53,13 +53,13 @@ internal sealed class AccessControlEntryListComparer : IEqualityComparer<IEnumer
     }
 
     /// <summary>
-    /// Every entry is mixed into the hash in enumeration order; an empty list gives the hash of an
-    /// empty HashCode.
+    /// Every entry is mixed into the hash in the Name and EntityType order used by Equals; an
+    /// empty list gives the hash of an empty HashCode.
     /// </summary>
     public int GetHashCode([DisallowNull] IEnumerable<AccessControlEntry> list)
     {
         HashCode hash = new HashCode();
-        foreach (var entry in list)
+        foreach (var entry in list.OrderBy(x => x.Name).ThenBy(x => x.EntityType))
         {
             hash.Add(entry);
         }
