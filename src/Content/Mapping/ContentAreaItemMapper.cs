@@ -125,7 +125,7 @@ internal class ContentAreaItemMapper : PropertyMapper<PropertyContentAreaItem, I
         // An inline block's name comes from its render settings. If none is there, the content
         // type name is used when the metadata is built.
         var inlineBlockName = contentAreaItem.RenderSettings.TryGetValue("data-inlineblockname", out var renderedInlineBlockName)
-            ? renderedInlineBlockName
+            ? renderedInlineBlockName?.ToString()
             : string.Empty;
 
         // Check to see if this value is pointing to actual content
