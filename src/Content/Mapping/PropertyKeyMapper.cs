@@ -18,10 +18,11 @@ internal static class PropertyKeyMapper
 {
     /// <summary>
     /// The weak table is keyed by definition instance, so an entry goes away once its definition is
-    /// collected. The skipTypeSuffix flag is not part of the key, so the first call for a
-    /// definition decides the key that later calls receive, whichever flag they pass.
+    /// collected. Keys mapped with skipTypeSuffix set are kept in a separate table, so each flag
+    /// value gets its own cached key.
     /// </summary>
     private static readonly ConditionalWeakTable<PropertyDefinition, string> Cache = new();
+    private static readonly ConditionalWeakTable<PropertyDefinition, string> NoSuffixCache = new();
 
     public static string MapMetaDataPropertyKey(string metadataProperty)
     {
@@ -35,14 +36,15 @@ internal static class PropertyKeyMapper
 
     public static string MapToIndexingFormat(PropertyDefinition contentTypeProperty, bool skipTypeSuffix = false)
     {
-        if (Cache.TryGetValue(contentTypeProperty, out var mappedKey))
+        var cache = skipTypeSuffix ? NoSuffixCache : Cache;
+        if (cache.TryGetValue(contentTypeProperty, out var mappedKey))
         {
             return mappedKey;
         }
 
         var mapped = Map(contentTypeProperty, skipTypeSuffix);
 
-        Cache.AddOrUpdate(contentTypeProperty, mapped);
+        cache.AddOrUpdate(contentTypeProperty, mapped);
         return mapped;
     }
 
