@@ -545,7 +545,7 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
                     return ApplicationHostResolution.Empty;
                 }
 
-                var defaultApplication = (IRoutableApplication)await _applicationRepository.GetDefaultAsync();
+                var defaultApplication = await _applicationRepository.GetDefaultAsync() as IRoutableApplication;
                 var mediaHost = ResolveHostForMedia(defaultApplication, language);
                 // The default application is passed through an "as Application" cast, so the
                 // resolution may carry a host with a null application.
