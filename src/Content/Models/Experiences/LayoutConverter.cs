@@ -204,7 +204,7 @@ internal class LayoutConverter
                 // Underlying content type could not be resolved, inferring from composition schema instead
                 var contentTypeId = compositionNode.NodeType.ToLowerInvariant() switch
                 {
-                    "section" when compositionNode is SectionNode section => section.SectionData.ContentTypeID,
+                    "section" when compositionNode is SectionNode section => section.SectionData?.ContentTypeID,
                     "experience" => context.CurrentContent.ContentTypeID,
                     _ => null as int?
                 };
