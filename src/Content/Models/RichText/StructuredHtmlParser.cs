@@ -141,7 +141,10 @@ internal class StructuredHtmlParser
 					{
 						// Any other end tag ends the current parent, so later fragments return to
 						// the level above it.
-						stack.Pop();
+						if (stack.Count > 1)
+						{
+							stack.Pop();
+						}
 					}
 					break;
 			}
