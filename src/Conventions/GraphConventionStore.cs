@@ -61,6 +61,7 @@ internal sealed class GraphConventionStore
         Dictionary<Type, FieldConventions>? PerType,
         IReadOnlyList<GraphComponentDefinition>? Components,
         Dictionary<string, ConventionComponentMapping>? Lookup) _built;
+    private readonly object _buildLock = new();
 
     public GraphConventionStore(
         IContentTypeRepository contentTypeRepository,
@@ -91,12 +92,20 @@ internal sealed class GraphConventionStore
         Dictionary<Type, FieldConventions> PerType,
         IReadOnlyList<GraphComponentDefinition> Components,
         Dictionary<string, ConventionComponentMapping> Lookup) Conventions
-        => _built switch
+    {
+        get
         {
-            (null, null, null) =>
-                _built = BuildConventions(_graphCmsOptions.Value.EnableNullability, _contentTypeRepository),
-            _ => _built
-        };
+            lock (_buildLock)
+            {
+                return _built switch
+                {
+                    (null, null, null) =>
+                        _built = BuildConventions(_graphCmsOptions.Value.EnableNullability, _contentTypeRepository),
+                    _ => _built
+                };
+            }
+        }
+    }
 
     /// <summary>
     /// Returns true when clrType is, derives from or implements any excluded type; with Base
