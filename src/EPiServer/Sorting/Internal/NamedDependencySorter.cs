@@ -20,9 +20,8 @@ internal static class NamedDependencySorter
         var resolvedTypes = new List<T>();
 
         var resolvedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Built with the default comparer, so this membership check is case-sensitive, unlike
-        // resolvedNames.
-        var currentBatchNames = dependencyTypes.Select(x => x.Name).ToHashSet();
+        // Built ignoring case, so this membership check matches resolvedNames.
+        var currentBatchNames = dependencyTypes.Select(x => x.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // If things are partially loaded we need to tell the dependencies are loaded.
         if (!throwOnMissingTypes)
