@@ -116,14 +116,16 @@ namespace Dalnonix.Graph.Cms.Evaluations
                     return true;
                 }
 
-                // A found owner is not inspected further; the media then goes through the branch
-                // check on its own ancestors.
+                // A found owner takes the media's place in the branch check below, so the owner's
+                // own ID and ancestors decide.
                 if(!_contentLoader.TryGet(folder.ContentOwnerID, out IContent owner))
                 {
                     _logger.AbandonedAsset(content.Name,content.ContentGuid.ToString("N"));
                     // This is an orphan asset folder, do not index it
                     return false;
                 }
+
+                content = owner;
             }
 
             if (!HasContentIdConfigued())
