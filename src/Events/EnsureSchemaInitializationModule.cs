@@ -104,7 +104,7 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
             // Startup continues in both cases.
             if (Task.WaitAny([.. taskList]) == 1)
             {
-                _logger.LogContentTypeSyncTimeout(_fullSyncTimeoutInSeconds.Seconds);
+                _logger.LogContentTypeSyncTimeout((int)_fullSyncTimeoutInSeconds.TotalSeconds);
             }
 
             // Enable webhook
