@@ -197,9 +197,9 @@ internal sealed class EventIndexingInitialization : IInitializableModule
 
     private void UnRegisterEventHandlersForIndexing()
     {
-        // The draft-event condition is evaluated again from the current option value. It mirrors
-        // the check made during registration, so the same six handlers are removed.
-        if (_cmsGraphOptions.CurrentValue.ContentVersionSynchronizationMode is var syncMode && syncMode.IsSyncDraft())
+        // The six draft handlers are removed whenever registration created them, whatever the
+        // current option value is.
+        if (_checkedOutContentHandler != null)
         {
             _contentEvents.CheckedOutContent -= _checkedOutContentHandler;
             _contentEvents.RequestedApproval -= _requestedApprovalHandler;
@@ -258,14 +258,20 @@ internal sealed class EventIndexingInitialization : IInitializableModule
             changedContext = true;
         }
 
-        handler.Invoke(sender, eventArgs);
-
-        // The context is cleared only when this call created it. An outer context therefore
-        // survives nested event handling. For example, if PublishingContent runs with no context,
-        // one is created, the handler runs, and the context is reset to null.
-        if (changedContext)
+        try
         {
-            _contextAccessor.Context = null;
+            handler.Invoke(sender, eventArgs);
+        }
+        finally
+        {
+            // The context is cleared only when this call created it, even when the handler
+            // throws. An outer context therefore survives nested event handling. For example, if
+            // PublishingContent runs with no context, one is created, the handler runs, and the
+            // context is reset to null.
+            if (changedContext)
+            {
+                _contextAccessor.Context = null;
+            }
         }
     }
 }
