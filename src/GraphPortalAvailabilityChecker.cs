@@ -2,8 +2,8 @@
  * Decides whether the current editor may open the Graph portal. Requests are rejected when no
  * Graph instance id is configured or the identity was not authenticated with type "oid". Otherwise
  * the answer comes from a cache keyed by username or, on a miss, from a GET to the URL in the
- * user's instance_permissions claim, sent with the stored access token. Every outcome, true or
- * false, is cached with a 15 minute sliding expiry.
+ * user's instance_permissions claim, sent with the stored access token. A true outcome is cached
+ * with a 15 minute absolute expiry; a false outcome is not cached.
  */
 using System.Diagnostics;
 using System.Net;
@@ -88,9 +88,12 @@ internal sealed class GraphPortalAvailabilityChecker : IGraphPortalAvailabilityC
 
         var hasAccess = await CheckInstancePermissionsAsync(httpContext, graphInstanceId, cancellationToken);
 
-        // With sliding expiry the entry lives as long as it is read at least every 15 minutes;
-        // false results from failed requests are stored too.
-        _cache.Insert(cacheKey, hasAccess, new CacheEvictionPolicy(TimeSpan.FromMinutes(15), CacheTimeoutType.Sliding));
+        // With absolute expiry the entry lives at most 15 minutes; false results, including those
+        // from failed requests, are not stored.
+        if (hasAccess)
+        {
+            _cache.Insert(cacheKey, hasAccess, new CacheEvictionPolicy(TimeSpan.FromMinutes(15), CacheTimeoutType.Absolute));
+        }
 
         return hasAccess;
     }

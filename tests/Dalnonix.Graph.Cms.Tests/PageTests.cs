@@ -46,6 +46,10 @@ public class PageTests(PageTests.PageSite site) : IClassFixture<PageTests.PageSi
         Assert.Contains($"<iframe id=\"portal\" title=\"Graph Portal\" src=\"{Gateway}portal/instance-1\"", page);
         var editor = await site.SignInAsync("editor", "CmsEditors");
         Assert.Equal(HttpStatusCode.NotFound, (await editor.GetAsync(Module + "GraphPortal/Index")).StatusCode);
+        // A permission check that failed is asked again on the next visit, not remembered.
+        var failed = await site.SignInAsync("retry-user", "CmsEditors&instancePermissions=" + Uri.EscapeDataString(Gateway + "api/portal/unavailable"));
+        Assert.Equal(HttpStatusCode.NotFound, (await failed.GetAsync(Module + "GraphPortal/Index")).StatusCode);
+        Assert.Contains("<iframe id=\"portal\"", await (await PortalUserAsync("retry-user")).GetStringAsync(Module + "GraphPortal/Index"));
     }
 
     [Fact]

@@ -19,7 +19,8 @@ public interface ISynchronizedObjectInstanceCache
 public enum CacheTimeoutType
 {
     Undefined,
-    Sliding
+    Sliding,
+    Absolute
 }
 
 /// <summary>How concurrent readers of a missing key behave: Wait lets one reader load the value while the others wait for it.</summary>
