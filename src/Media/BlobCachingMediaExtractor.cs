@@ -130,7 +130,7 @@ internal sealed partial class BlobCachingMediaExtractor
         }
         else
         {
-            LogExtractionError(_logger, contentMedia.ContentLink, errorMessage: extraction.Error?.Message);
+            LogExtractionError(_logger, contentMedia.ContentLink, errorMessage: extraction?.Error?.Message);
         }
     }
 
@@ -202,16 +202,13 @@ internal sealed partial class BlobCachingMediaExtractor
     {
         if (extractionLock is not null)
         {
-            // Releasing first means a count of 1 afterwards shows that no other caller currently
-            // holds the semaphore.
-            extractionLock.Semaphore.Release();
+            // Cleanup: the entry is removed while the semaphore is still held, and only if it is
+            // this instance; callers already queued on it see it is stale and acquire again.
+            ExtractionSemaphores.TryRemove(new KeyValuePair<string, SemaphoreSlim>(extractionLock.ContentKey, extractionLock.Semaphore));
 
-            // Cleanup: remove semaphore if no one else is waiting
-            if (extractionLock.Semaphore.CurrentCount == 1 && ExtractionSemaphores.TryRemove(extractionLock.ContentKey, out var sem))
-            {
-                // The next acquire for this key builds a fresh semaphore through GetOrAdd.
-                sem.Dispose();
-            }
+            // The next acquire for this key builds a fresh semaphore through GetOrAdd; this one is
+            // not disposed because callers that took it from the map may still wait on it.
+            extractionLock.Semaphore.Release();
         }
     }
 
@@ -222,11 +219,21 @@ internal sealed partial class BlobCachingMediaExtractor
         var contentKey = GetContentKey(contentMedia);
         // The first caller for a key creates a one-slot semaphore; concurrent callers for the same
         // key get that same instance and queue on WaitAsync.
-        var semaphore = ExtractionSemaphores.GetOrAdd(contentKey, _ => new SemaphoreSlim(1, 1));
+        while (true)
+        {
+            var semaphore = ExtractionSemaphores.GetOrAdd(contentKey, _ => new SemaphoreSlim(1, 1));
 
-        await semaphore.WaitAsync(cancellationToken);
+            await semaphore.WaitAsync(cancellationToken);
 
-        return new ExtractionLock(contentKey, semaphore);
+            // Proceed only on the instance still in the map; a removed one is released and the
+            // acquire starts again.
+            if (ExtractionSemaphores.TryGetValue(contentKey, out var current) && ReferenceEquals(current, semaphore))
+            {
+                return new ExtractionLock(contentKey, semaphore);
+            }
+
+            semaphore.Release();
+        }
     }
 
     private static string GetContentKey(IContentMedia contentMedia)
