@@ -40,7 +40,7 @@ internal sealed class CGProxyController : Controller
         var requestHeaders = GetAuthRequestHeaders.GetCustomRequestHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles);
         try
         {
-            var result = await client.QueryAsync(Request.Body, requestHeaders, cancellationToken);
+            await using var result = await client.QueryAsync(Request.Body, requestHeaders, cancellationToken);
 
             Response.ContentType = "application/json";
             // The reply stream is copied as-is, without parsing or buffering the whole body.
