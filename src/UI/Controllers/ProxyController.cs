@@ -42,7 +42,7 @@ internal sealed class ProxyController : Controller
 
         try
         {
-            await using var resp = await _client.QueryAsync(Request.Body, headers, cancellationToken) as Stream;
+            await using var resp = await _client.QueryAsync(Request.Body, headers, cancellationToken);
             Response.ContentType = "application/json";
             await resp.CopyToAsync(HttpContext.Response.Body, cancellationToken);
         }
