@@ -23,10 +23,7 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
     private EventIndexer? _eventIndexer;
     private IContentTypeModelScannerEvents? _modelSyncEvents;
     private ILogger<EnsureSchemaInitializationModule> _logger = null!;
-    /// <summary>
-    /// This is a TimeSpan of 60 seconds, not a number of seconds.
-    /// </summary>
-    private readonly TimeSpan _fullSyncTimeoutInSeconds = TimeSpan.FromSeconds(60);
+    private readonly TimeSpan _fullSyncTimeout = TimeSpan.FromSeconds(60);
 
     public void Initialize(InitializationEngine context)
     {
@@ -71,10 +68,10 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
             {
                 // WaitAny returns 1 when the delay finishes first; the indexing task is not
                 // cancelled and keeps running after the timeout is logged.
-                var resultIndex = Task.WaitAny(waitingTask, Task.Delay(_fullSyncTimeoutInSeconds));
+                var resultIndex = Task.WaitAny(waitingTask, Task.Delay(_fullSyncTimeout));
                 if (resultIndex == 1)
                 {
-                    _logger.LogContentTypeSyncTimeout((int)_fullSyncTimeoutInSeconds.TotalSeconds);
+                    _logger.LogContentTypeSyncTimeout((int)_fullSyncTimeout.TotalSeconds);
                 }
 
                 _eventIndexer.SetWaitForModelSync(false);

@@ -31,7 +31,7 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
     /// Upper bound on how long the InitComplete handler blocks startup while waiting for the full
     /// content-type index.
     /// </summary>
-    private readonly TimeSpan _fullSyncTimeoutInSeconds = TimeSpan.FromSeconds(60);
+    private readonly TimeSpan _fullSyncTimeout = TimeSpan.FromSeconds(60);
 
     private EventIndexer _eventIndexer;
     private IContentTypeModelScannerEvents _modelSyncEvents;
@@ -89,14 +89,14 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
         context.InitComplete += (sender, args) =>
         {
             // Wait for full sync of "Item" content types/properties
-            // When schema sync still not completed after _fullSyncTimeoutInSeconds, ignore the task and allow to proceed.
+            // When schema sync still not completed after _fullSyncTimeout, ignore the task and allow to proceed.
             // It is ok to ignore it, as since sync will take longer it may not even make it.
 
 
             var taskList = new List<Task>
                     {
                         waitingTask,
-                        Task.Delay(_fullSyncTimeoutInSeconds),
+                        Task.Delay(_fullSyncTimeout),
                     };
 
             // WaitAny returns the index of the first task to finish: 0 means the full index ended,
@@ -104,7 +104,7 @@ internal class EnsureSchemaInitializationModule : IInitializableModule
             // Startup continues in both cases.
             if (Task.WaitAny([.. taskList]) == 1)
             {
-                _logger.LogContentTypeSyncTimeout((int)_fullSyncTimeoutInSeconds.TotalSeconds);
+                _logger.LogContentTypeSyncTimeout((int)_fullSyncTimeout.TotalSeconds);
             }
 
             // Enable webhook

@@ -518,7 +518,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         {
             // Reuses the ambient synchronization context or stores a new event-indexing one, so
             // calls later in this task find a context.
-            var context = _contextAccessor.Context ??= new EventIndexingGraphSynchronizationContext();
+            _contextAccessor.Context ??= new EventIndexingGraphSynchronizationContext();
             try
             {
                 // Only new types and minor or major changes are synced; events with any other
@@ -870,14 +870,14 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         SyncCommonDraftIfNeeded(statusTransition, useQueue, e.Content, taskResponses);
 
         // True only when PublishingContent stored a true flag for these args.
-        bool hasValue = e.Items[HasUrlSegmentChangedKey] is bool b && b;
+        bool hasUrlSegmentChanged = e.Items[HasUrlSegmentChangedKey] is bool b && b;
 
         // default to only re-index referencing content for content pointing at this content
         var typeOfProperty = ReferencingPropertyTypes.Content;
 
         // A new route segment affects descendants, so they are re-indexed and referencing content
         // widens to all property types.
-        if (hasValue)
+        if (hasUrlSegmentChanged)
         {
             SyncDescendants(e.Content, taskResponses);
             // Reindex any content linking to this content
@@ -1041,7 +1041,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
     {
         // Resolves descendants to versions in batches of 100 references; the chain is lazy, so
         // versions are resolved only when the indexer enumerates it.
-        var descendents = _referenceResolver.Descendants(content.ContentLink).Chunk(100)
+        var descendents = _referenceResolver.Descendants(content.ContentLink).Chunk(ParallelReferenceProducer.ListingChunkSize)
             .SelectMany(_referenceResolver.Versions);
 
         if (_cmsGraphOptions.CurrentValue.IndexReferencingContent)
@@ -1141,10 +1141,10 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
             var latestContent = e.Content;
             // Looks up the new common draft by the reference without a version, using the language
             // and variation of e.Content.
-            var publishedVersion = _contentVersionRepository.LoadCommonDraft(e.ContentLink.ToReferenceWithoutVersion(), latestContent.Language(), latestContent.Variation());
-            if (publishedVersion is not null)
+            var commonDraft = _contentVersionRepository.LoadCommonDraft(e.ContentLink.ToReferenceWithoutVersion(), latestContent.Language(), latestContent.Variation());
+            if (commonDraft is not null)
             {
-                await IndexContentItemAsync(publishedVersion.ContentLink, true);
+                await IndexContentItemAsync(commonDraft.ContentLink, true);
             }
         }
     }
@@ -1152,7 +1152,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
     private async Task DeleteInIsolatedContext(DeletedContentVersion deleteModel)
     {
         // In isolated context for multi-threading issue
-        using (var context = _taskRunner.CreateIsolatedContext())
+        using (_taskRunner.CreateIsolatedContext())
         {
             await _contentIndexer.DeleteAsync([deleteModel]);
         }
@@ -1258,7 +1258,7 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
     {
         _taskRunner.RunAsync(async () =>
         {
-            var context = _contextAccessor.Context ??= new EventIndexingGraphSynchronizationContext();
+            _contextAccessor.Context ??= new EventIndexingGraphSynchronizationContext();
             try
             {
                 // Queues the owners first, in the current context.
@@ -1279,20 +1279,20 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
                         .Where(c => !contentVersions.Contains(c))
                         .ToArray();
 
-                    List<Task> contentToIndex = [];
+                    List<Task> indexingTasks = [];
 
                     // This ensures that we always index the published version first, so that a stale eventual consistency node has the
                     // published version available if we index synchronously
                     if (contentsToIndex.Length > 0)
                     {
-                        contentToIndex.Add(IndexContentItemsAsync(contentsToIndex, true, true));
+                        indexingTasks.Add(IndexContentItemsAsync(contentsToIndex, true, true));
                     }
 
                     // Queues referrers of every property type up to the configured level.
-                    SyncReferencingContent(publishedVersion, true, ReferencingPropertyTypes.All, contentToIndex);
+                    SyncReferencingContent(publishedVersion, true, ReferencingPropertyTypes.All, indexingTasks);
 
                     // Waits per owner, so owners are expanded one after another.
-                    await Task.WhenAll(contentToIndex);
+                    await Task.WhenAll(indexingTasks);
                 }
             }
             catch (Exception ex)
@@ -1491,11 +1491,11 @@ internal class EventIndexer : IEventSubscriber<ContentTypeDeletedEvent>
         // re-indexed.
         foreach (var child in _referenceResolver.Descendants(contentLink))
         {
-            var versions = _referenceResolver.Versions(child).FirstOrDefault();
+            var versionReference = _referenceResolver.Versions(child).FirstOrDefault();
             // An empty version list gives a null reference here, and such a descendant goes to the
             // re-index list.
-            if (versions.ContentReference != null
-                && _contentLoader.TryGet<IContent>(versions.ContentReference, out var current)
+            if (versionReference.ContentReference != null
+                && _contentLoader.TryGet<IContent>(versionReference.ContentReference, out var current)
                 && !_indexingEvaluator.ShouldIndex(current))
             {
                 toDelete.Add(new DeletedContent(current.ContentGuid));

@@ -24,8 +24,7 @@ internal class DeltaSynchronizationActivityTruncateRestriction : ITruncateRestri
     {
         get
         {
-            var job = _deltaSynchronizationJobStore.LoadState();
-            return job.LastProcessedActivityId;
+            return _deltaSynchronizationJobStore.LoadState().LastProcessedActivityId;
         }
     }
 

@@ -523,8 +523,8 @@ namespace Dalnonix.Graph.Cms.Job
                                 // when CanSync refused it. The key is guid plus work id, for
                                 // example "<guid>_57" for version 57.
                                 var key = $"{contentActivity.ContentGuid}_{contentActivity.ContentLink.WorkID}";
-                                prevActivities.TryGetValue(key, out var dummy);
-                                var obsoletedVersionStatus = GetObsoletedVersionStatus(contentActivity, dummy as ContentActivity);
+                                prevActivities.TryGetValue(key, out var previousActivity);
+                                var obsoletedVersionStatus = GetObsoletedVersionStatus(contentActivity, previousActivity as ContentActivity);
 
                                 // A non-null status means that status's entry for this version is
                                 // now stale. It is queued as a version deletion, with the status
@@ -596,8 +596,8 @@ namespace Dalnonix.Graph.Cms.Job
             // delete list. ToList makes the removals during the loop possible.
             foreach (var kv in indexingList.ToList())
             {
-                var evaluatationContent =  _contentReferenceResolver.Versions(kv.Key).FirstOrDefault();
-                if (evaluatationContent.ContentReference is not null && _contentLoader.TryGet(evaluatationContent.ContentReference, out IContent content) && !_indexingEvaluator.ShouldIndex(content))
+                var versionReference = _contentReferenceResolver.Versions(kv.Key).FirstOrDefault();
+                if (versionReference.ContentReference is not null && _contentLoader.TryGet(versionReference.ContentReference, out IContent content) && !_indexingEvaluator.ShouldIndex(content))
                 {
                     indexingList.Remove(kv.Key);
                     // A guid-only delete is added only once. The new entry keeps the activity id
@@ -771,13 +771,13 @@ namespace Dalnonix.Graph.Cms.Job
                 // Approved gives CheckedOut after PublishedScheduled and Rejected in every other
                 // case, including when there is no previous activity.
                 case ContentActionType.Approved:
-                    var prevActionApproved = previousActivity is ContentActivity prevActivityApproved ? prevActivityApproved.ActionType : (ContentActionType?)null;
+                    var prevActionApproved = previousActivity?.ActionType;
                     return prevActionApproved is ContentActionType.PublishedScheduled ? VersionStatus.CheckedOut : VersionStatus.Rejected;
                 // Rejected gives CheckedOut after PublishedScheduled, Rejected after
                 // ScheduledPublished and CheckedIn after Published. Any other predecessor, or
                 // none, falls through to null.
                 case ContentActionType.Rejected:
-                    var prevActionRejected = previousActivity is ContentActivity prevActivityRejected ? prevActivityRejected.ActionType : (ContentActionType?)null;
+                    var prevActionRejected = previousActivity?.ActionType;
                     switch (prevActionRejected)
                     {
                         case ContentActionType.PublishedScheduled:

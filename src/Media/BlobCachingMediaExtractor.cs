@@ -194,11 +194,11 @@ internal sealed partial class BlobCachingMediaExtractor
         }
         finally
         {
-            ReleaseExtractionLockAsync(extractionLock);
+            ReleaseExtractionLock(extractionLock);
         }
     }
 
-    private static void ReleaseExtractionLockAsync(ExtractionLock? extractionLock)
+    private static void ReleaseExtractionLock(ExtractionLock? extractionLock)
     {
         if (extractionLock is not null)
         {

@@ -281,7 +281,7 @@ internal sealed partial class BlobMetadataMediaInfoSource(
 
         // Text that TryEncode cannot fit within the 4096 limit goes to the sidecar state instead
         // of the metadata.
-        if (MediaTextEncoding.TryEncode(extract.Text, 4096, out var encoded))
+        if (MediaTextEncoding.TryEncode(extract.Text, MediaBlobMetadata.InlineTextCap, out var encoded))
         {
             updates["optigraph_t"] = "i";
             updates["optigraph_x"] = encoded;

@@ -330,8 +330,7 @@ internal abstract class GraphIndexingJobSynchronizationContext : GraphSynchroniz
     /// </summary>
     private IEnumerable<ContentSynchronizationBatch> GetStepBatches()
     {
-        IEnumerable<ContentSynchronizationBatch>? contentBatches = ContentSynchronizationStep?.Batches;
-        IEnumerable<ContentSynchronizationBatch> stepBatches = contentBatches ?? Enumerable.Empty<ContentSynchronizationBatch>();
+        IEnumerable<ContentSynchronizationBatch> stepBatches = ContentSynchronizationStep?.Batches ?? Enumerable.Empty<ContentSynchronizationBatch>();
         IEnumerable<ContentSynchronizationBatch>? deletionBatches = ContentDeletionStep?.Batches;
 
         return stepBatches.Concat(deletionBatches ?? Enumerable.Empty<ContentSynchronizationBatch>());

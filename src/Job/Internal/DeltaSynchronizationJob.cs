@@ -49,21 +49,21 @@ internal sealed class DeltaSynchronizationJob : ContentIndexingJobBase
     {
         // The full synchronization job must be registered; without it the run throws instead of
         // syncing.
-        var startedJob = GetJob(ContentIndexingJob.JobId) ?? throw new InvalidOperationException("Could not load 'Dalnonix Graph Full Synchronization' job.");
+        var fullSyncJob = GetJob(ContentIndexingJob.JobId) ?? throw new InvalidOperationException("Could not load 'Dalnonix Graph Full Synchronization' job.");
         var (since, endOn) = _deltaStore.LoadState();
 
         // A zero value, no stored end time and a full job that has never run together mean no
         // synchronization has ever completed.
-        if (since == 0 && endOn == DateTime.MinValue && startedJob.LastExecution == DateTime.MinValue)
+        if (since == 0 && endOn == DateTime.MinValue && fullSyncJob.LastExecution == DateTime.MinValue)
         {
-            if (ShouldForceFullSyncBootstrap(startedJob.IsRunning, startedJob.NextExecution, _options.Value.IndexingEnabled))
+            if (ShouldForceFullSyncBootstrap(fullSyncJob.IsRunning, fullSyncJob.NextExecution, _options.Value.IndexingEnabled))
             {
                 // Nobody started 'Dalnonix Graph Full Synchronization' job.
                 // Ensure it gets auto started on the next CMS app start.
-                startedJob.NextExecution = DateTime.Now.AddHours(-1);
+                fullSyncJob.NextExecution = DateTime.Now.AddHours(-1);
                 // The change is persisted so the full job's overdue next execution survives until
                 // the scheduler picks it up.
-                _scheduledJobRepository.Save(startedJob);
+                _scheduledJobRepository.Save(fullSyncJob);
             }
 
             // Delta synchronization is disabled until we get at least one successful full synchronization.
@@ -76,7 +76,7 @@ internal sealed class DeltaSynchronizationJob : ContentIndexingJobBase
         // With no stored end time, the window begins at the full job's last execution.
         if (endOn == DateTime.MinValue)
         {
-            endOn = startedJob.LastExecution;
+            endOn = fullSyncJob.LastExecution;
         }
 
         var now = DateTime.UtcNow;

@@ -100,10 +100,10 @@ internal sealed class ContentTypeSynchronizationStep : GraphSynchronizationStep
             // Warnings are grouped by message with the message first. For example, entries (A,
             // "m") and (B, "m") give "<li>m: A, B</li>". Each type shows its DisplayName, or its
             // Name when DisplayName is null.
-            foreach (var skippedContentTypePairs in Warnings?.GroupBy(w => w.Item2) ?? [])
+            foreach (var warningContentTypePairs in Warnings?.GroupBy(w => w.Item2) ?? [])
             {
-                summaryBuilder.Append("<li>").Append(skippedContentTypePairs.Key).Append(": ");
-                summaryBuilder.AppendJoin(", ", skippedContentTypePairs.Select(x => x.Item1.DisplayName ?? x.Item1.Name));
+                summaryBuilder.Append("<li>").Append(warningContentTypePairs.Key).Append(": ");
+                summaryBuilder.AppendJoin(", ", warningContentTypePairs.Select(x => x.Item1.DisplayName ?? x.Item1.Name));
                 summaryBuilder.Append("</li>");
             }
 
