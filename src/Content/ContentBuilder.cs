@@ -174,8 +174,7 @@ public sealed class ContentBuilder
 
         // The component schema is the first one the repository returns for the property's RawType;
         // if none is found, the call throws instead of returning null.
-        var schema = _contentSchemaRepository.List(ContentSchemaFilter.Create([propertySchema.RawType])).FirstOrDefault();
-        return schema ?? throw new InvalidOperationException($"Unable to resolve component schema for property '{propertyName}'. Ensure the component schema is defined and associated with the property in the content schemas.");
+        return _contentSchemaRepository.List(ContentSchemaFilter.Create([propertySchema.RawType])).FirstOrDefault() ?? throw new InvalidOperationException($"Unable to resolve component schema for property '{propertyName}'. Ensure the component schema is defined and associated with the property in the content schemas.");
     }
 
     /// <summary>

@@ -140,7 +140,7 @@ internal class ContentMapper
     /// </summary>
     private static int GetSortOrder(ContentMappingContext mappingContext)
     {
-        return ((IContentData)mappingContext.Content)
+        return mappingContext.Content
             .Property.Get("PagePeerOrder")?.Value is int peerOrder
                 ? peerOrder
                 : 10000;

@@ -142,7 +142,7 @@ internal class DefaultValueMapper
     /// </summary>
     public object GetDefaultValue(EPiServer.Core.PropertyDataType dataType)
     {
-        var result = dataType switch
+        return dataType switch
         {
             EPiServer.Core.PropertyDataType.String or EPiServer.Core.PropertyDataType.LongString => string.Empty,
             EPiServer.Core.PropertyDataType.Number => 0,
@@ -154,7 +154,5 @@ internal class DefaultValueMapper
             EPiServer.Core.PropertyDataType.Json => string.Empty,
             _ => new object()
         };
-
-        return result;
     }
 }

@@ -28,12 +28,12 @@ internal class GraphUrlResolver
     {
         // Loads the master-language version; when no item is found, the returned task holds a null
         // Uri.
-        if (!_contentLoader.TryGet<IContent>(entityId, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out var request))
+        if (!_contentLoader.TryGet<IContent>(entityId, new LoaderOptions { LanguageLoaderOption.MasterLanguage() }, out var content))
         {
             return new ValueTask<Uri>(default(Uri)!);
         }
 
-        return ResolveAsync(request);
+        return ResolveAsync(content);
     }
 
     public ValueTask<Uri> ResolveAsync(IContent content)

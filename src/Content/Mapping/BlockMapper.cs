@@ -50,9 +50,7 @@ internal class BlockMapper: PropertyMapper<PropertyBlock, IndexedComponent>, ISy
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     var blockPropertyMapper = mappingContext.PropertyValueMapper.Resolve(blockPropertyDefinition);
-                    var blockManagedKey = PropertyKeyMapper.MapToIndexingFormat(blockPropertyDefinition, false);
-                    var blockProperties = block.Properties;
-                    var key = blockManagedKey;
+                    var key = PropertyKeyMapper.MapToIndexingFormat(blockPropertyDefinition, false);
 
                     // Key grows as a dotted path; for example, parent key Main with property Title
                     // gives Main.Title. CurrentProperty switches to the nested definition so the
@@ -62,7 +60,7 @@ internal class BlockMapper: PropertyMapper<PropertyBlock, IndexedComponent>, ISy
                         Key =  $"{mappingContext.Key}.{blockPropertyData.Name}",
                         CurrentProperty = blockPropertyDefinition,
                     }, cancellationToken);
-                    blockProperties.Add(key, model);
+                    block.Properties.Add(key, model);
                 }
 
                 await _conventionComputedFieldMapper.MapComputedFieldsAsync(contentData, contentType, mappingContext.CurrentContent, mappingContext.Language, block.Properties, cancellationToken);

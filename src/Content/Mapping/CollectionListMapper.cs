@@ -89,7 +89,7 @@ internal class CollectionListMapper : PropertyMapper<PropertyCollection, IList>,
 
             // The list stays null when every element mapped to null, for example when all
             // referenced items were expired, and an empty untyped list is returned instead.
-            return resultsList ?? (IList)new List<object?>();
+            return resultsList ?? new List<object?>();
         }
 
         // Reached for a null value, a non-list value or a list with zero items.

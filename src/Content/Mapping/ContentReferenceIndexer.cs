@@ -74,7 +74,7 @@ internal class ContentReferenceIndexer(
             // If no type is found for ContentTypeID, or the "_id" value is absent, the result
             // keeps only Key and Url.
             if (contentType?.Source == "graph"
-                && ((IContentData)content).Property.TryGetPropertyValue<string>("_id", out string gphRef))
+                && content.Property.TryGetPropertyValue<string>("_id", out string gphRef))
             {
                 graphReference.GraphReference = gphRef;
                 // The type name comes from the property being mapped, not from the loaded content.

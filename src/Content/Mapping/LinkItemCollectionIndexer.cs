@@ -16,11 +16,11 @@ namespace Dalnonix.Graph.Cms.Content.Mapping;
 
 class LinkItemCollectionIndexer : PropertyMapper<PropertyLinkCollection, IEnumerable<IndexedComponent>?>, ISystemPropertyMapper
 {
-    private readonly LinkItemMapper _linkItemIndexer;
+    private readonly LinkItemMapper _linkItemMapper;
 
-    public LinkItemCollectionIndexer(LinkItemMapper linkItemIndexer)
+    public LinkItemCollectionIndexer(LinkItemMapper linkItemMapper)
     {
-        _linkItemIndexer = linkItemIndexer;
+        _linkItemMapper = linkItemMapper;
     }
 
     public override async Task<IEnumerable<IndexedComponent>?> MapToModelAsync(PropertyLinkCollection property, PropertyMappingContext mappingContext, CancellationToken cancellationToken)
@@ -34,7 +34,7 @@ class LinkItemCollectionIndexer : PropertyMapper<PropertyLinkCollection, IEnumer
                 // Each item gets its own key with an index suffix; for example, key "links"
                 // becomes "links[0]", "links[1]". The with expression copies the context, so the
                 // caller's key is left unchanged.
-                var indexedItem = await _linkItemIndexer.MapAsync(items[i], mappingContext with { Key = $"{mappingContext.Key}[{i}]" }, cancellationToken);
+                var indexedItem = await _linkItemMapper.MapAsync(items[i], mappingContext with { Key = $"{mappingContext.Key}[{i}]" }, cancellationToken);
 
                 // Items that convert to null are skipped, so the key indexes can have gaps
                 // compared with the output positions.

@@ -24,12 +24,12 @@ internal class PageTypeMapper : PropertyMapper<PropertyPageType, string>, ISyste
         CancellationToken cancellationToken
     )
     {
-        if (propertyData.Value is int propertyTypeId)
+        if (propertyData.Value is int pageTypeId)
         {
-            var propertyType = _contentTypeRepository.Get(propertyTypeId);
+            var pageType = _contentTypeRepository.Get(pageTypeId);
             // An ID the repository does not know gives a null name, just as a value that is not an
             // int does.
-            return Task.FromResult(propertyType?.Name)!;
+            return Task.FromResult(pageType?.Name)!;
         }
 
         return Task.FromResult<string>(null!);

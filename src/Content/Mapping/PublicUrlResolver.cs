@@ -98,22 +98,22 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
         public virtual async ValueTask<Content.Models.IndexedContentUrl> ResolveAsync(string url, string? language, CancellationToken cancellationToken)
         {
 
-            if (_permanentUrlMapper.TryMapToExternal(url, out MappedInternalPermanentLink insteadOfLink))
+            if (_permanentUrlMapper.TryMapToExternal(url, out MappedInternalPermanentLink mappedLink))
             {
                // The mapper matched the string but gave no content link, so the mapped URL itself
                // is treated as an internal link.
-               if (ContentReference.IsNullOrEmpty(insteadOfLink.ContentLink))
+               if (ContentReference.IsNullOrEmpty(mappedLink.ContentLink))
                 {
                     return new Content.Models.IndexedContentUrl()
                     {
-                        Default = insteadOfLink.ExternalUrl,
+                        Default = mappedLink.ExternalUrl,
                         Type = Content.Models.IndexedLinkType.Internal
                     };
                 }
 
                 // The language stored on the mapped link wins, and the caller's language is used
                 // only when that one is null.
-                return await ResolveInternalAsync(insteadOfLink.ContentLink, insteadOfLink.Language ?? language, insteadOfLink.ContentGuid, insteadOfLink.ExternalUrl, cancellationToken);
+                return await ResolveInternalAsync(mappedLink.ContentLink, mappedLink.Language ?? language, mappedLink.ContentGuid, mappedLink.ExternalUrl, cancellationToken);
             }
 
             return new Content.Models.IndexedContentUrl()
@@ -460,8 +460,7 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
             {
                 // Only External URLs keep their scheme and host; every other type is reduced to
                 // its relative form.
-                var absolutePermanentLinkUrl = publicUrls.Type == Content.Models.IndexedLinkType.External ? urlResult.ToString() : urlResult.ToRelative();
-                publicUrls.DefaultUrl = absolutePermanentLinkUrl;
+                publicUrls.DefaultUrl = publicUrls.Type == Content.Models.IndexedLinkType.External ? urlResult.ToString() : urlResult.ToRelative();
             }
 
             // The hierarchical URL is always the relative path resolved first, even when the

@@ -111,12 +111,12 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
             {
                 if (fragment is UrlFragment url)
                 {
-                    var ciu = await _publicUrlResolver.ResolveAsync(url.Url, mappingContext);
-                    var urlBuilder = new UrlBuilder(ciu.Default);
+                    var indexedUrl = await _publicUrlResolver.ResolveAsync(url.Url, mappingContext);
+                    var urlBuilder = new UrlBuilder(indexedUrl.Default);
 
                     // Absolute URLs are kept unchanged, as are relative URLs whose resolution
                     // lacks a host or an application.
-                    if (!urlBuilder.Uri.IsAbsoluteUri && ciu.Host is not null && ciu.Application is not null)
+                    if (!urlBuilder.Uri.IsAbsoluteUri && indexedUrl.Host is not null && indexedUrl.Application is not null)
                     {
                         // A relative link stays relative when its target application has the same
                         // name as the content's application. When the content's application is
@@ -125,13 +125,13 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
                         // secure connection, gets https plus B's host and port in front of the
                         // relative path.
                         if (contentApplication is null ||
-                            !contentApplication.Equals(ciu.Application, ApplicationComparer.NameOnly))
+                            !contentApplication.Equals(indexedUrl.Application, ApplicationComparer.NameOnly))
                         {
-                            urlBuilder.Host = ciu.Host.Url?.Host;
-                            urlBuilder.Scheme = ciu.Host.UseSecureConnection ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
+                            urlBuilder.Host = indexedUrl.Host.Url?.Host;
+                            urlBuilder.Scheme = indexedUrl.Host.UseSecureConnection ? Uri.UriSchemeHttps : Uri.UriSchemeHttp;
                             // When the host has no Url, the host becomes null and the port is set
                             // to -1.
-                            urlBuilder.Port = ciu.Host.Url?.Port ?? -1;
+                            urlBuilder.Port = indexedUrl.Host.Url?.Port ?? -1;
                         }
                     }
 

@@ -176,8 +176,7 @@ internal class XhtmlStringMapper : PropertyMapper<PropertyXhtmlString, IRichText
 
                 // These values are used as keys exactly as found, without the HTML decoding
                 // applied to fragment keys.
-                var key = linkValue;
-                resolvedUrls[key] = await _publicUrlResolver.ResolveAsync(linkValue, language, cancellationToken);
+                resolvedUrls[linkValue] = await _publicUrlResolver.ResolveAsync(linkValue, language, cancellationToken);
             }
         }
 

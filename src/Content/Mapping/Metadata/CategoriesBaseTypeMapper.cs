@@ -61,9 +61,8 @@ internal class CategoriesBaseTypeMapper : IContentBaseTypeMapper
 
     private string ResolveName(int id)
     {
-        Category category = _categoryRepository.Get(id);
         // An id for which the repository returns no category yields a null name in the sequence
         // instead of being dropped.
-        return category?.Name;
+        return _categoryRepository.Get(id)?.Name;
     }
 }

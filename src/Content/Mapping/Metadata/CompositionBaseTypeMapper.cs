@@ -60,12 +60,10 @@ namespace Dalnonix.Graph.Cms.Content.Mapping.Metadata
                 // passed in, because the composition is not tied to one property.
                 PropertyMappingContext propertyMappingContext =
                     new (mappingContext.Content.Key(), mappingContext.FallbackForLanguage ?? mappingContext.Content.Language(), new PropertyDefinition(), mappingContext.Content, new Stack<ContentReference>(), _propertyValueMapper);
-                IndexedContentProperties indexedContentProperties = indexedContent.Properties;
-
                 LayoutNode layoutNode = await _layoutConverter.ConvertAsync(composition, propertyMappingContext, true, cancellationToken);
 
                 // Stored through the indexer rather than with Add as most other mappers do.
-                indexedContentProperties["composition"] = layoutNode;
+                indexedContent.Properties["composition"] = layoutNode;
             }
         }
     }

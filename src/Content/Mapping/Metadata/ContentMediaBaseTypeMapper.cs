@@ -36,15 +36,13 @@ namespace Dalnonix.Graph.Cms.Content.Mapping.Metadata
             // untouched.
             if (mappingContext.Content is IContentMedia mediaContent)
             {
-                IContent imageContent = mappingContext.Content;
-
                 indexedContent.Metadata.AdditionalProperties.Add(PropertyKeyMapper.MapMetaDataPropertyKey("mimeType"), mediaContent.MimeType);
 
                 // The public URL is resolved only when a thumbnail exists. The thumbnail's data
                 // itself is never read.
                 if (mediaContent.Thumbnail is not null)
                 {
-                    IndexedContentUrl indexedContentUrl = await _publicUrlResolver.ResolveAsync(imageContent.ContentLink, mappingContext, cancellationToken);
+                    IndexedContentUrl indexedContentUrl = await _publicUrlResolver.ResolveAsync(mappingContext.Content.ContentLink, mappingContext, cancellationToken);
                     // For example, a default URL "/globalassets/a.png" gives
                     // "/globalassets/a.png/thumbnail". A null Default gives just "/thumbnail"
                     // under string concatenation.

@@ -38,11 +38,10 @@ namespace Dalnonix.Graph.Cms.Content.Mapping.Metadata
             {
                 if (mappingContext.Content is PageData pageData)
                 {
-                    PageMetadataProperties pageMetadataProperties = new PageMetadataProperties()
+                    indexedContent.Properties["_pageMetadata"] = new PageMetadataProperties()
                     {
                         VisibleInMenu = pageData.VisibleInMenu
                     };
-                    indexedContent.Properties["_pageMetadata"] = pageMetadataProperties;
                 }
             }
 

@@ -45,8 +45,7 @@ internal class LayoutConverter
     /// </summary>
     public async Task<LayoutNode> ConvertAsync(CompositionNode compositionNode, PropertyMappingContext context, bool topLevel = false, CancellationToken cancellationToken = default)
     {
-        var effectiveContext = context;
-        var (composition, component) = await ConvertComponentAsync(compositionNode, effectiveContext, topLevel, cancellationToken);
+        var (composition, component) = await ConvertComponentAsync(compositionNode, context, topLevel, cancellationToken);
 
         // Only "component" nodes become ComponentNode, which has no child list; every other node
         // type becomes a StructureNode.
@@ -85,8 +84,7 @@ internal class LayoutConverter
         // the serialized nodes field is never null.
         if (composition is EPiServer.VisualBuilder.Compositions.StructureNode { Nodes: not null } sn)
         {
-            var nodes = await ConvertNodesAsync(sn.Nodes, effectiveContext, cancellationToken);
-            node.Nodes = nodes;
+            node.Nodes = await ConvertNodesAsync(sn.Nodes, context, cancellationToken);
         }
         else
         {
@@ -143,7 +141,7 @@ internal class LayoutConverter
                     // CurrentStack is reset to an empty list for each component. CurrentProperty
                     // gets a bare definition of the content-area-item type, so the mapper handles
                     // the block as a single content area item.
-                    component = (IndexedComponent?)await _contentAreaItemMapper.MapToModelAsync(
+                    component = await _contentAreaItemMapper.MapToModelAsync(
                         new PropertyContentAreaItem(contentAreaItem),
                         context with
                         {
@@ -175,7 +173,7 @@ internal class LayoutConverter
                             }
                         };
                     
-                    component = (IndexedComponent?)await _contentAreaItemMapper.MapToModelAsync(new PropertyContentAreaItem(contentAreaItem), context with
+                    component = await _contentAreaItemMapper.MapToModelAsync(new PropertyContentAreaItem(contentAreaItem), context with
                     {
                         CurrentStack = [],
                         CurrentProperty = new PropertyDefinition
@@ -206,7 +204,7 @@ internal class LayoutConverter
                 {
                     "section" when compositionNode is SectionNode section => section.SectionData?.ContentTypeID,
                     "experience" => context.CurrentContent.ContentTypeID,
-                    _ => null as int?
+                    _ => null
                 };
 
                 if (contentTypeId is not null)

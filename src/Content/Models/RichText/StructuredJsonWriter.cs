@@ -73,9 +73,7 @@ internal class StructuredJsonWriter
     /// </summary>
     public bool TryWrite(ResolvedRichText richText, Utf8JsonWriter writer, int maxDepth)
     {
-        var buffers = new DocumentWriter(this, richText, writer, maxDepth);
-
-        return buffers.Write();
+        return new DocumentWriter(this, richText, writer, maxDepth).Write();
     }
 
     /// <summary>

@@ -38,11 +38,10 @@ namespace Dalnonix.Graph.Cms.Content.Mapping.Metadata.GlobalContracts
 
         public async Task MapBaseTypePropertiesAsync(ContentMappingContext mappingContext, IndexedContent indexedContent, CancellationToken cancellationToken)
         {
-            IndexedContentProperties indexedContentProperties = indexedContent.Properties;
             var assetItemMetaData = await CreateAsync(mappingContext, cancellationToken);
             // The result is added even when CreateAsync returned null, which happens for content
             // that is not IContentMedia.
-            indexedContentProperties.Add("_assetMetadata", assetItemMetaData);
+            indexedContent.Properties.Add("_assetMetadata", assetItemMetaData);
         }
 
         internal async Task<AssetMetadata> CreateAsync(ContentMappingContext mappingContext, CancellationToken cancellationToken)
