@@ -12,6 +12,7 @@ using System.Diagnostics;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Microsoft.IO;
 using Dalnonix.Graph.Cms.Client.Models;
@@ -69,7 +70,7 @@ internal sealed class SyncClient : ISyncClient
         ValueResponse<Response> result = new()
         {
             SentItemsCount = 1,
-            Error = new ResponseError { Status = 400, Message = $"Invalid operation {id}." }
+            Error = new ResponseError { Status = StatusCodes.Status400BadRequest, Message = $"Invalid operation {id}." }
         };
 
         await foreach (var response in StreamAsync(new[] { operation }.ToAsyncEnumerable(), cancellationToken))

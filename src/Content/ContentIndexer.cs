@@ -15,6 +15,7 @@ using EPiServer.Cms.Shell.Internal;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
 
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 
@@ -370,7 +371,7 @@ internal sealed class ContentIndexer(
                     Error = new ResponseError
                     {
                         Message = $"Skipped indexing content {reference.ContentReference}: the content is oversized and in cooldown until {expiresAt:O}.",
-                        Status = 413
+                        Status = StatusCodes.Status413PayloadTooLarge
                     }
                 };
 
@@ -500,7 +501,7 @@ internal sealed class ContentIndexer(
     private static Response IndexingDisabledResponse() => new()
     {
         Result = Result.Error,
-        Error = new() { Message = "Indexing is disabled.", Status = 410 }
+        Error = new() { Message = "Indexing is disabled.", Status = StatusCodes.Status410Gone }
     };
 
     /// <summary>
@@ -509,7 +510,7 @@ internal sealed class ContentIndexer(
     private static Response TimeoutResponse() => new()
     {
         Result = Result.Error,
-        Error = new() { Message = "Request timeout.", Status = 408 }
+        Error = new() { Message = "Request timeout.", Status = StatusCodes.Status408RequestTimeout }
     };
 
     /// <summary>
@@ -518,6 +519,6 @@ internal sealed class ContentIndexer(
     private static Response ErrorResponse(Exception ex) => new()
     {
         Result = Result.Error,
-        Error = new() { Message = ex.Message, Status = 500 }
+        Error = new() { Message = ex.Message, Status = StatusCodes.Status500InternalServerError }
     };
 }
