@@ -150,7 +150,7 @@ internal class ContentSchemaRepository
                 )
                 .Select(c =>
                 {
-                    var ct = BuildSchema(
+                    var componentSchema = BuildSchema(
                         c,
                         SchemaType.Property,
                         PropertyTypes.GetComponentPropertyType(c.Name)
@@ -158,11 +158,11 @@ internal class ContentSchemaRepository
                     // Built-in component types keep whatever description BuildSchema gave them.
                     if (!PropertyTypes.BuiltInContentComponentProperties.Contains(c.Name))
                     {
-                        ct.Description =
+                        componentSchema.Description =
                             $"The property type when content type '{c.Name}' is used as a property on another content type.";
                     }
 
-                    return ct;
+                    return componentSchema;
                 });
             contentSchemas.AddRange(contentTypeSchemas);
 
@@ -179,8 +179,7 @@ internal class ContentSchemaRepository
                 .ToArray();
             contentSchemas.AddRange(generatedSchemas.Select(s => s.Schema));
 
-            var resolverSchemas = _contentTypeBaseSchemaResolver.GetAllSchemas();
-            contentSchemas.AddRange(resolverSchemas);
+            contentSchemas.AddRange(_contentTypeBaseSchemaResolver.GetAllSchemas());
 
             foreach (var componentDefinition in _conventionStore.GetComponentDefinitions())
             {

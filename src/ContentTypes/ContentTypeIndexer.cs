@@ -6,6 +6,7 @@
  * That helper logs the outcome and, when a job context exists, closes the job's content type step
  * with a status and counts. Errors are returned as responses rather than thrown.
  */
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.Client;
 using Dalnonix.Graph.Cms.Client.Models;
@@ -67,9 +68,8 @@ internal sealed class ContentTypeIndexer : IContentTypeIndexer
                 return NoContentTypesToSynchronize();
             }
 
-            var state = _smoothRebuild.GetCurrentState();
             // The smooth-rebuild flag is read just before sending and passed as is to the client.
-            var response = await _client.SendFullContentTypesAsync(contentTypes, state.IsActive, cancellationToken);
+            var response = await _client.SendFullContentTypesAsync(contentTypes, _smoothRebuild.GetCurrentState().IsActive, cancellationToken);
 
             ContentTypeSynchronizationFinished(contentTypes, response);
             return response;
@@ -108,10 +108,9 @@ internal sealed class ContentTypeIndexer : IContentTypeIndexer
                 return FailedToConvertContentTypes(contentTypes);
             }
 
-            var state = _smoothRebuild.GetCurrentState();
             var response = await _client.SendPartialContentTypesAsync(
                     contentTypesToUpdate,
-                    state.IsActive,
+                    _smoothRebuild.GetCurrentState().IsActive,
                     cancellationToken);
 
             ContentTypeSynchronizationFinished(contentTypesToUpdate, response);
@@ -155,7 +154,7 @@ internal sealed class ContentTypeIndexer : IContentTypeIndexer
             Error = new ResponseError
             {
                 Message = "Content type synchronization is disabled.",
-                Status = 405
+                Status = StatusCodes.Status405MethodNotAllowed
             }
         };
 

@@ -90,8 +90,7 @@ internal class ContentTypeMapper
             };
 
         // The repository applies the filter, and schemas outside it are never returned.
-        var contentSchemes = _contentSchemaRepository.List(contentTypeFilter);
-        foreach (var contentSchema in contentSchemes)
+        foreach (var contentSchema in _contentSchemaRepository.List(contentTypeFilter))
         {
             // A schema the evaluator rejects is dropped silently and adds nothing to the model.
             if (_indexingEvaluator.ShouldIndexContentSchema(contentSchema))

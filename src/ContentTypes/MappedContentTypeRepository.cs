@@ -88,8 +88,7 @@ internal class MappedContentTypeRepository
 
     private static Dictionary<string, PropertyDefinition> CreatePropertyDefinitionLookup(ContentType contentType)
     {
-        var count = contentType.PropertyDefinitions.Count;
-        var dict = new Dictionary<string, PropertyDefinition>(count, StringComparer.OrdinalIgnoreCase);
+        var dict = new Dictionary<string, PropertyDefinition>(contentType.PropertyDefinitions.Count, StringComparer.OrdinalIgnoreCase);
         foreach (var definition in contentType.PropertyDefinitions)
         {
             dict.TryAdd(definition.Name, definition);

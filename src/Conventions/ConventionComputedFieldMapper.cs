@@ -253,8 +253,7 @@ internal sealed class ConventionComputedFieldMapper
 			{
 				if (item is XhtmlString xhtml)
 				{
-					var model = await _xhtmlStringMapper.MapToModelAsync(xhtml, currentContent, language, indexingType, cancellationToken);
-					models.Add(model);
+					models.Add(await _xhtmlStringMapper.MapToModelAsync(xhtml, currentContent, language, indexingType, cancellationToken));
 				}
 			}
 			return models;

@@ -87,9 +87,7 @@ namespace Dalnonix.Graph.Cms.Conventions
                 return true;
             }
 
-            var exclude = _conventionStore.ShouldExcludeContentType(modelType);
-
-            return exclude == false;
+            return _conventionStore.ShouldExcludeContentType(modelType) == false;
         }
 
         public bool ShouldIndexContentSchema(ContentSchema contentSchema)

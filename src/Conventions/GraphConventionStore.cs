@@ -135,7 +135,7 @@ internal sealed class GraphConventionStore
         // run.
         return _conventionsCache.GetOrAdd(contentType.ModelType, static (type, tuple) =>
         {
-            var (content, perType, repo) = tuple;
+            var (contentType, perType, repo) = tuple;
             // Stays null until something matches, so types with no conventions return null without
             // allocating a list.
             List<FieldConventions>? matched = null;
@@ -151,7 +151,7 @@ internal sealed class GraphConventionStore
             }
 
             // Check content type contracts (interfaces)
-            foreach (var contract in content.Contracts)
+            foreach (var contract in contentType.Contracts)
             {
                 // Each contract is loaded from the repository on the first call for a model type;
                 // after that the merged result comes from the cache.
@@ -584,7 +584,7 @@ internal sealed class GraphConventionStore
     /// excludes rejected types, so a list of ContentReference ends at the element-type error.
     /// </summary>
     private static void ValidateReturnType(ComputedFieldDefinition field, string contentTypeName,
-        Dictionary<Type, (GraphComponentDefinition Component, ConventionComponentMapping Mapping)> scalars,
+        Dictionary<Type, (GraphComponentDefinition Component, ConventionComponentMapping Mapping)> conventionComponents,
         bool enableNullability)
     {
         var returnType = field.ReturnType;
@@ -611,7 +611,7 @@ internal sealed class GraphConventionStore
             // Allow POCO types in lists, register
             if (IsPoco(field.ListElementType!))
             {
-                EnsurePocoRegistered(field.ListElementType!, field.FieldName, contentTypeName, scalars, enableNullability);
+                EnsurePocoRegistered(field.ListElementType!, field.FieldName, contentTypeName, conventionComponents, enableNullability);
                 return;
             }
 
@@ -626,7 +626,7 @@ internal sealed class GraphConventionStore
         // Single POCO type, register UDT component
         if (IsPoco(returnType))
         {
-            EnsurePocoRegistered(returnType, field.FieldName, contentTypeName, scalars, enableNullability);
+            EnsurePocoRegistered(returnType, field.FieldName, contentTypeName, conventionComponents, enableNullability);
             return;
         }
 

@@ -9,7 +9,6 @@
 using Dalnonix.Graph.Cms.ContentTypes.Models;
 using EPiServer.DataAnnotations;
 using EPiServer.Sorting.Internal;
-using WellKnownProperties = Dalnonix.Graph.Cms.ContentTypes.Models.GlobalContractKeys;
 using Dalnonix.Graph.Cms.Content.Models;
 
 namespace Dalnonix.Graph.Cms.ContentTypes.Models;
