@@ -49,11 +49,11 @@ internal class GraphUrlResolver
                 // Resolve the external id if possible, otherwise fall back to the content key.
                 var resolvedId = ResolveExternalId(source, content) ?? content.Key();
                 return new ValueTask<Uri>(
-                    new Uri($"{"graph"}://{source.SourceKey}/{source.SourceType}/{resolvedId}"));
+                    new Uri($"graph://{source.SourceKey}/{source.SourceType}/{resolvedId}"));
             }
         }
 
-        return new ValueTask<Uri>(new Uri($"{"graph"}://{"cms"}/{contentType.Name}/{content.Key()}"));
+        return new ValueTask<Uri>(new Uri($"graph://{Models.UriScheme.Cms}/{contentType.Name}/{content.Key()}"));
     }
 
     private string? ResolveExternalId(ContentSourceModel? contentSourceModel, IContent content)
