@@ -58,10 +58,7 @@ internal static class IContentVersionRepositoryExtension
 	{
 		// Goes through the private VersionStatus overload, which keeps only versions whose status
 		// equals Published.
-		IEnumerable<ContentVersion> content = contentVersionRepository.List(new[] { contentLink }, VersionStatus.Published, languageBranch);
-
-
-		return content.Select(m => m.ContentLink);
+		return contentVersionRepository.List(new[] { contentLink }, VersionStatus.Published, languageBranch).Select(m => m.ContentLink);
 	}
 
 
@@ -96,14 +93,11 @@ internal static class IContentVersionRepositoryExtension
 	{
 		// Requests rows from 0 to int.MaxValue so that a single call returns every version; the
 		// total-count out value is discarded.
-		IEnumerable<ContentVersion> contentVersions = contentVersionRepository.List(new VersionFilter
+		return contentVersionRepository.List(new VersionFilter
 		{
 			ContentLink = contentLink,
 			Languages = languageBranches
-		}, 0, int.MaxValue, out _);
-
-
-		return contentVersions.Where(versionFilter);
+		}, 0, int.MaxValue, out _).Where(versionFilter);
 	}
 
 
@@ -119,9 +113,6 @@ internal static class IContentVersionRepositoryExtension
 	{
 		// Uses the repository's per-language List overload only when a branch is given, and the
 		// overload without a language otherwise.
-		IEnumerable<ContentVersion>? contentVersions = contentLinks.SelectMany(contentLink => languageBranch is not null ? contentVersionRepository.List(contentLink, languageBranch) : contentVersionRepository.List(contentLink));
-
-
-		return contentVersions.Where(versionFilter);
+		return contentLinks.SelectMany(contentLink => languageBranch is not null ? contentVersionRepository.List(contentLink, languageBranch) : contentVersionRepository.List(contentLink)).Where(versionFilter);
 	}
 }

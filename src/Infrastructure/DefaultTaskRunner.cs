@@ -48,11 +48,11 @@ internal class DefaultTaskRunner : IHostedService, ITaskRunner
         {
             await task;
         }
-        catch (Exception o)
+        catch (Exception ex)
         {
             // Exceptions from the action are logged and swallowed, so the task returned by
             // RunAsync always completes successfully.
-            _logger.BackgroundJobFailed(o);
+            _logger.BackgroundJobFailed(ex);
         }
 
         // The task leaves the map after it finishes, whether it succeeded or failed, so shutdown

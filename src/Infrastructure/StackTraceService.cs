@@ -27,8 +27,6 @@ internal class StackTraceService
     private static StackFrame[] GetStackFrames()
     {
         // Passing false skips file and line lookups, because only each frame's method is needed.
-        var st = new StackTrace(false);
-
-        return st.GetFrames();
+        return new StackTrace(false).GetFrames();
     }
 }

@@ -335,7 +335,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
         public virtual IEnumerable<SearchResult> Search(Query query)
         {
             // The raw phrase is used both as a possible content ID and as the text searched.
-            ParseContentIdAndUnescapeSpecialChars(query.SearchQuery, out var id, out var escapedQueryAsString);
+            ParseContentIdAndUnescapeSpecialChars(query.SearchQuery, out var id, out var unescapedQuery);
 
             var idGuid = System.Guid.Empty;
             // A positive ID is resolved locally in its master language so its GUID can be matched
@@ -362,7 +362,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
             var recycleBinSearch = IsRecycleBinSearch(query);
             var scopedSearch = graphRoots.Count > 0;
             // The result count is clamped: MaxResults 0 gives 20, 30 gives 30, and 250 gives 100.
-            var maximumNumber = query.MaxResults > 0 ? Math.Min(100, query.MaxResults) : 20;
+            var maximumNumber = query.MaxResults > 0 ? Math.Min(ContentSearchProviderConstants.MaxGraphQlLimit, query.MaxResults) : ContentSearchProviderConstants.GraphQlLimit;
             var filterOnDeleted = IsFilterOnDeletedRequested(query);
             var customRequestHeaders = CreateCustomRequestHeaders(query);
             var graphQuery = BuildGraphQlQuery(scopedSearch);
@@ -386,7 +386,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
                         {
                             limit = SearchQueryPageSize,
                             skip,
-                            searchPhrase = escapedQueryAsString,
+                            searchPhrase = unescapedQuery,
                             searchId = idGuid.ToString("N"),
                             types = GraphTypes,
                             rootKeys = graphRoots
@@ -395,7 +395,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders
                         {
                             limit = SearchQueryPageSize,
                             skip,
-                            searchPhrase = escapedQueryAsString,
+                            searchPhrase = unescapedQuery,
                             searchId = idGuid.ToString("N"),
                             types = GraphTypes
                         };
@@ -664,10 +664,8 @@ namespace Dalnonix.Graph.Cms.SearchProviders
 
             var isRecycleBinSearch = IsRecycleBinSearch(query);
 
-            var headers = _graphRequestHeadersProvider
+            return _graphRequestHeadersProvider
                 .GetHeaders(personaName ?? string.Empty, claimRoles, isAuthenticated, isRecycleBinSearch);
-
-            return headers;
         }
 
         /// <summary>

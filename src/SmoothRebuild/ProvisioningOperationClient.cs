@@ -219,8 +219,7 @@ internal sealed partial class ProvisioningOperationClient : IProvisioningOperati
                 // Only consecutive failures count: with a limit of five, four failures, one good
                 // check and four more failures still keep polling, while five in a row return
                 // Failed.
-                var failures = ++consecutiveFailures;
-                if (failures >= MaxConsecutivePollFailures)
+                if (++consecutiveFailures >= MaxConsecutivePollFailures)
                 {
                     var message = $"Lost track of provisioning operation {operationId} after {consecutiveFailures} consecutive failed status checks.";
                     LogOperationFailed(operationId, message);

@@ -195,8 +195,6 @@ internal sealed class SmoothRebuildClient : ISmoothRebuildClient
     /// </summary>
     private string GetLanguages()
     {
-        var languages = _languageBranchProvider.GetLanguageBranches();
-
-        return string.Join(",", languages.Select(lang => $"\"{lang}\""));
+        return string.Join(",", _languageBranchProvider.GetLanguageBranches().Select(lang => $"\"{lang}\""));
     }
 }

@@ -26,15 +26,13 @@ internal sealed class SmoothRebuildStateStore : ISmoothRebuildStateStore
     {
         return _cache.ReadThrough(CacheKey, () =>
         {
-            var store = GetStore();
-            return store.Load<SmoothRebuildState>(SmoothRebuildState.SingletonId) ?? new SmoothRebuildState();
+            return GetStore().Load<SmoothRebuildState>(SmoothRebuildState.SingletonId) ?? new SmoothRebuildState();
         }, ReadStrategy.Wait).Clone();
     }
 
     public void SaveState(SmoothRebuildState state)
     {
-        var store = GetStore();
-        store.Save(state, SmoothRebuildState.SingletonId);
+        GetStore().Save(state, SmoothRebuildState.SingletonId);
 
         _cache.Remove(CacheKey);
     }

@@ -175,7 +175,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders.Internal
 
             // The limit of 20 caps hits before filtering by kind and deduplication, so fewer than
             // 20 results can come back.
-            var variables = new { limit = 20, locale = locales, searchPhrase = newQuery, searchId = contentGuid.ToString("N") };
+            var variables = new { limit = ContentSearchProviderConstants.GraphQlLimit, locale = locales, searchPhrase = newQuery, searchId = contentGuid.ToString("N") };
             var customRequestHeaders = CreateCustomRequestHeaders();
             string json = client.Query(BuildGraphQlQuery(), variables, customRequestHeaders);
             // A null or partial reply leaves the result or its inner parts null, which the check
@@ -199,7 +199,7 @@ namespace Dalnonix.Graph.Cms.SearchProviders.Internal
             // in several locales.
             return searchResults
                 .Select(res => _contentRepository.TryGet(res.ContentLink, res.Language, out TContentData contentData) ? CreateSearchResult(contentData) : null)
-                .ToList().OfType<SearchResult>().OfType<SearchResult>()
+                .ToList().OfType<SearchResult>()
                 .DistinctBy(res => res.Metadata["Id"]);
         }
 

@@ -45,8 +45,8 @@ internal sealed class GraphPortalController : Controller
     [HttpGet]
     public ActionResult Index()
     {
-        var aucOptions = _options.Value;
-        var uri = new Uri(aucOptions.GatewayAddress, $"portal/{aucOptions.InstanceId}");
+        var graphOptions = _options.Value;
+        var uri = new Uri(graphOptions.GatewayAddress, $"portal/{graphOptions.InstanceId}");
 
         var viewModel = new GraphPortalViewModel
         {

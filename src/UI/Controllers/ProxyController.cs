@@ -19,10 +19,10 @@ internal sealed class ProxyController : Controller
 {
     private IGraphClient _client;
     private Infrastructure.GraphRequestHeadersProvider _graphRequestHeadersProvider;
-    private readonly IUserInfo _userInfoResolver;
+    private readonly IUserInfo _userInfo;
 
     public ProxyController(
-        UserInfo.IUserInfoResolver userInfoResolverProvider,
+        UserInfo.IUserInfoResolver userInfoResolver,
         IGraphClient client,
         Infrastructure.GraphRequestHeadersProvider graphRequestHeadersProvider)
     {
@@ -30,7 +30,7 @@ internal sealed class ProxyController : Controller
         this._graphRequestHeadersProvider = graphRequestHeadersProvider;
 
         // The user is resolved once, when the controller is built, and reused by Query.
-        this._userInfoResolver = userInfoResolverProvider.GetUserInfo();
+        this._userInfo = userInfoResolver.GetUserInfo();
     }
 
     [HttpPost]
@@ -38,7 +38,7 @@ internal sealed class ProxyController : Controller
     {
         // The headers carry the user's name and roles; the request body is handed on as the query
         // without being read here.
-        IDictionary<string, string> headers = _graphRequestHeadersProvider.GetHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles, isAuthenticated: true, false, false);
+        IDictionary<string, string> headers = _graphRequestHeadersProvider.GetHeaders(_userInfo.UserName, _userInfo.Roles, isAuthenticated: true, false, false);
 
         try
         {

@@ -212,10 +212,9 @@ namespace Dalnonix.Graph.DependencyInjection {
             // This runs each time the factory creates one of these clients, so options are read at
             // that moment and not at registration.
             var options = serviceProvider.GetRequiredService<IOptions<GraphOptions>>();
-            var enc = System.Text.Encoding.UTF8;
             // The key and secret are joined with a colon, encoded as UTF-8 and then Base64; for
             // example, key "a" and secret "b" give "a:b", which becomes "YTpi".
-            var auth = Convert.ToBase64String(enc.GetBytes(options.Value.AppKey + ":" + options.Value.Secret));
+            var auth = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(options.Value.AppKey + ":" + options.Value.Secret));
 
             client.BaseAddress = options.Value.GatewayAddress;
             // The version comes from the assembly holding this code, not from the host

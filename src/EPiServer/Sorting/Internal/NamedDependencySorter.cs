@@ -61,11 +61,11 @@ internal static class NamedDependencySorter
                 // count stays at 2, and the exception is thrown.
                 if (lastCount == remainingTypes.Count)
                 {
-                    var exceptions = ResolveCirularTypes(remainingTypes).ToArray();
+                    var circularDependencies = ResolveCirularTypes(remainingTypes).ToArray();
 
                     throw new NamedDependencySortException(
                         ResolveMissingTypes(dependencyTypes, remainingTypes).ToArray(),
-                        exceptions);
+                        circularDependencies);
                 }
 
                 i = 0;

@@ -20,15 +20,15 @@ namespace Dalnonix.Graph.Cms.UI.Controllers.Internal;
 [Authorize(Policy = "CGProxyAuthPolicy")]
 internal sealed class CGProxyController : Controller
 {
-    private readonly ICGUserInfo _userInfoResolver;
+    private readonly ICGUserInfo _userInfo;
     private readonly IGraphQLClientFactory _graphQLClientFactory;
 
     public CGProxyController(
-        ICGUserInfoResolver userInfoResolverProvider,
+        ICGUserInfoResolver userInfoResolver,
         IGraphQLClientFactory graphQLClientFactory)
     {
         // User info is resolved once per controller instance, that is, once per request.
-        _userInfoResolver = userInfoResolverProvider.GetUserInfo();
+        _userInfo = userInfoResolver.GetUserInfo();
         _graphQLClientFactory = graphQLClientFactory;
     }
 
@@ -37,7 +37,7 @@ internal sealed class CGProxyController : Controller
     {
         var client = _graphQLClientFactory.CreateClient();
 
-        var requestHeaders = GetAuthRequestHeaders.GetCustomRequestHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles);
+        var requestHeaders = GetAuthRequestHeaders.GetCustomRequestHeaders(_userInfo.UserName, _userInfo.Roles);
         try
         {
             await using var result = await client.QueryAsync(Request.Body, requestHeaders, cancellationToken);
