@@ -328,8 +328,16 @@ namespace Dalnonix.Graph.Cms.SearchProviders
             }
 
             // Regex.Unescape turns escape sequences back into literal characters, so "a\.b"
-            // becomes "a.b" before it is sent as the phrase.
-            newQuery = Regex.Unescape(query);
+            // becomes "a.b" before it is sent as the phrase; a phrase it cannot unescape, such as
+            // "a\q", is sent as typed.
+            try
+            {
+                newQuery = Regex.Unescape(query);
+            }
+            catch (ArgumentException)
+            {
+                newQuery = query;
+            }
         }
 
         public virtual IEnumerable<SearchResult> Search(Query query)

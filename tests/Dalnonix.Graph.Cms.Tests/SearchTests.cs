@@ -35,6 +35,8 @@ public class SearchTests(Site site) : IClassFixture<Site>
         Assert.Equal("About us", (string?)Assert.Single(underStart)!["title"]);
         Assert.Empty(await SearchAsync(editor, "CMS/pages-graph", "us", "9999"));
         Assert.Empty(await SearchAsync(editor, "CMS/pages-graph", ""));
+        // A backslash that starts no known escape ("about\us") is searched as typed.
+        Assert.Contains("About us", (await SearchAsync(editor, "CMS/pages-graph", "about%5Cus")).Select(p => (string?)p!["title"]));
 
         // The teaser block stands in two languages and is found once.
         var block = Assert.Single(await SearchAsync(editor, "CMS/blocks-graph", "teaser"))!;

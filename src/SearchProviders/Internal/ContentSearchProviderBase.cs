@@ -46,8 +46,9 @@ namespace Dalnonix.Graph.Cms.SearchProviders.Internal
     {
         /// <summary>
         /// Gives the query as an integer id when the whole string parses, otherwise 0, plus the
-        /// phrase with regex escapes undone. A null query gives 0 and an empty phrase. For example,
-        /// "1234" gives 1234 and "1234", while "news" gives 0 and "news".
+        /// phrase with regex escapes undone (as typed when it cannot be unescaped). A null query
+        /// gives 0 and an empty phrase. For example, "1234" gives 1234 and "1234", while "news"
+        /// gives 0 and "news".
         /// </summary>
         private static void ParseContentIdAndUnescapeSpecialChars(string query, out int convertedInt, out string newQuery)
         {
@@ -59,7 +60,14 @@ namespace Dalnonix.Graph.Cms.SearchProviders.Internal
                 {
                     convertedInt = 0;
                 }
-                newQuery = Regex.Unescape(query);
+                try
+                {
+                    newQuery = Regex.Unescape(query);
+                }
+                catch (ArgumentException)
+                {
+                    newQuery = query;
+                }
             }
         }
 
