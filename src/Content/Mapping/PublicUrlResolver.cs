@@ -157,8 +157,8 @@ namespace Dalnonix.Graph.Cms.Content.Mapping
             // stays null if it has no entry.
             contentGuid ??= _permanentLinkMapper.Find(contentReference)?.Guid;
             // The language must be a culture name, because CultureInfo.GetCultureInfo throws for
-            // null or unknown names.
-            var pageCulture = CultureInfo.GetCultureInfo(language);
+            // unknown names; no language is read as the invariant culture, as an empty name is.
+            var pageCulture = CultureInfo.GetCultureInfo(language ?? string.Empty);
 
             IContent? resolvedItem = null;
             Uri? contentUrl;
