@@ -32,8 +32,8 @@ internal class DefaultPropertyMapper : IPropertyMapper
         // Dates go through ToTimeStamp instead of returning the raw Date.
         return property switch
         {
-            EPiServer.Core.PropertyLongString propertyLongString => Task.FromResult<object?>(propertyLongString.LongString),
             EPiServer.Core.PropertyString propertyString => Task.FromResult<object?>(propertyString.String),
+            EPiServer.Core.PropertyLongString propertyLongString => Task.FromResult<object?>(propertyLongString.LongString),
             EPiServer.Core.PropertyNumber propertyNumber => Task.FromResult<object?>(propertyNumber.Number),
             EPiServer.Core.PropertyFloatNumber propertyFloatNumber => Task.FromResult<object?>(propertyFloatNumber.FloatNumber),
             EPiServer.Core.PropertyDate propertyDate => Task.FromResult<object?>(propertyDate.Date.ToTimeStamp()),
