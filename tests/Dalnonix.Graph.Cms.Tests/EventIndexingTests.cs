@@ -35,8 +35,14 @@ public class EventIndexingTests(Site site) : IClassFixture<Site>
         await Site.SaveAsync(client, new { ContentLink = page.ID.ToString(), Language = "de", Name = "Zweisprachig" });
         Assert.Contains("de", await Site.EventuallyAsync(Languages, l => l.Contains("de")));
         Assert.NotNull(await Site.EventuallyAsync(() => Document($"{guid}_de_Published"), d => d is not null));
+        // A page in both languages that links the page: its German link loses the German URL.
+        var (referrer, referrerGuid) = await Site.SaveAsync(client, new { Type = "ArticlePage", Parent = site.Home, Name = "Referrer" });
+        await Site.SaveAsync(client, new { ContentLink = referrer.ID.ToString(), Language = "de", Name = "Verweis", Properties = new { RelatedPage = page.ID.ToString() } });
+        Assert.NotNull(await Site.EventuallyAsync(() => Document($"{referrerGuid}_de_Published"), d => d?.ToJsonString().Contains("/de/bilingual/") == true));
 
         (await client.DeleteAsync($"/cms-standin/content/{page.ID}/languages/de")).EnsureSuccessStatusCode();
+        Assert.DoesNotContain("/de/bilingual/", (await Site.EventuallyAsync(() => Document($"{referrerGuid}_de_Published"), d => d?.ToJsonString().Contains("/de/bilingual/") == false))?.ToJsonString());
+        (await client.DeleteAsync($"/cms-standin/content/{referrer.ID}/languages/de")).EnsureSuccessStatusCode();
         Assert.DoesNotContain("de", await Site.EventuallyAsync(Languages, l => !l.Contains("de")));
         Assert.Null(Document($"{guid}_de_Published"));
         Assert.NotNull(Document($"{guid}_en_Published"));
